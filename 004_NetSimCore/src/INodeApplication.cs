@@ -1,0 +1,13 @@
+namespace NetSim.Core
+{
+    public interface INodeApplication : IStructureObject
+    {
+        void Configure(string configPath);
+        void SetNode(Node n);
+
+        void Start();
+
+        System.Threading.Thread MainThread { get; set; }
+        System.Threading.Thread[] Threads { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace NetSim.Core
+{
+	public interface IStructureObject : ISuspendable
+	{
+		string Name { get; }
+	}
+}

@@ -1,0 +1,13 @@
+namespace NetSim.Core
+{
+	public interface ISuspendable
+	{
+		bool CanDisable { get; }
+		
+		bool CanReconfigure { get; }
+		
+		bool Enabled { get; set; }
+		
+		void Reconfigure();
+	}
+}

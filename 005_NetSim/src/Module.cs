@@ -1,0 +1,648 @@
+using System;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Winsock service-provider entry points for one simulated network. Each Wsp* call returns 0 on
+/// success and -1 (or 0 for a few stubs) on failure, with the Winsock error code written to
+/// *lpErrno. Error codes used: 10014 WSAEFAULT, 10022 WSAEINVAL, 10038 WSAENOTSOCK, 10042
+/// WSAENOPROTOOPT, 10048 WSAEADDRINUSE, 10049 WSAEADDRNOTAVAIL, 10050 WSAENETDOWN.
+/// </summary>
+internal class Module {
+    // Methods
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe int _DllMainCRTStartup(void* p0, uint p1, void* p2);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern void Sleep(uint p0);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe int InterlockedExchange(int* p0, int p1);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern uint GetCurrentThreadId();
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe void* CreateSemaphoreA(_SECURITY_ATTRIBUTES* p0, int p1, int p2, sbyte* p3);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe int CloseHandle(void* p0);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe int MessageBoxA(HWND__* p0, sbyte* p1, sbyte* p2, uint p3);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe uint WaitForSingleObject(void* p0, uint p1);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe void _assert(sbyte* p0, sbyte* p1, uint p2);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe int ReleaseSemaphore(void* p0, int p1, int* p2);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe void* @new(uint p0);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe void delete(void* p0);
+
+    public static void DllEnsureInit() { __crt_dll_initialize(); }
+    public static void DllForceTerm() { __crt_dll_terminate(); }
+
+    public static int CountNesting(int add) {
+        int v0 = global::NetSim.Core.NestingCounter.Count(add);
+        return v0;
+    }
+    public static uint GetThreadStartAddress(int pid, int tid) {
+        uint v0 = global::NetSim.Core.NestingCounter.GetThreadStartAddress(pid, tid);
+        return v0;
+    }
+    /// <summary>
+    /// Reads an IPv4 sockaddr_in (16 bytes: family at 0, port at 2, address at 4) into an
+    /// IPEndPoint. Returns null for a non-IPv4 family or a positive length under 16. A zero or
+    /// negative namelen skips the length check.
+    /// </summary>
+    public static unsafe global::System.Net.IPEndPoint ToIPEndPoint(sockaddr* name, int namelen) {
+        sockaddr_in* v0;
+        global::System.Net.IPEndPoint v1;
+        global::System.Net.IPEndPoint v2 = null;
+        if (namelen > 0 && (uint)namelen < 16u) {
+            v1 = null;
+            return v1;
+        }
+        if (*(ushort*)name != 2) {
+            v1 = null;
+            return v1;
+        }
+        v0 = (sockaddr_in*)name;
+        // The 4 address bytes are passed unchanged, because IPEndPoint's long constructor expects
+        // network byte order. The port is swapped from network to host order.
+        v2 = new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
+        v1 = v2;
+        return v1;
+    }
+    /// <summary>
+    /// Writes an IPv4 endpoint into a caller buffer as a 16-byte sockaddr_in and sets *namelen to
+    /// 16. Returns -1 without writing anything when the buffer is under 16 bytes. The address must
+    /// have at least 4 bytes.
+    /// </summary>
+    public static unsafe int FromIPEndPoint(global::System.Net.IPEndPoint ep, sockaddr* name, int* namelen) {
+        sockaddr_in* v0;
+        byte[] v1 = null;
+        int v2;
+        if ((uint)(*namelen) < 16u) {
+            v2 = -1;
+            return v2;
+        }
+        *namelen = 16;
+        v0 = (sockaddr_in*)name;
+        *(short*)v0 = 2;
+        v1 = ep.Address.GetAddressBytes();
+        *(byte*)((nint)v0 + 4) = v1[0];
+        *(byte*)((nint)v0 + 5) = v1[1];
+        *(byte*)((nint)v0 + 6) = v1[2];
+        *(byte*)((nint)v0 + 7) = v1[3];
+        *(ushort*)((nint)v0 + 2) = (ushort)global::System.Net.IPAddress.HostToNetworkOrder((short)ep.Port);
+        v2 = 0;
+        return v2;
+    }
+
+    /// <summary>
+    /// Formats the address as "a.b.c.d:port" in UTF-16. The length in and out is in bytes, not
+    /// characters.
+    /// </summary>
+    public static unsafe int WspAddressToString(sockaddr* lpsaAddress, uint dwAddressLength, _WSAPROTOCOL_INFOW* lpProtocolInfo, ushort* lpszAddressString, uint* lpdwAddressStringLength, int* lpErrno, _REDIRECTION* lpRedirection) {
+        string v0;
+        int v1, v2;
+        global::System.CharEnumerator v3 = null;
+        global::System.Net.EndPoint v4 = null;
+
+        v0 = null;
+        v3 = null;
+
+        v4 = global::Module.ToIPEndPoint(lpsaAddress, (int)dwAddressLength);
+        if (v4 == null) {
+            *lpErrno = 10022;
+            v2 = -1;
+            return v2;
+        }
+
+        v0 = v4.ToString();
+        if ((uint)(v0.Length * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
+            *lpErrno = 10014;
+            v2 = -1;
+            return v2;
+        }
+
+        v3 = v0.GetEnumerator();
+        v1 = 0;
+        while (v3.MoveNext()) {
+            *(char*)((nint)lpszAddressString + v1 * 2) = v3.Current;
+            v1++;
+        }
+
+        *(int*)lpdwAddressStringLength = v0.Length * 2;
+        v2 = 0;
+        return v2;
+    }
+    /// <summary>
+    /// Binds an IPv4 address. Any other family gets WSAEADDRNOTAVAIL. Manager exceptions are mapped
+    /// to Winsock codes by type.
+    /// </summary>
+    public static unsafe int WspBind(uint s, sockaddr* name, int namelen, int* lpErrno, _REDIRECTION* lpRedirection) {
+        global::System.Net.IPAddress v0;
+        global::NetSim.Core.RemoteSocketsManager v1 = null;
+        global::System.Net.IPEndPoint v2 = null;
+
+        v0 = null;
+
+        if (*(short*)name != 2) {
+            *lpErrno = 10049;
+            return -1;
+        }
+        v2 = null;
+        try {
+            v0 = null;
+            // An all-zero address means INADDR_ANY and is mapped to IPAddress.Any.
+            if (*(int*)((nint)name + 4) == 0) {
+                v0 = global::System.Net.IPAddress.Any;
+            }
+            else {
+                v0 = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));
+            }
+            v2 = new global::System.Net.IPEndPoint(v0, (int)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
+        }
+        catch (global::System.ArgumentOutOfRangeException) {
+            *lpErrno = 10049;
+            return -1;
+        }
+
+        try {
+            // Every manager-backed call resolves the manager from the same two fields of the
+            // redirection block: a string at offset 4 and a 16-bit value at offset 36.
+            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v1.Bind((int)s, v2);
+        }
+        catch (global::System.ObjectDisposedException) {
+            *lpErrno = 10038;
+            return -1;
+        }
+        catch (global::System.InvalidOperationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        catch (global::System.Net.Sockets.SocketException) {
+            *lpErrno = 10048;
+            return -1;
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        return 0;
+    }
+    /// <summary>
+    /// Unsupported calls fail with WSAENETDOWN.
+    /// </summary>
+    public static unsafe int WspCancelBlockingCall(int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+    public static unsafe int WspCleanup(int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+    /// <summary>
+    /// The callback object is deleted only after the manager closes the socket. If CloseSocket
+    /// throws, the callback object is kept.
+    /// </summary>
+    public static unsafe int WspCloseSocket(uint s, int* lpErrno, _REDIRECTION* lpRedirection) {
+        global::NetSim.Core.RemoteSocketsManager v0 = null;
+        try {
+            v0 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v0.CloseSocket((int)s);
+            global::NetSim.RemoteSockets.DeleteCallbackObject((int)s);
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The endpoint can be null for a malformed address and is passed to Connect as it is. A
+    /// SocketException's own error code is passed straight to the caller, unlike the other calls.
+    /// </summary>
+    public static unsafe int WspConnect(uint s, sockaddr* name, int namelen, _WSABUF* lpCallerData, _WSABUF* lpCalleeData, _QualityOfService* lpSQOS, _QualityOfService* lpGQOS, int* lpErrno, _REDIRECTION* lpRedirection) {
+        global::System.Net.Sockets.SocketException v0;
+        global::NetSim.Core.RemoteSocketsManager v1 = null;
+        global::System.Net.EndPoint v2 = null;
+
+        v1 = null;
+        v0 = null;
+        v2 = global::Module.ToIPEndPoint(name, namelen);
+        try {
+            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v1.Connect((int)s, v2);
+        }
+        catch (global::System.Net.Sockets.SocketException v3) {
+            v0 = v3;
+            *lpErrno = v0.ErrorCode;
+            return -1;
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        return 0;
+    }
+    public static unsafe int WspDuplicateSocket(uint s, uint dwProcessId, _WSAPROTOCOL_INFOW* lpProtocolInfo, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+    public static unsafe int WspEnumNetworkEvents(uint s, void* hEventObject, _WSANETWORKEVENTS* lpNetworkEvents, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+    public static unsafe int WspEventSelect(uint s, void* hEventObject, int lNetworkEvents, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+    /// <summary>
+    /// Reports WSAENETDOWN but returns 0, meaning FALSE for this boolean-style call.
+    /// </summary>
+    public static unsafe int WspGetOverlappedResult(uint s, _OVERLAPPED* lpOverlapped, uint* lpcbTransfer, int fWait, uint* lpdwFlags, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return 0;
+    }
+    public static unsafe int WspGetPeerName(uint s, sockaddr* name, int* namelen, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+    /// <summary>
+    /// Only IPv4 local endpoints can be returned. The 16-byte buffer check happens before the
+    /// manager is contacted.
+    /// </summary>
+    public static unsafe int WspGetSockName(uint s, sockaddr* name, int* namelen, int* lpErrno, _REDIRECTION* lpRedirection) {
+        global::System.Net.EndPoint v0;
+        global::NetSim.Core.RemoteSocketsManager v1 = null;
+        global::System.Net.IPEndPoint v2 = null;
+
+        v0 = null;
+        v2 = null;
+
+        if ((uint)(*namelen) < 16u) {
+            *lpErrno = 10014;
+            return -1;
+        }
+
+        try {
+            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v0 = v1.GetLocalEndPoint((int)s);
+            // Any other address family cannot be written as a sockaddr_in and is reported as
+            // network down.
+            if (v0.AddressFamily != global::System.Net.Sockets.AddressFamily.InterNetwork) {
+                *lpErrno = 10050;
+                return -1;
+            }
+            v2 = (global::System.Net.IPEndPoint)v0;
+            // The return value is ignored, because the size was already checked against 16 above.
+            global::Module.FromIPEndPoint(v2, name, namelen);
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        return 0;
+    }
+    /// <summary>
+    /// Returns 0, which is FALSE for this call, along with WSAENETDOWN.
+    /// </summary>
+    public static unsafe int WspGetQOSByName(uint s, _WSABUF* lpQOSName, _QualityOfService* lpQOS, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return 0;
+    }
+    public static unsafe uint WspJoinLeaf(uint s, sockaddr* name, int namelen, _WSABUF* lpCallerData, _WSABUF* lpCalleeData, _QualityOfService* lpSQOS, _QualityOfService* lpGQOS, uint dwFlags, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        // The -1 sentinel matches INVALID_SOCKET.
+        return unchecked((uint)-1);
+    }
+    public static unsafe int WspListen(uint s, int backlog, int* lpErrno, _REDIRECTION* lpRedirection) {
+        global::NetSim.Core.RemoteSocketsManager v0 = null;
+        try {
+            v0 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v0.Listen((int)s, backlog);
+        }
+        catch (global::System.InvalidOperationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        return 0;
+    }
+    public static unsafe int WspRecvDisconnect(uint s, _WSABUF* lpInboundDisconnectData, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+
+    /// <summary>
+    /// Converts the fd_set arrays to ArrayLists, lets the manager replace them with the ready
+    /// sockets, and then writes the results back into the caller's fd_sets. The return value is
+    /// whatever the manager's Select returns.
+    /// </summary>
+    public static unsafe int WspSelect(int nfds, fd_set* readfds, fd_set* writefds, fd_set* exceptfds, timeval* timeout, int* lpErrno, _REDIRECTION* lpRedirection) {
+        uint v0, v1, v2;
+        int v3, v4, v5;
+        global::System.Collections.ArrayList v6, v7;
+        global::System.Collections.ArrayList v8 = null;
+
+        v7 = null;
+        v6 = null;
+
+        int v9, v10, v11, v12, v13, v14, v15;
+        global::NetSim.Core.RemoteSocketsManager v16 = null;
+        // An fd_set starts with a 32-bit count, followed by up to 64 socket handles of 4 bytes
+        // each, starting at offset 4. A null set is treated as an empty set.
+        if (readfds != null)
+            v14 = *(int*)readfds;
+        else
+            v14 = 0;
+        v15 = v14;
+        if (writefds != null)
+            v13 = *(int*)writefds;
+        else
+            v13 = 0;
+        v14 = v13;
+        if (exceptfds != null)
+            v12 = *(int*)exceptfds;
+        else
+            v12 = 0;
+        v13 = v12;
+
+        v8 = new global::System.Collections.ArrayList(v15);
+        v7 = new global::System.Collections.ArrayList(v14);
+        v6 = new global::System.Collections.ArrayList(v13);
+
+        for (v11 = 0; v11 < v15; v11++) {
+            int v17 = *(int*)((nint)readfds + 4 + v11 * 4);
+            v8.Add(v17);
+        }
+        for (v10 = 0; v10 < v14; v10++) {
+            int v18 = *(int*)((nint)writefds + 4 + v10 * 4);
+            v7.Add(v18);
+        }
+        for (v9 = 0; v9 < v13; v9++) {
+            int v19 = *(int*)((nint)exceptfds + 4 + v9 * 4);
+            v6.Add(v19);
+        }
+        int v20, v21, v22;
+        // The timeval is flattened to microseconds. For example, 2 s plus 500000 us gives 2500000.
+        // A null timeout becomes -1, which the manager receives as "no timeout". A tv_sec value
+        // above about 2147 wraps the int.
+        if (timeout != null)
+            v20 = *(int*)timeout * 1000000 + *(int*)((nint)timeout + 4);
+        else
+            v20 = -1;
+        v21 = v20;
+
+        v22 = 0;
+        try {
+            // Select takes the lists by ref, so after the call v8, v7 and v6 hold the manager's
+            // result lists, not the input lists.
+            ref global::System.Collections.ArrayList v24 = ref v8;
+            ref global::System.Collections.ArrayList v25 = ref v7;
+            ref global::System.Collections.ArrayList v26 = ref v6;
+            v16 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v22 = v16.Select(ref v24, ref v25, ref v26, v21);
+        }
+        catch (global::System.InvalidOperationException) {
+            *lpErrno = 10050;
+            v22 = -1;
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+
+        // Each set is cleared and then refilled from the result list. A handle already present is
+        // skipped, and the count never exceeds 64. For example, results {5, 7, 5} give count 2,
+        // holding 5 and 7.
+        if (readfds != null) {
+            *(int*)readfds = 0;
+            for (v5 = 0; v5 < v8.Count; v5++) {
+                for (
+                    v0 = 0;
+                    v0 < (uint)(*(int*)readfds) && *(int*)((nint)readfds + 4 + (int)(v0 * 4u)) != (int)v8[v5];
+                    v0++
+                ) {
+
+                }
+
+                // The inner scan stops at the first match. v0 equals the count only when the
+                // handle is new, so duplicates are never appended.
+                if ((int)v0 == *(int*)readfds && (uint)(*(int*)readfds) < 64u) {
+                    *(int*)((nint)readfds + 4 + (int)(v0 * 4u)) = (int)v8[v5];
+                    *(int*)readfds = *(int*)readfds + 1;
+                }
+            }
+        }
+
+        if (writefds != null) {
+            *(int*)writefds = 0;
+            for (v4 = 0; v4 < v7.Count; v4++) {
+                for (
+                    v1 = 0;
+                    v1 < (uint)(*(int*)writefds) && *(int*)((nint)writefds + 4 + (int)(v1 * 4u)) != (int)v7[v4];
+                    v1++
+                ) {
+
+                }
+
+                if ((int)v1 == *(int*)writefds && (uint)(*(int*)writefds) < 64u) {
+                    *(int*)((nint)writefds + 4 + (int)(v1 * 4u)) = (int)v7[v4];
+                    *(int*)writefds = *(int*)writefds + 1;
+                }
+            }
+        }
+
+        if (exceptfds != null) {
+            *(int*)exceptfds = 0;
+            for (v3 = 0; v3 < v6.Count; v3++) {
+                for (
+                    v2 = 0;
+                    v2 < (uint)(*(int*)exceptfds) && *(int*)((nint)exceptfds + 4 + (int)(v2 * 4u)) != (int)v6[v3];
+                    v2++
+                ) {
+
+                }
+
+                if ((int)v2 == *(int*)exceptfds && (uint)(*(int*)exceptfds) < 64u) {
+                    *(int*)((nint)exceptfds + 4 + (int)(v2 * 4u)) = (int)v6[v3];
+                    *(int*)exceptfds = *(int*)exceptfds + 1;
+                }
+            }
+        }
+        return v22;
+    }
+    public static unsafe int WspSendDisconnect(uint s, _WSABUF* lpOutboundDisconnectData, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10050;
+        return -1;
+    }
+
+    /// <summary>
+    /// Maps Winsock level and option codes to the .NET enums. Unknown levels give WSAEINVAL, and
+    /// unknown options give WSAENOPROTOOPT. Any manager failure is reported as network down.
+    /// </summary>
+    public static unsafe int WspSetSockOpt(uint s, int level, int optname, sbyte* optval, int optlen, int* lpErrno, _REDIRECTION* lpRedirection) {
+        global::System.Net.Sockets.SocketOptionName v0;
+        global::System.Net.Sockets.SocketOptionLevel v3;
+        global::NetSim.Core.RemoteSocketsManager v9 = null;
+
+        switch (level) {
+        // Levels 0 and 4 both map to the IP level.
+        case 0:
+        case 4:
+            v3 = global::System.Net.Sockets.SocketOptionLevel.IP;
+            break;
+        case 6:
+            v3 = global::System.Net.Sockets.SocketOptionLevel.Tcp;
+            break;
+        case 17:
+            v3 = global::System.Net.Sockets.SocketOptionLevel.Udp;
+            break;
+        case 41:
+            v3 = global::System.Net.Sockets.SocketOptionLevel.IPv6;
+            break;
+        // 65535 is SOL_SOCKET.
+        case 65535:
+            v3 = global::System.Net.Sockets.SocketOptionLevel.Socket;
+            break;
+        default:
+            *lpErrno = 10022;
+            return -1;
+        }
+
+        switch (optname) {
+        // Negative codes are the bitwise complements of Winsock options. For example, -129 is
+        // ~128, the negated SO_LINGER, and -5 is ~4, the negated SO_REUSEADDR.
+        case -129:
+            v0 = global::System.Net.Sockets.SocketOptionName.DontLinger;
+            break;
+        case -5:
+            v0 = global::System.Net.Sockets.SocketOptionName.ExclusiveAddressUse;
+            break;
+        case 1:
+            v0 = global::System.Net.Sockets.SocketOptionName.Debug;
+            break;
+        case 2:
+            v0 = global::System.Net.Sockets.SocketOptionName.AcceptConnection;
+            break;
+        case 4:
+            v0 = global::System.Net.Sockets.SocketOptionName.ReuseAddress;
+            break;
+        case 8:
+            v0 = global::System.Net.Sockets.SocketOptionName.KeepAlive;
+            break;
+        case 16:
+            v0 = global::System.Net.Sockets.SocketOptionName.DontRoute;
+            break;
+        case 32:
+            v0 = global::System.Net.Sockets.SocketOptionName.Broadcast;
+            break;
+        case 64:
+            v0 = global::System.Net.Sockets.SocketOptionName.UseLoopback;
+            break;
+        case 128:
+            v0 = global::System.Net.Sockets.SocketOptionName.Linger;
+            break;
+        case 256:
+            v0 = global::System.Net.Sockets.SocketOptionName.OutOfBandInline;
+            break;
+        case 4097:
+            v0 = global::System.Net.Sockets.SocketOptionName.SendBuffer;
+            break;
+        case 4098:
+            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveBuffer;
+            break;
+        case 4099:
+            v0 = global::System.Net.Sockets.SocketOptionName.SendLowWater;
+            break;
+        case 4100:
+            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveLowWater;
+            break;
+        case 4101:
+            v0 = global::System.Net.Sockets.SocketOptionName.SendTimeout;
+            break;
+        case 4102:
+            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveTimeout;
+            break;
+        case 4103:
+            v0 = global::System.Net.Sockets.SocketOptionName.Error;
+            break;
+        default:
+            *lpErrno = 10042;
+            return -1;
+        }
+
+        try {
+            IntPtr v7;
+            int* v8 = (int*)optval;
+            v9 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            // The option bytes are passed by pointer and length, not copied. They must stay valid
+            // for the duration of the call.
+            v7 = new IntPtr((void*)v8);
+            v9.SetSockOpt((int)s, v3, v0, v7, optlen);
+        }
+        catch (global::System.Net.Sockets.SocketException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        catch (global::System.InvalidOperationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        return 0;
+    }
+    public static unsafe int WspShutdown(uint s, int how, int* lpErrno, _REDIRECTION* lpRedirection) {
+        global::System.Net.Sockets.SocketShutdown v0;
+        int v1;
+        global::NetSim.Core.RemoteSocketsManager v2 = null;
+
+        v1 = how;
+        // The "how" values 0, 1 and 2 are SD_RECEIVE, SD_SEND and SD_BOTH. Any other value is
+        // rejected before the manager is reached.
+        switch (v1) {
+        case 0:
+            v0 = global::System.Net.Sockets.SocketShutdown.Receive;
+            break;
+        case 1:
+            v0 = global::System.Net.Sockets.SocketShutdown.Send;
+            break;
+        case 2:
+            v0 = global::System.Net.Sockets.SocketShutdown.Both;
+            break;
+        default:
+            *lpErrno = 10022;
+            return -1;
+        }
+
+        try {
+            v2 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v2.Shutdown((int)s, v0);
+        }
+        catch (global::System.Net.Sockets.SocketException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        catch (global::System.ApplicationException) {
+            *lpErrno = 10050;
+            return -1;
+        }
+        return 0;
+    }
+    /// <summary>
+    /// Parsing text into an address is not supported. It always fails with WSAEINVAL.
+    /// </summary>
+    public static unsafe int WspStringToAddress(ushort* AddressString, int AddressFamily, _WSAPROTOCOL_INFOW* lpProtocolInfo, sockaddr* lpAddress, int* lpAddressLength, int* lpErrno, _REDIRECTION* lpRedirection) {
+        *lpErrno = 10022;
+        return -1;
+    }
+}
