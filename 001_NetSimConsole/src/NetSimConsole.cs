@@ -285,14 +285,13 @@ namespace NetSim.Console {
             error = false;
         }
         /// <summary>
-        /// Reads log entries until GetLogEntry returns false; the same Event instance is reused for
-        /// each call through ref.
+        /// Reads log entries until GetLogEntry returns false; each call hands out the next entry.
         /// </summary>
         private static void PromptListEvents(out bool error) {
             error = false;
             bool some = false;
-            Event e = new Event();
-            while(Simulator.GetInstance().Events.GetLogEntry(ref e, true)) {
+            Event e;
+            while(Simulator.GetInstance().Events.GetLogEntry(out e, true)) {
                 some = true;
                 System.Console.WriteLine("{0} {1}: {2}", e.Time, e.Type, e.Message);
                 if (e.Exception != null) {

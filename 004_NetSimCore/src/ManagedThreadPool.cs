@@ -319,10 +319,10 @@ namespace NetSim.Core
 							else waitTime = new TimeSpan(diff);
 						}
 					
-						waitingForTimerEvent.WaitOne(waitTime, false);
-						// Only the timer waiter has a shorter timeout, so only it clears the flag
-						// for the next worker.
-						if (!waitTime.Equals(maximumWaitTime))		// something changed before the timeout, we need to wake up the others
+						bool signalled = waitingForTimerEvent.WaitOne(waitTime, false);
+						// The timer waiter clears the flag for the next worker; so does a worker woken
+						// by a signal, since an earlier job may have come and must be timed anew.
+						if (signalled || !waitTime.Equals(maximumWaitTime))
 							Interlocked.Exchange(ref waitingForTimer, 0);
 					}
 				}

@@ -1,6 +1,5 @@
 using System;
 
-using NetSim.NetStackInterface;
 
 namespace NetSim.Core
 {

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Net;
 
-using NetSim.NetStackInterface;
 
 namespace NetSim.Core
 {

@@ -232,7 +232,7 @@ namespace NetSim.Core
 				}
 				catch (FileNotFoundException e)
 				{
-					throw new InitializationException(String.Format("Extension file {0} cannot be found", node.InnerText), e);
+					throw new InitializationException(String.Format("Extension file {0} cannot be found", node.Attributes["path"].InnerText), e);
 				}
 			}
 		}
