@@ -11,7 +11,6 @@ namespace NetSim.Gui {
   using System.Net;
   using System.Reflection;
   using NetSim.Core;
-  using NetSim.Core.Remoting;
   using Microsoft.Win32;
   
   public class MainForm : System.Windows.Forms.Form {
@@ -152,7 +151,7 @@ namespace NetSim.Gui {
     
     private bool Initialize(SplashScreen splash) {
       // redirect standard output
-      Console.SetOut(new GuiConsoleWriter(this.outputTextBox));
+      Console.Out = new GuiConsoleWriter(this.outputTextBox);
       Console.WriteLine("Initializing Application...");
       //this must be followed, because index 0 is the default image (no path attached)
       this.iconsImageListPaths.Add(String.Empty);

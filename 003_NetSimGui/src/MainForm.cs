@@ -444,13 +444,13 @@ namespace NetSim.Gui
 
 	public class NodeConfig: DisplayElementConfig
 	{
-		private ArrayList[]	nodeItems = new ArrayList[(int)NodeItemKind._Count];
+		private ArrayList[]	nodeItems = new ArrayList[(int)NodeItemKind._max];
 
 		#region Constructor
 
 		public NodeConfig( XmlNode config ) : base( config )
 		{
-			for( int i = 0; i < (int)NodeItemKind._Count; i++ )
+			for( int i = 0; i < (int)NodeItemKind._max; i++ )
 				nodeItems[i] = new ArrayList();
 
 			for( XmlNode xnchild = config.FirstChild; xnchild != null; xnchild = xnchild.NextSibling )
@@ -548,7 +548,7 @@ namespace NetSim.Gui
 
 		public void AddNodeItem( PredefinedObject obj, string name )
 		{
-			Debug.Assert( obj.NodeItemKind != NodeItemKind._Unknown );
+			Debug.Assert( obj.NodeItemKind != NodeItemKind.None );
 
 			// find an instance where to insert the new one after.
 			XmlNode insertAfter = xmlConfig.LastChild;

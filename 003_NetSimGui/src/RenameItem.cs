@@ -138,7 +138,7 @@ namespace NetSim.Gui
 			try {
 				item.Rename(nameTextBox.Text);
 				Close();
-			} catch (NetSim.Core.DataProcessingException ex) {
+			} catch (DataProcessingException ex) {
 				MessageBox.Show(this, ex.Message, "Cannot change name");
 			}
 		}
