@@ -159,7 +159,6 @@ namespace NetSim.Gui {
       //
       mainPanel.Paint += new PaintEventHandler(this.mainPanel_Paint);
       // init general settings
-      this.generalData = new GeneralData();
       String configFile = ConfigFile;
       if (!File.Exists(configFile)) {
         // The splash is hidden so the message box and file dialog are not covered by it. Returning
@@ -169,13 +168,17 @@ namespace NetSim.Gui {
         DialogResult res = MessageBox.Show(this, msg, "NetSim: Error", MessageBoxButtons.YesNo, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
         if (res == DialogResult.Yes) {
           DialogResult res2 = this.openMainConfigFileDialog.ShowDialog();
-          if (res2 == DialogResult.OK && File.Exists(this.openMainConfigFileDialog.FileName))
+          if (res2 == DialogResult.OK && File.Exists(this.openMainConfigFileDialog.FileName)) {
             configFile = this.openMainConfigFileDialog.FileName;
+            // as with -c, relative paths in the located file resolve from its folder
+            Environment.CurrentDirectory = Path.GetDirectoryName(configFile);
+          }
           else res = DialogResult.No;
         }
         splash.Visible = true;
         if (res == DialogResult.No) return false;
       }
+      this.generalData = new GeneralData();
       this.generalData.Initialize(configFile);
       
       Console.WriteLine("Initialized.");
@@ -968,6 +971,8 @@ namespace NetSim.Gui {
       try {
         splash = new SplashScreen();
         splash.Show();
+        // the splash is painted only when its window's events are handled; the loop starts later
+        Application.DoEvents();
         ParseArgs(args, splash);
         MainForm main = new MainForm();
         // The static instance is set before Initialize, because static handlers and other code
@@ -975,6 +980,8 @@ namespace NetSim.Gui {
         instance = main;
         bool initialized = main.Initialize(splash);
         splash.Close();
+        // Mono leaves a splash that was hidden and shown again on the screen until it is disposed
+        splash.Dispose();
         splash = null;
         // The message loop starts only if initialization succeeded. Otherwise the program ends
         // here.
@@ -1214,6 +1221,7 @@ namespace NetSim.Gui {
         // Controls are enabled only after a successful load. On an exception they stay disabled,
         // although projectData is already assigned.
         SetFocusProjectControls(true);
+        zoomComboBox.Text = projectData.Zoom.ToString() + "%";
       } catch (Exception exc) {
         MessageBox.Show(this, "Error loading project: " + exc.Message, "Cannot load project", MessageBoxButtons.OK, MessageBoxIcon.Error);
       }
@@ -1338,6 +1346,8 @@ namespace NetSim.Gui {
     }
 
     private void zoomComboBox_Validating(object sender, System.ComponentModel.CancelEventArgs e) {
+      // Under Mono the box is validated when the form closes, also with no project open.
+      if (projectData == null) return;
       ComboBox cBox = (ComboBox)sender;
       String text = cBox.Text;
       // Accepts "150", "150%" or " 150 % ". Anything unparsable leaves zoom at -1, so nothing

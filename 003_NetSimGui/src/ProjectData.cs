@@ -26,7 +26,7 @@ namespace NetSim.Gui
 		/// <summary>
 		/// The GUI data file is the project file with this ending in place of its extension.
 		/// </summary>
-		public const string GuiFileExtension = ".gui.xml";
+		public const string GuiFileExtension = ".gui";
 		const string GuiRootNodeName = "NetSimGui";
 
 		XmlDocument document;
