@@ -6,7 +6,10 @@ dotnet build NetSim.slnx -nologo -v q
 mkdir -p tests/results
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$runner" tests/bin/NetSim.Tests.dll -noshadow -xml tests/results/results.xml "$@"
+# The GUI tests make Windows Forms, which need an X display: without one they get a virtual one.
+xvfb=""
+[ -n "${DISPLAY:-}" ] || xvfb="xvfb-run -a"
+$xvfb mono "$runner" tests/bin/NetSim.Tests.dll -noshadow -xml tests/results/results.xml "$@"
 code=$?
 set -e
 python3 - <<'PY'

@@ -1,0 +1,207 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using NetSim.Core;
+using NetSim.Gui;
+using Xunit;
+
+namespace NetSim.Tests
+{
+	/// <summary>
+	/// Jobs 15 to 17: the GUI starts, makes and keeps projects, edits the network. The forms are
+	/// made without being shown (the test command gives them an X display), and their own
+	/// handlers are called as the menus and buttons call them.
+	/// </summary>
+	public class GuiTests : IDisposable
+	{
+		private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+		private readonly string savedDirectory = Environment.CurrentDirectory;
+		private MainForm main;
+
+		public void Dispose()
+		{
+			Environment.CurrentDirectory = savedDirectory;
+			if (main != null) main.Dispose();
+		}
+
+		private static object Call(object target, string method, params object[] args)
+		{
+			return target.GetType().GetMethod(method, Any).Invoke(target, args);
+		}
+
+		private static T Field<T>(object target, string name)
+		{
+			return (T)target.GetType().GetField(name, Any).GetValue(target);
+		}
+
+		private ProjectData Project {get {return Field<ProjectData>(main, "projectData");}}
+		private GeneralData General {get {return Field<GeneralData>(main, "generalData");}}
+
+		/// <summary>Starts the main form as Main does, in run/ where GuiConfig.xml is.</summary>
+		private bool StartMainForm()
+		{
+			Environment.CurrentDirectory = Paths.Run;
+			main = (MainForm)typeof(MainForm).GetConstructor(Any, null, Type.EmptyTypes, null).Invoke(null);
+			typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, main);
+			using (SplashScreen splash = new SplashScreen())
+				return (bool)Call(main, "Initialize", splash);
+		}
+
+		private ProjectData NewProject(string name)
+		{
+			SaveFileDialog dialog = new SaveFileDialog();
+			dialog.FileName = Path.Combine(Paths.Scratch("gui-" + name), name);
+			Call(main, "newProjectFileDialog_FileOk", dialog, new CancelEventArgs());
+			return Project;
+		}
+
+		private PredefinedObject Template(IList templates, string directory)
+		{
+			foreach (PredefinedObject template in templates)
+				if (template.Directory == directory) return template;
+			throw new ArgumentException(directory);
+		}
+
+		/// <summary>Chooses a template in the node items list form, as Node Properties' New does.</summary>
+		private void AddNodeItem(NodeConfig node, NodeItemKind kind, string directory)
+		{
+			NodeItemsListForm form = Field<NodeItemsListForm>(main, "nodeItemsListForm");
+			form.CurrentNodeConfig = node;
+			form.CurrentNodeItem = kind;
+			ListView list = Field<ListView>(form, "itemsListView");
+			Assert.NotEqual(IntPtr.Zero, list.Handle);	// Mono's list view tells its selection only with a window
+			foreach (ListViewItem item in list.Items)
+				item.Selected = ((PredefinedObject)item.Tag).Directory == directory;
+			Call(form, "addButton_Click", null, EventArgs.Empty);
+			Call(form, "NodeItemsListForm_Closed", null, EventArgs.Empty);
+		}
+
+		[Fact]
+		public void StartListsTemplatesWithIconsAndShowsErrors()
+		{
+			Assert.True(StartMainForm());
+			ListView nodes = Field<ListView>(main, "nodesListView");
+			ListView links = Field<ListView>(main, "linksListView");
+			Assert.Equal("Node", nodes.Items[0].Text);
+			Assert.Equal(3, links.Items.Count);
+			// the default icon from the resources is image 0, the template icons follow
+			Assert.Equal(1, nodes.Items[0].ImageIndex);
+			Assert.Equal(3, Field<ImageList>(main, "iconsImageList").Images.Count);
+			Assert.Equal(4, Field<ImageList>(main, "toolBarIconsImageList").Images.Count);
+			Assert.Equal(8, General.PredefinedModules.Count);
+
+			// a settings file naming no simulator that exists stops the start with the error form
+			string bad = Path.Combine(Paths.Scratch("gui-badconfig"), "GuiConfig.xml");
+			File.WriteAllText(bad, "<GuiConfig><Simulator>Missing.exe</Simulator></GuiConfig>");
+			Exception error = Assert.Throws<DataProcessingException>(delegate { new GeneralData().Initialize(bad); });
+			using (ErrorForm form = new ErrorForm())
+			{
+				form.SetError(error, false);
+				Assert.Equal("Cannot find the simulator 'Missing.exe'.", Field<Label>(form, "messageLabel").Text);
+				Assert.False(Field<Button>(form, "continueButton").Enabled);
+				Assert.False(form.ShouldContinue);
+			}
+		}
+
+		[Fact]
+		public void NewProjectIsSavedClosedAndOpenedAgain()
+		{
+			Assert.True(StartMainForm());
+			ProjectData project = NewProject("Net");
+			string file = project.FileName;
+			Assert.Equal(Path.Combine(Path.GetDirectoryName(file), "Net.xml"), file);
+			project.AddBasicItem((PredefinedNode)General.PredefinedNodes[0], new Point(30, 40));
+			Assert.True(project.Modified);
+
+			Call(main, "mainToolBar_ButtonClick", null, new ToolBarButtonClickEventArgs(Field<ToolBarButton>(main, "saveToolBarButton")));
+			Assert.False(project.Modified);
+			Assert.True((bool)Call(main, "CloseCurrentProject"));
+			Assert.Null(Project);
+			Assert.Empty(Field<Panel>(main, "mainPanel").Controls);
+
+			Call(main, "OpenProject", file);
+			DisplayElement node = (DisplayElement)Project.GetObjectList(BasicObjectKind.Node)[0];
+			Assert.Equal("Node", node.Name);
+			Assert.Equal(new Point(30, 40), node.Location);
+			Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(file), "Nodes", "Node", "Config.xml")));
+			Assert.False(Project.Modified);
+
+			Exception missing = Assert.Throws<DataProcessingException>(delegate { new ProjectData().Load(file + ".missing"); });
+			Assert.Contains("was not found", missing.Message);
+		}
+
+		[Fact]
+		public void EditedNetworkIsKeptAndRunsInTheConsole()
+		{
+			Assert.True(StartMainForm());
+			ProjectData project = NewProject("Edit");
+			string dir = Path.GetDirectoryName(project.FileName);
+			PredefinedNode nodeTemplate = (PredefinedNode)General.PredefinedNodes[0];
+			DisplayElement alpha = project.AddBasicItem(nodeTemplate, new Point(10, 10));
+			DisplayElement beta = project.AddBasicItem(nodeTemplate, new Point(200, 10));
+			PredefinedLink wireTemplate = (PredefinedLink)Template(General.PredefinedLinks, "SimpleLink");
+			DisplayElement wire = project.AddBasicItem(wireTemplate, new Point(100, 120));
+			DisplayElement spare = project.AddBasicItem(wireTemplate, new Point(300, 120));
+			Assert.Equal("Node1", beta.Name);
+			Assert.Equal("Wire1", spare.Name);
+
+			// adapters from the templates, joined to links in Node Properties
+			NodeConfig alphaConfig = (NodeConfig)alpha.Config;
+			NodeConfig betaConfig = (NodeConfig)beta.Config;
+			AddNodeItem(alphaConfig, NodeItemKind.Adapter, "SimpleAdapter");
+			AddNodeItem(betaConfig, NodeItemKind.Adapter, "SimpleAdapter");
+			using (NodeProperties properties = new NodeProperties())
+			{
+				properties.SetElement(alpha);
+				Call(properties, "NodeProperties_Load", null, EventArgs.Empty);
+				Field<ListBox>(properties, "adaptersListBox").SelectedIndex = 0;
+				ComboBox links = Field<ComboBox>(properties, "linksComboBox");
+				links.SelectedIndex = links.FindStringExact("Wire");
+			}
+			((AdapterConfig)betaConfig.GetItems(NodeItemKind.Adapter)[0]).SetLink((LinkConfig)spare.Config);
+			// deleting a link takes its adapters off it
+			project.DeleteBasicItem(spare);
+			Assert.Equal("", ((AdapterConfig)betaConfig.GetItems(NodeItemKind.Adapter)[0]).Link);
+			Assert.False(Directory.Exists(Path.Combine(dir, "Links", "Wire1")));
+			((AdapterConfig)betaConfig.GetItems(NodeItemKind.Adapter)[0]).SetLink((LinkConfig)wire.Config);
+
+			// a module's config file follows its node's and its own new names, and goes with it
+			AddNodeItem(alphaConfig, NodeItemKind.Module, "IPModule");
+			Exception bad = Assert.Throws<DataProcessingException>(delegate { alpha.Rename("Al/pha"); });
+			Assert.Equal("Name cannot contain directory separator: '/'.", bad.Message);
+			alpha.Rename("Alpha");
+			NodeItemConfig module = (NodeItemConfig)alphaConfig.GetItems(NodeItemKind.Module)[0];
+			Assert.Throws<DataProcessingException>(delegate { module.Rename("I/P"); });
+			module.Rename("IPv4");
+			Assert.Contains("config=\"Nodes/Alpha/Modules/IPv4/ip.xml\"", SavedText(project));
+			Assert.True(File.Exists(Path.Combine(dir, "Nodes", "Alpha", "Modules", "IPv4", "ip.xml")));
+			project.RemoveNodeItem(alphaConfig, module);
+			Assert.False(Directory.Exists(Path.Combine(dir, "Nodes", "Alpha", "Modules", "IPv4")));
+
+			Call(main, "fileSaveMenuItem_Click", null, EventArgs.Empty);
+			Assert.True((bool)Call(main, "CloseCurrentProject"));
+			Call(main, "OpenProject", Path.Combine(dir, "Edit.xml"));
+			IList nodes = Project.GetObjectList(BasicObjectKind.Node);
+			Assert.Equal("Alpha", ((DisplayElement)nodes[0]).Name);
+			foreach (DisplayElement node in nodes)
+				Assert.Equal("Wire", ((AdapterConfig)((NodeConfig)node.Config).GetItems(NodeItemKind.Adapter)[0]).Link);
+			Assert.Empty(((NodeConfig)((DisplayElement)nodes[0]).Config).GetItems(NodeItemKind.Module));
+
+			string output = ConsoleProgram.Run("\"" + Path.Combine(dir, "Edit.xml") + "\"", "list nodes\nexit\n");
+			Assert.Contains("Alpha [enabled]", output);
+			Assert.Contains("Node1 [enabled]", output);
+		}
+
+		/// <summary>The project file's text as Save would write it.</summary>
+		private static string SavedText(ProjectData project)
+		{
+			System.Xml.XmlDocument document;
+			project.SaveDocument(out document);
+			return document.OuterXml;
+		}
+	}
+}
