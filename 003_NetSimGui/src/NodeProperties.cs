@@ -200,7 +200,7 @@ namespace NetSim.Gui
 			// 
 			this.moduleMoveDownButton.Location = new System.Drawing.Point(416, 144);
 			this.moduleMoveDownButton.Name = "moduleMoveDownButton";
-			this.moduleMoveDownButton.Size = new System.Drawing.Size(75, 20);
+			this.moduleMoveDownButton.Size = new System.Drawing.Size(75, 23);
 			this.moduleMoveDownButton.TabIndex = 6;
 			this.moduleMoveDownButton.Text = "Move Down";
 			this.moduleMoveDownButton.Click += new System.EventHandler(this.moduleMoveDownButton_Click);
@@ -210,7 +210,7 @@ namespace NetSim.Gui
 			this.moduleMoveUpButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(238)));
 			this.moduleMoveUpButton.Location = new System.Drawing.Point(416, 120);
 			this.moduleMoveUpButton.Name = "moduleMoveUpButton";
-			this.moduleMoveUpButton.Size = new System.Drawing.Size(75, 20);
+			this.moduleMoveUpButton.Size = new System.Drawing.Size(75, 23);
 			this.moduleMoveUpButton.TabIndex = 5;
 			this.moduleMoveUpButton.Text = "Move Up";
 			this.moduleMoveUpButton.Click += new System.EventHandler(this.moduleMoveUpButton_Click);
