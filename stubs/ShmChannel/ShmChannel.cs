@@ -46,7 +46,33 @@ namespace PHP.Core
 
 		public IMessageSink CreateMessageSink(string url, object remoteChannelData, out string objectURI)
 		{
-			return channel.CreateMessageSink(ToIpcUrl(url), remoteChannelData, out objectURI);
+			IMessageSink sink = channel.CreateMessageSink(ToIpcUrl(url), remoteChannelData, out objectURI);
+			return sink != null && url != null && url.StartsWith(Scheme, StringComparison.OrdinalIgnoreCase) ? new IpcUriSink(sink) : sink;
+		}
+
+		/// <summary>
+		/// A proxy made from a shm:// URL sends that URL as the call's URI, which the IPC server
+		/// cannot parse: it is sent as the ipc:// URL.
+		/// </summary>
+		private class IpcUriSink : IMessageSink
+		{
+			private readonly IMessageSink next;
+
+			public IpcUriSink(IMessageSink next) { this.next = next; }
+
+			public IMessageSink NextSink { get { return next; } }
+
+			public IMessage SyncProcessMessage(IMessage msg)
+			{
+				msg.Properties["__Uri"] = ToIpcUrl((string)msg.Properties["__Uri"]);
+				return next.SyncProcessMessage(msg);
+			}
+
+			public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink)
+			{
+				msg.Properties["__Uri"] = ToIpcUrl((string)msg.Properties["__Uri"]);
+				return next.AsyncProcessMessage(msg, replySink);
+			}
 		}
 
 		public object ChannelData { get { return channel.ChannelData; } }
