@@ -185,8 +185,8 @@ namespace NetSim.Console {
                 case "help":
                     System.Console.WriteLine("disable link <name>         list nodes         help");
                     System.Console.WriteLine("enable link <name>          list links         exit");
-                    System.Console.WriteLine("disable node <name>         list events");
-                    System.Console.WriteLine("enable node <name>          ");
+                    System.Console.WriteLine("disable node <name>         list events        pause");
+                    System.Console.WriteLine("enable node <name>                             resume");
                     break;
                 // The keyword is removed so that the handler sees only its own arguments.
                 case "list": {
@@ -204,6 +204,12 @@ namespace NetSim.Console {
                         PromptEnableDisable(cmds, true, out error);
                         break; 
                     }
+                case "pause":
+                    Simulator.GetInstance().Pause();
+                    break;
+                case "resume":
+                    Simulator.GetInstance().Resume();
+                    break;
                 default:
                     error = true;
                     break;

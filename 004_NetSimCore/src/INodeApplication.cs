@@ -2,6 +2,8 @@ namespace NetSim.Core
 {
     public interface INodeApplication : IStructureObject
     {
+        string Name { get; set; }
+
         void Configure(string configPath);
         void SetNode(Node n);
 

@@ -182,6 +182,14 @@ namespace NetSim.Core
 				}
 				catch {}
 
+				// Under Mono a worker that was suspended and resumed while it waited sees the abort
+				// only when its wait ends, so every wait is ended here.
+				for (int i = 0; i < _maxWorkerThreads; i++)
+				{
+					_workerThreadNeeded.AddOne();
+					waitingForTimerEvent.Set();
+				}
+
 				Initialize();
 			}
 		}

@@ -78,6 +78,8 @@ namespace NetSim.Core
 			// for the simulation events 
 			Simulator.GetInstance().StartEvent += new Simulator.StartEventDelegate(this.SimulatorStartEventHandler);
 			Simulator.GetInstance().StopEvent += new Simulator.StopEventDelegate(this.SimulatorStopEventHandler);
+			Simulator.GetInstance().SuspendEvent += new Simulator.StartEventDelegate(this.SimulatorSuspendEventHandler);
+			Simulator.GetInstance().ResumeEvent += new Simulator.StopEventDelegate(this.SimulatorResumeEventHandler);
 		}
 
 		/// <summary>

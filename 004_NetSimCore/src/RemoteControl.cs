@@ -64,7 +64,7 @@ namespace NetSim.Core
 
 		public void Stop()
 		{
-			Simulator.GetInstance().Stop();
+			Simulator.GetInstance().WaitForStop.Set();
 		}
 
 		/// <summary>
@@ -228,6 +228,7 @@ namespace NetSim.Core
 		}
 	}
 
+	[Serializable]
 	public class RemoteControlException : System.ApplicationException
 	{
 		public RemoteControlException()
@@ -238,5 +239,8 @@ namespace NetSim.Core
 
 		public RemoteControlException(string msg, Exception inner)
 			: base (msg, inner) {}
+
+		protected RemoteControlException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+			: base(info, context) {}
 	}
 }

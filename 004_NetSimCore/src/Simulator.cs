@@ -358,6 +358,10 @@ namespace NetSim.Core
 
 			INodeApplication appInstance = (INodeApplication)this.GetInstanceByName(classAttribute.InnerText, typeof(INodeApplication));
 
+			XmlAttribute nameAttribute = app.Attributes["name"];
+			if (nameAttribute != null)
+				appInstance.Name = nameAttribute.InnerText;
+
             appInstance.SetNode(nodeInstance);
 
             XmlAttribute configAttribute = app.Attributes["config"];
