@@ -115,6 +115,6 @@ namespace NetSim.Library
 		protected override int BytesCount() { return 8 + (2 * (this.hardwareAddressLen + this.protocolAddressLen)); }
 
 		public override PacketGroup Group { get { return PacketGroup.NetworkLayer; } }
-		public override int Type { get { return (int)NetworkLayerPacketType.Arp; } }
+		public override int Type { get { return (int)NetworkLayerPacketType.ARP; } }
 	}
 }

@@ -128,6 +128,6 @@ namespace NetSim.Library
 		protected override int BytesCount() { return headerLen * 4; }
 
 		public override PacketGroup Group { get { return PacketGroup.TransportLayer; } }
-		public override int Type { get { return (int)TransportLayerPacketType.Tcp; } }
+		public override int Type { get { return (int)TransportLayerPacketType.TCP; } }
 	}
 }

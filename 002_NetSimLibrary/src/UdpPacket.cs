@@ -60,6 +60,6 @@ namespace NetSim.Library
 		protected override int BytesCount() { return 8; }
 
 		public override PacketGroup Group { get { return PacketGroup.TransportLayer; } }
-		public override int Type { get { return (int)TransportLayerPacketType.Udp; } }
+		public override int Type { get { return (int)TransportLayerPacketType.UDP; } }
 	}
 }

@@ -8,7 +8,6 @@ using System.Xml;
 
 using NetSim.Core;
 using NetSim.Library.Modules;
-using NetSim.Library.Protocols;
 
 namespace NetSim.Library.Applications
 {
@@ -76,7 +75,7 @@ namespace NetSim.Library.Applications
 			}
 
 			socket = new NetSimSocket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp, Node);
-			socket.Bind(new IPEndPoint(IPAddress.Any, RipPort), true);	// allow reuse of socket, since we will not send through it
+			socket.Bind(new IPEndPoint(System.Net.IPAddress.Any, RipPort), true);	// allow reuse of socket, since we will not send through it
 
 			// create update thread
 			updateThreadWait = new AutoResetEvent(false);
@@ -88,7 +87,7 @@ namespace NetSim.Library.Applications
 			byte[] buffer = new byte[ReceiveBufferLength*20+4];
 
 			// receiver thread
-			EndPoint senderEndPoint = new IPEndPoint(IPAddress.Any, 0);
+			EndPoint senderEndPoint = new IPEndPoint(System.Net.IPAddress.Any, 0);
 			while (true)
 			{
 				int length = buffer.Length;

@@ -35,7 +35,7 @@ namespace NetSim.Library.Applications
 		protected override int Run()
 		{
 			NetSimSocket listeningSocket = new NetSimSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, Node);
-			listeningSocket.Bind(new IPEndPoint(IPAddress.Any, 80));
+			listeningSocket.Bind(new IPEndPoint(System.Net.IPAddress.Any, 80));
 			listeningSocket.Listen(20);
 
 			while (true)

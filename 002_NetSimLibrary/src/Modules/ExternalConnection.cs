@@ -5,7 +5,6 @@ using System.Text;
 using NetSim.Core;
 
 using Tamir.IPLib;	
-using Tamir.IPLib.Packets;
 
 
 namespace NetSim.Library.Modules
@@ -138,7 +137,7 @@ namespace NetSim.Library.Modules
 			if (sentPackets.CheckAndRemove(packetBytes))
 				return;	// this packet was just sent from this emulator - not interested
 
-			Packet pkg = Simulator.GetInstance().CreatePacket(Packet.PacketGroup.External, device.PcapDataLink, packetBytes);
+			Packet pkg = Simulator.GetInstance().CreatePacket(Packet.PacketGroup.LinkLayer, device.PcapDataLink, packetBytes);
 			if (pkg != null)
 			{
 				PacketInfo pInfo = new PacketInfo(pkg);

@@ -94,7 +94,7 @@ namespace NetSim.Library.Modules
 
 			// A packet not addressed to this node is forwarded, and the original pInfo is cleared
 			// so no layer above gets it.
-			if(!this.Node.ShouldReceive(ipPacket.DestinationIP, ref thisMachine))
+			if(!this.Node.ShouldReceive(ipPacket.DestinationIP, out thisMachine))
 			{	// forward !
 				// A new PacketInfo is used so that routing fields from the incoming link do not
 				// carry over to the outgoing send.
@@ -113,7 +113,7 @@ namespace NetSim.Library.Modules
 			if(ipPacket.HigherLayerPacket is UnknownPacket)
 			{
 				switch(ipPacket.Version){
-				case IPPacket.IPv4:
+				case 4:
 					this.ReceiveIPv4Fragment(ref pInfo);
 					break;
 				default:
@@ -204,7 +204,7 @@ namespace NetSim.Library.Modules
 		
 	
 			// ARP packet - don't need to care about...
-			if(pInfo.Packet.Group == Core.Packet.PacketGroup.LinkLayer || pInfo.Packet.Group == Core.Packet.PacketGroup.Unknown || !(pInfo.RemoteAddress is IPAddress)) 
+			if(pInfo.Packet.Group == Core.Packet.PacketGroup.LinkLayer || pInfo.Packet.Group == Core.Packet.PacketGroup.Other || !(pInfo.RemoteAddress is IPAddress)) 
 				return;
 
 
@@ -517,7 +517,7 @@ namespace NetSim.Library.Modules
 		{
 			if(icmpModuleName == null) return;
 						
-			Module module = Node.GetModule(icmpModuleName);
+			IModule module = Node.GetModule(icmpModuleName);
 			// A module with the configured name but of another type is ignored in silence.
 			if(module == null || !(module is IcmpModule)) return;
 
@@ -536,7 +536,7 @@ namespace NetSim.Library.Modules
 		{
 			if(icmpModuleName == null) return;
 						
-			Module module = Node.GetModule(icmpModuleName);
+			IModule module = Node.GetModule(icmpModuleName);
 			if(module == null || !(module is IcmpModule)) return;
 
 

@@ -168,7 +168,7 @@ namespace NetSim.Library.Modules
 												fragment.TimeToLive, fragment.Protocol, 
 												fragment.SourceIPv4, fragment.DestinationIPv4);
 			// The joined bytes are parsed by the protocol number into a real transport packet.
-			packet.HigherLayerPacket = Simulator.GetInstance().CreatePacket(Core.Packet.PacketGroup.Transport, fragment.Protocol, reconstructedData.Bytes);
+			packet.HigherLayerPacket = Simulator.GetInstance().CreatePacket(Core.Packet.PacketGroup.TransportLayer, fragment.Protocol, reconstructedData.Bytes);
 			return packet;
 		}
 	}

@@ -1,5 +1,4 @@
 using NetSim.Core;
-using NetSim.Library.Protocols;
 
 namespace NetSim.Library.Modules
 {

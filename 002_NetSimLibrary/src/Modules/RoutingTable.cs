@@ -151,7 +151,7 @@ namespace NetSim.Library.Modules
 		/// </summary>
 		public IEnumerator GetEnumerator()
 		{
-			return new Enumerator(routes.GetEnumerator());
+			return new Enumerator(((IEnumerable)routes).GetEnumerator());
 		}
 
 

@@ -121,18 +121,18 @@ namespace NetSim.Library.Modules
 				if ((packet.Bits & TcpPacket.CodeBits.RST) != 0)
 				{	// RST bit force a connection initiated transition
 					notifyData = 3;
-					socket.CInfo.CurrentState = ConnectionInfo.State.CS_NOTHING;
+					socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
 				}
 				else  switch (socket.CInfo.CurrentState)
 				{
 				// while in nothing, SYN flag together with ACK is something the machine should complain about
-				case ConnectionInfo.State.CS_NOTHING:		// while waiting for connection response
+				case ConnectionInfo.State.Closed:		// while waiting for connection response
 					notifyConnection = 1;
 					notifyData = -1;
 					break;
 
 				// while waiting for connection, SYN togeher with ACK is the correct response.
-				case ConnectionInfo.State.CS_WAIT_CONNECT:		// waiting for connection respose
+				case ConnectionInfo.State.Listen:		// waiting for connection respose
 					// A bare SYN is a new connection request passed up to the socket as Connect.
 					if (packet.SynBitOnly)
 						notifyData = 1;			// connection attempt
@@ -145,14 +145,14 @@ namespace NetSim.Library.Modules
 
 				// while waiting for ACK to connect packet is correct, while waiting for connect with SYN we got SYN - connect each other, no ACK - error
 				// FIN is an error
-				case ConnectionInfo.State.CS_WAIT_CONNECT_ACK_CONNECTED:	// waiting for connection ack respose
+				case ConnectionInfo.State.SynRecvd:	// waiting for connection ack respose
 					if ((packet.Bits & TcpPacket.CodeBits.RST) != 0)		// if one sent RST, throw out the socket
 						notifyData = -1;
 					else if ((packet.Bits & TcpPacket.CodeBits.FIN) != 0)	// close while waiting for connection
 					{
 						notifyConnection = 1;
 						notifyData = -1;
-						socket.CInfo.CurrentState = ConnectionInfo.State.CS_NOTHING;
+						socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
 					}
 					else if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)		// waiting for ack, got ACK
 					{	// ACK bit should coincide with the outgoing SYN bit and we should now transport to the send state
@@ -162,24 +162,24 @@ namespace NetSim.Library.Modules
 						{	// Invalid ACK bit
 							notifyConnection = 1;
 							notifyData = -1;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_NOTHING;
+							socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
 						}
 						else
 						{
 							socket.CInfo.OutWindowStart++;		// update the offset to allow sending data
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_SENDING;	// now we are sending
+							socket.CInfo.CurrentState = ConnectionInfo.State.Established;	// now we are sending
 						}
 					}	// !CS_R_ACK + ACK;
 					// !ACK && !SYN can be ignored
 					break;
 
 				// Waiting for SYN + ACK
-				case ConnectionInfo.State.CS_WAIT_CONNECT_CONNECTED:	// waiting for connection ack respose, former FIN received
+				case ConnectionInfo.State.SynSent:	// waiting for connection ack respose, former FIN received
 					if ((packet.Bits & TcpPacket.CodeBits.FIN) != 0)		// we got FIN, we cannot become connected since no more data can come
 					{
 						notifyConnection = 1;
 						notifyData = -1;
-						socket.CInfo.CurrentState = ConnectionInfo.State.CS_NOTHING;
+						socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
 					}
 					else if ((packet.Bits & TcpPacket.CodeBits.SYN) != 0)	// we got SYN - send ACK (unless this is SYN+ACK, then we jst synchronize the numbers and set the send state
 					{
@@ -190,7 +190,7 @@ namespace NetSim.Library.Modules
 							{	// Invalid ACK bit
 								notifyConnection = 1;
 								notifyData = -1;
-								socket.CInfo.CurrentState = ConnectionInfo.State.CS_NOTHING;
+								socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
 							}
 							else
 							{
@@ -201,7 +201,7 @@ namespace NetSim.Library.Modules
 								socket.CInfo.InWindowStart = packet.SeqNumber + 1;	// SYN increments seq. number by one
 								socket.CInfo.OutWindowLen = packet.Window;		// set maximal window size of the remote
 								notifyConnection = 3;
-								socket.CInfo.CurrentState = ConnectionInfo.State.CS_SENDING;	// now we are sending
+								socket.CInfo.CurrentState = ConnectionInfo.State.Established;	// now we are sending
 							}
 						}
 						else
@@ -209,19 +209,19 @@ namespace NetSim.Library.Modules
 							socket.CInfo.InWindowStart = packet.SeqNumber + 1;	// SYN increments sequence number by one
 							socket.CInfo.OutWindowLen = packet.Window;
 							notifyConnection = 2;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_WAIT_CONNECT_CONNECTED;
+							socket.CInfo.CurrentState = ConnectionInfo.State.SynSent;
 						}
 					}
 					else
 					{
 						notifyConnection = 1;
 						notifyData = -1;
-						socket.CInfo.CurrentState = ConnectionInfo.State.CS_NOTHING;		
+						socket.CInfo.CurrentState = ConnectionInfo.State.Closed;		
 					}
 					break;
 
 				// connected
-				case ConnectionInfo.State.CS_SENDING:		// sending data
+				case ConnectionInfo.State.Established:		// sending data
 					// SeqNumCompare is used so the start only moves forward, also across
 					// sequence-number wraparound.
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0) // update the offset
@@ -231,25 +231,25 @@ namespace NetSim.Library.Modules
 					if ((packet.Bits & TcpPacket.CodeBits.FIN) != 0)
 					{
 						notifyData = 2;
-						socket.CInfo.CurrentState = ConnectionInfo.State.CS_R_FIN_ACK;
+						socket.CInfo.CurrentState = ConnectionInfo.State.CloseWait;
 					}
 					else if (packet.HigherLayerPacket != null && packet.HigherLayerPacket.GetBytesCount() > 0)
 						packet.HigherLayerPacket = null;		// forget it, we cannot store data unless all previous are in
 					break;
 
 				// received FIN, +ACK
-				case ConnectionInfo.State.CS_R_FIN_ACK:		// FIN - received, ACK - nothing else to send, waiting for close()
+				case ConnectionInfo.State.CloseWait:		// FIN - received, ACK - nothing else to send, waiting for close()
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
 						if (packet.AckNumber == socket.CInfo.OutWindowStart)
 						{	// data fully sent and acknowledged
 							notifyData = 3;		// disconnect 
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_NOTHING;
+							socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
 						}
 					// anything else ignore
 					break;
 
 				// while waiting for FIN+ACK 
-				case ConnectionInfo.State.CS_S_FIN:		// waiting for FIN
+				case ConnectionInfo.State.FinWait1:		// waiting for FIN
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0) // update the offset
 						if (PacketReorder.SeqNumCompare(packet.AckNumber, socket.CInfo.OutWindowStart) > 0)
 							socket.CInfo.OutWindowStart = packet.AckNumber;
@@ -259,38 +259,38 @@ namespace NetSim.Library.Modules
 						{	// acknowledge both SYN and ACK
 							notifyConnection = 3;
 							notifyData = 3;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_S_FIN_R_FIN_ACK;	// we have sent FIN and received ACK+FIN
+							socket.CInfo.CurrentState = ConnectionInfo.State.LastAck;	// we have sent FIN and received ACK+FIN
 						}
 						else
 						{	// we need just FIN from the remote site
 							notifyConnection = 3;
 							notifyData = 3;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_S_FIN_R_FIN;	// we are waiting for ACK
+							socket.CInfo.CurrentState = ConnectionInfo.State.Closing;	// we are waiting for ACK
 						}
 					else if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)	// if we got FIN, no ACK needed
 						if (packet.AckNumber == socket.CInfo.OutWindowStart)
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_S_FIN_ACK;	// we need just ACK
+							socket.CInfo.CurrentState = ConnectionInfo.State.FinWait2;	// we need just ACK
 					break;
 
 				// waiting for ACK
-				case ConnectionInfo.State.CS_S_FIN_ACK:		// waiting for ACK
+				case ConnectionInfo.State.FinWait2:		// waiting for ACK
 					if ((packet.Bits & TcpPacket.CodeBits.FIN) != 0) // waiting for ACK, got FIN
 						if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
 						{	// we got both ACK and FIN, all done
 							notifyConnection = 3;
 							notifyData = 3;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_DONE;
+							socket.CInfo.CurrentState = ConnectionInfo.State.TimedWait;
 						}
 						else
 						{	// FIN without number we waited for - error, confirm disconnection
 							notifyConnection = 3;
 							notifyData = 3;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_DONE;
+							socket.CInfo.CurrentState = ConnectionInfo.State.TimedWait;
 						}
 					break;
 
 				// got FIN+ACK while waiting for FIN
-				case ConnectionInfo.State.CS_S_FIN_R_FIN_ACK:		// got FIN+ACK while waiting for FIN
+				case ConnectionInfo.State.LastAck:		// got FIN+ACK while waiting for FIN
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0) // update the offset
 						if (PacketReorder.SeqNumCompare(packet.AckNumber, socket.CInfo.OutWindowStart) > 0)
 							socket.CInfo.OutWindowStart = packet.AckNumber;
@@ -299,30 +299,30 @@ namespace NetSim.Library.Modules
 						{	// we got both ACK and FIN, all done
 							notifyConnection = 2;
 							notifyData = 3;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_DONE;
+							socket.CInfo.CurrentState = ConnectionInfo.State.TimedWait;
 						}
 						else
 						{	// unexpected packet - send ACK and wait for the ACK packet we shoould receive
 							notifyConnection = 3;
 							notifyData = 3;
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_S_FIN_R_FIN;	// we are waiting for ACK
+							socket.CInfo.CurrentState = ConnectionInfo.State.Closing;	// we are waiting for ACK
 						}
 					else if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)	// if we got FIN + ACK we are done
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_DONE;
+							socket.CInfo.CurrentState = ConnectionInfo.State.TimedWait;
 					break;
 
 				// waiting for ACK of FIN we wait only once
-				case ConnectionInfo.State.CS_S_FIN_R_FIN:		// got FIN while waiting for FIN
+				case ConnectionInfo.State.Closing:		// got FIN while waiting for FIN
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0) // update the offset
 						if (PacketReorder.SeqNumCompare(packet.AckNumber, socket.CInfo.OutWindowStart) > 0)
 							socket.CInfo.OutWindowStart = packet.AckNumber;
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
 						if (packet.AckNumber == socket.CInfo.OutWindowStart)
-							socket.CInfo.CurrentState = ConnectionInfo.State.CS_DONE;
+							socket.CInfo.CurrentState = ConnectionInfo.State.TimedWait;
 					break;
 
 				// connection completely closed.
-				case ConnectionInfo.State.CS_DONE:
+				case ConnectionInfo.State.TimedWait:
 					notifyConnection = -1;
 					notifyData = -1;
 					break;				
@@ -426,7 +426,7 @@ namespace NetSim.Library.Modules
 
 						// In these states out-of-order segments are not buffered; only in-order
 						// data is delivered and the sender must retransmit the rest.
-						bool doNotBuffer = curState == ConnectionInfo.State.CS_SENDING || curState == ConnectionInfo.State.CS_R_FIN_ACK;	// out of order data would not fit in window, wait for retransmitt
+						bool doNotBuffer = curState == ConnectionInfo.State.Established || curState == ConnectionInfo.State.CloseWait;	// out of order data would not fit in window, wait for retransmitt
 						socket.CInfo.InOutOfOrderPackets.Add(packet.SeqNumber, dataPkt.Data, socket.CInfo.InWindowStart,
 							!doNotBuffer, notifyData == 2 || notifyData == 3, out readyData, out eod);
 						if (readyData != null && readyData.Length > 0)
@@ -565,7 +565,7 @@ namespace NetSim.Library.Modules
 				tcpInfo.Socket = pInfo.Socket;
 
 				// State is set before sending, so a fast reply is matched against the new state.
-				socket.CInfo.CurrentState = ConnectionInfo.State.CS_WAIT_CONNECT_ACK_CONNECTED;
+				socket.CInfo.CurrentState = ConnectionInfo.State.SynRecvd;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
@@ -579,7 +579,7 @@ namespace NetSim.Library.Modules
 				tcpInfo.ThisMachine = pInfo.ThisMachine;
 				tcpInfo.Socket = pInfo.Socket;
 
-				socket.CInfo.CurrentState = ConnectionInfo.State.CS_S_FIN;
+				socket.CInfo.CurrentState = ConnectionInfo.State.FinWait1;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
@@ -592,7 +592,7 @@ namespace NetSim.Library.Modules
 				tcpInfo.ThisMachine = pInfo.ThisMachine;
 				tcpInfo.Socket = pInfo.Socket;
 
-				socket.CInfo.CurrentState = ConnectionInfo.State.CS_WAIT_CONNECT_CONNECTED;
+				socket.CInfo.CurrentState = ConnectionInfo.State.SynSent;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
