@@ -107,7 +107,7 @@ namespace NetSim.Ethernet
 		/// <param name="searchedProtocolAddress">Searched network address</param>
 		public void RequestMappingToHw(NetworkAddress searchedProtocolAddress)
 		{
-			if (searchedProtocolAddress.PacketGroup != Packet.PacketGroup.Network)
+			if (searchedProtocolAddress.PacketGroup != Packet.PacketGroup.NetworkLayer)
 				throw new ArgumentException("Only addresses for network layer can be added to the ArpCache");
 
 			Entry entry = (Entry) mapping[searchedProtocolAddress];
@@ -124,7 +124,7 @@ namespace NetSim.Ethernet
 			// need one.
 			NetworkAddress locAddr = owner.GetLocalAddress(searchedProtocolAddress.PacketGroup, searchedProtocolAddress.PacketType);
 			ArpPacket p = ArpPacket.CreatePacket((ArpPacket.HardwareType)hardwareType, (Packet.NetworkLayerPacketType) searchedProtocolAddress.PacketType, 
-				owner.HardwareAddress.Length, searchedProtocolAddress.Length, ArpPacket.Operation.Request,
+				owner.HardwareAddress.Length, searchedProtocolAddress.Length, ArpPacket.Operation.ArpRequest,
 				owner.HardwareAddress.GetAddressBytes(), locAddr.GetAddressBytes(), null, searchedProtocolAddress.GetAddressBytes());
 
 			// The placeholder has no addresses; only Waiting and Expires are meaningful on it.
@@ -144,10 +144,10 @@ namespace NetSim.Ethernet
 		public void ProcessPacket(ArpPacket p)
 		{
 			switch(p.Op) {
-			case ArpPacket.Operation.Request:
+			case ArpPacket.Operation.ArpRequest:
 				ProcessArpRequest(p);
 				break;
-			case ArpPacket.Operation.Response:
+			case ArpPacket.Operation.ArpResponse:
 				ProcessArpResponse(p);
 				break;
 			case ArpPacket.Operation.RArpResponse:
@@ -167,7 +167,7 @@ namespace NetSim.Ethernet
 			NetworkAddress locAddr;
 			// Only requests for one of our own addresses are answered; the asker's mapping is
 			// learned first so the reply can be addressed to it.
-			if (owner.IsLocalAddress(p.TargetProtocolAddress, Packet.PacketGroup.Network, p.ProtocolTypeField, out locAddr)) {
+			if (owner.IsLocalAddress(p.TargetProtocolAddress, Packet.PacketGroup.NetworkLayer, (int)p.ProtocolTypeField, out locAddr)) {
 				NetworkAddress senderAddress = locAddr.CreateNewAddress(p.SenderProtocolAddress);
 				Add(senderAddress, 
 					owner.HardwareAddress.CreateNewAddress(p.SenderHardwareAddress));
@@ -190,7 +190,7 @@ namespace NetSim.Ethernet
 		{
 			NetworkAddress locAddr;
 			// Responses for other stations are ignored even in promiscuous mode.
-			if (owner.IsLocalAddress(p.TargetProtocolAddress, Packet.PacketGroup.Network, p.ProtocolTypeField,  out locAddr)) {
+			if (owner.IsLocalAddress(p.TargetProtocolAddress, Packet.PacketGroup.NetworkLayer, (int)p.ProtocolTypeField,  out locAddr)) {
 				NetworkAddress senderAddress = locAddr.CreateNewAddress(p.SenderProtocolAddress);
 				Add(senderAddress, 
 					owner.HardwareAddress.CreateNewAddress(p.SenderHardwareAddress));

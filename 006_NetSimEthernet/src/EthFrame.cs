@@ -84,7 +84,7 @@ namespace NetSim.Ethernet
 				}
 			}
 
-			HigherLayerPacket = Simulator.GetInstance().CreatePacket(Packet.PacketGroup.Network, frameType, data, offset);
+			HigherLayerPacket = Simulator.GetInstance().CreatePacket(Packet.PacketGroup.NetworkLayer, frameType, data, offset);
 		}
 
 		public EthFrame(EthMacAddress source, EthMacAddress destination, ushort frameType, Packet higherLayerPacket)
@@ -112,7 +112,7 @@ namespace NetSim.Ethernet
 			return 14;
 		}
 
-		public override Packet.PacketGroup Group { get { return Packet.PacketGroup.DataLink; } }
+		public override Packet.PacketGroup Group { get { return Packet.PacketGroup.LinkLayer; } }
 		/// <summary>
 		/// Must match the identification 1 accepted by EthernetPacketFactory.
 		/// </summary>
@@ -128,7 +128,7 @@ namespace NetSim.Ethernet
 	{
 		public override Packet CreatePacket(Packet.PacketGroup group, int identification, byte[] data, int offset, int len)
 		{
-			if (group != Packet.PacketGroup.DataLink || identification != 1)
+			if (group != Packet.PacketGroup.LinkLayer || identification != 1)
 				throw new PacketCreationException(String.Format("Packet group number '{0}' and type '{1}' is not supported by EthernetPacketFactory", group, identification));
 
 			return EthFrame.CreatePacket(data, offset);
@@ -137,7 +137,7 @@ namespace NetSim.Ethernet
 		public override SupportedPacket[] Supports {
 			get {
 				SupportedPacket[] ret = new SupportedPacket[1];
-				ret[0] = new SupportedPacket(Packet.PacketGroup.DataLink, 1);
+				ret[0] = new SupportedPacket(Packet.PacketGroup.LinkLayer, 1);
 				return ret;
 			}
 		}

@@ -72,7 +72,7 @@ namespace NetSim.Ethernet
 			}
 		}
 
-		public override Packet.PacketGroup PacketGroup { get { return Packet.PacketGroup.DataLink; } }
+		public override Packet.PacketGroup PacketGroup { get { return Packet.PacketGroup.LinkLayer; } }
 		public override int PacketType { get { return 0x0001; } }
 
 
