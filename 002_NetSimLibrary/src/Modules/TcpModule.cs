@@ -233,8 +233,6 @@ namespace NetSim.Library.Modules
 						notifyData = 2;
 						socket.CInfo.CurrentState = ConnectionInfo.State.CloseWait;
 					}
-					else if (packet.HigherLayerPacket != null && packet.HigherLayerPacket.GetBytesCount() > 0)
-						packet.HigherLayerPacket = null;		// forget it, we cannot store data unless all previous are in
 					break;
 
 				// received FIN, +ACK
