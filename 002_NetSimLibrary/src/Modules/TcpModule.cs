@@ -412,6 +412,8 @@ namespace NetSim.Library.Modules
 				// we do this by datapacket and pInfo directly
 
 				DataPacket dataPkt = (packet.HigherLayerPacket as DataPacket);
+				if (dataPkt == null && (packet.Bits & TcpPacket.CodeBits.FIN) != 0)	// a FIN built in memory carries no data packet
+					dataPkt = DataPacket.CreatePacket(new byte[0], 0);
 				SocketDataPacket sockPacket = null;		// packet we will pass to socket
 				if (dataPkt != null)
 				{	// got some data
