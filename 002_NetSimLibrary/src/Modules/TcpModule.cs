@@ -627,16 +627,16 @@ namespace NetSim.Library.Modules
 		private void CheckPacketsToResend(object state)
 		{
 			NetSimSocket sock = (NetSimSocket) state;
-			bool mayNoveMore;
-			// Only packets older than the delay are returned; mayNoveMore asks for another check
-			// later.
-			PacketInfo pinfo = sock.CInfo.SentPackets.GetOldPacket(RetransmissionDelay, out mayNoveMore);
+			bool lastTry;
+			// Only packets older than the delay are returned; unless it was the last try, another
+			// check follows later.
+			PacketInfo pinfo = sock.CInfo.SentPackets.GetOldPacket(RetransmissionDelay, out lastTry);
 			if (pinfo == null)
 				return;
 
 			Node.NewPacketToSend(this.ID, pinfo);		// retransmit
 
-			if (mayNoveMore)
+			if (!lastTry)
 				ManagedThreadPool.QueueUserWorkItem(new WaitCallback(this.CheckPacketsToResend), sock, RetransmissionDelay);
 		}
 		#endregion
