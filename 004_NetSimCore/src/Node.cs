@@ -217,7 +217,8 @@ namespace NetSim.Core
 
 
 		/// <summary>
-		/// When no adapter was chosen, the same PacketInfo instance is handed to every adapter.
+		/// When no adapter was chosen, the same PacketInfo instance is handed to every adapter but
+		/// the excluded one (the port a switched or repeated frame came in on).
 		/// </summary>
 		protected virtual void SendPacket(PacketInfo pInfo)
 		{
@@ -225,7 +226,8 @@ namespace NetSim.Core
 				pInfo.UseAdapter.SendPacket(pInfo);
 			else
 				foreach (DictionaryEntry de in adapters)
-					((IAdapter)de.Value).SendPacket(pInfo);
+					if (de.Value != pInfo.ExcludeAdapter)
+						((IAdapter)de.Value).SendPacket(pInfo);
 		}
 
 
