@@ -53,8 +53,11 @@ namespace NetSim.Tests
 
 		private ProjectData NewProject(string name)
 		{
+			// in run/Projects, where the project's extension paths (../../) reach the run folder
+			string dir = Path.Combine(Paths.Run, "Projects", "test-" + name);
+			if (Directory.Exists(dir)) Directory.Delete(dir, true);
 			SaveFileDialog dialog = new SaveFileDialog();
-			dialog.FileName = Path.Combine(Paths.Scratch("gui-" + name), name);
+			dialog.FileName = dir;
 			Call(main, "newProjectFileDialog_FileOk", dialog, new CancelEventArgs());
 			return Project;
 		}
@@ -113,7 +116,7 @@ namespace NetSim.Tests
 			Assert.True(StartMainForm());
 			ProjectData project = NewProject("Net");
 			string file = project.FileName;
-			Assert.Equal(Path.Combine(Path.GetDirectoryName(file), "Net.xml"), file);
+			Assert.Equal(Path.Combine(Paths.Run, "Projects", "test-Net", "test-Net.xml"), file);
 			project.AddBasicItem((PredefinedNode)General.PredefinedNodes[0], new Point(30, 40));
 			Assert.True(project.Modified);
 
@@ -184,14 +187,23 @@ namespace NetSim.Tests
 
 			Call(main, "fileSaveMenuItem_Click", null, EventArgs.Empty);
 			Assert.True((bool)Call(main, "CloseCurrentProject"));
-			Call(main, "OpenProject", Path.Combine(dir, "Edit.xml"));
+			Call(main, "OpenProject", project.FileName);
 			IList nodes = Project.GetObjectList(BasicObjectKind.Node);
 			Assert.Equal("Alpha", ((DisplayElement)nodes[0]).Name);
 			foreach (DisplayElement node in nodes)
 				Assert.Equal("Wire", ((AdapterConfig)((NodeConfig)node.Config).GetItems(NodeItemKind.Adapter)[0]).Link);
 			Assert.Empty(((NodeConfig)((DisplayElement)nodes[0]).Config).GetItems(NodeItemKind.Module));
 
-			string output = ConsoleProgram.Run("\"" + Path.Combine(dir, "Edit.xml") + "\"", "list nodes\nexit\n");
+			// the console program runs the project in its folder, as Simulate does
+			string output;
+			using (System.Diagnostics.Process console = ConsoleProgram.Start("test-Edit.xml", dir))
+			{
+				var stdout = console.StandardOutput.ReadToEndAsync();
+				console.StandardInput.Write("list nodes\nexit\n");
+				console.StandardInput.Close();
+				Assert.True(console.WaitForExit(60000));
+				output = stdout.Result + console.StandardError.ReadToEnd();
+			}
 			Assert.Contains("Alpha [enabled]", output);
 			Assert.Contains("Node1 [enabled]", output);
 		}
