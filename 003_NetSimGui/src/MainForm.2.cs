@@ -1578,6 +1578,12 @@ namespace NetSim.Gui {
     }
 
     internal void WriteToCommandTextBox(String str) {
+      // The reader threads hand their text to the window's thread: under Mono a box scrolled from
+      // another thread blocks the X connection and the window stops answering.
+      if (commandTextBox.InvokeRequired) {
+        commandTextBox.BeginInvoke(new Action<String>(WriteToCommandTextBox), new object[] {str});
+        return;
+      }
       lock (commandTextBox) {
         if (commandTextBox.Disposing) return;
         // Output is inserted at the edit boundary, not appended. Any command the user is still
@@ -1605,6 +1611,8 @@ namespace NetSim.Gui {
       MenuItem mi = simulationPauseMenuItem;
       mi.Checked = !mi.Checked;
       pauseToolBarButton.Pushed = mi.Checked;      
+      // checked pauses the running simulator, unchecked resumes it
+      SimulatorControl.Instance.Pause(mi.Checked);
     }
 
     private void BottomTabControlHide(bool hide) {

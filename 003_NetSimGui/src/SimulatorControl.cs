@@ -279,7 +279,7 @@ namespace NetSim.Gui
 			simulatorProcess = null;
 		}
 
-		private void Pause(bool pause)
+		public void Pause(bool pause)
 		{
             if (pause)
 				SendToSimulator("pause");
