@@ -1605,6 +1605,9 @@ namespace NetSim.Gui {
       bool enabled = mainToolBar.Enabled;
       foreach(ToolBarButton tbb in mainToolBar.Buttons)
         tbb.Enabled = enabled;
+      // Mono also disables and enables the window around each modal dialog: Start, Stop and Pause
+      // follow the simulator again
+      if (enabled && projectData != null) SetFocusSimulatorControls(SimulatorControl.Instance.Running, true);
     }
 
     private void simulationPauseMenuItem_Click(object sender, System.EventArgs e) {
@@ -1707,7 +1710,7 @@ namespace NetSim.Gui {
           sub[0].Text = "Notice";
           break;
       }      
-      sub[1] = new ListViewItem.ListViewSubItem(item, evt.Message);
+      sub[1].Text = evt.Message;
       // The event's exception is kept on the row. Double-clicking the row writes its text to the
       // Output tab.
       item.Tag = evt.Exception;
@@ -1726,6 +1729,8 @@ namespace NetSim.Gui {
       try {
         StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
         String str = reader.ReadToEnd();
+        // closing the response frees its connection: with two left open the third check waits for one
+        reader.Close();
         // The version is the last token after any whitespace or line break, so trailing text in
         // the response must be the version number.
         String newVersionString = str.Substring(str.LastIndexOfAny(new Char[]{'\r', '\n', '\t', ' '}) + 1);

@@ -172,8 +172,9 @@ namespace NetSim.Gui
 						// Registering the callback lets the simulator push NewEvent and
 						// EnabledDisabled calls into this process.
 						remoteControl.RegisterCallback(callbackObject);
-						// start checking log
-
+						// start checking log; entries the simulator logged before the callback was
+						// registered sent no NewEvent, so the first pass reads them at once
+						WaitForNewLogEntry.Set();
 						Thread checkingThread = new Thread(new ThreadStart(this.CheckSimulatorLog));
 						checkingThread.Name = "CheckingSimLog";
 						checkingThread.Start();
