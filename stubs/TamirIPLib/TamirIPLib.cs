@@ -1,7 +1,7 @@
 // Stand-in for the SharpPcap 1.x API (namespace Tamir.IPLib) that NetSim.Library's
 // ExternalConnection and PacketIdentifier are written against. Only the members they call are
 // here; each hands on to the NuGet package SharpPcap 6.3.1 (namespace SharpPcap), whose devices
-// are wrapped one to one.
+// are wrapped one to one. Under Mono, SharpPcap.dll.config maps its native "wpcap" to libpcap.
 using System;
 using System.Collections.Generic;
 using LiveDevice = global::SharpPcap.ILiveDevice;
@@ -15,11 +15,16 @@ namespace Tamir.IPLib
 		/// <summary>Handler of a captured packet; packetBytes holds the whole frame.</summary>
 		public delegate void PacketArrivalEvent(object sender, byte[] packetBytes);
 
+		/// <summary>
+		/// The machine's network interfaces (those the system names, so FriendlyName is set); the
+		/// pcap pseudo-devices (any, nflog, nfqueue, dbus-...) are left out.
+		/// </summary>
 		public static PcapDeviceList GetAllDevices()
 		{
 			PcapDeviceList list = new PcapDeviceList();
 			foreach (LiveDevice d in global::SharpPcap.CaptureDeviceList.New())
-				list.Add(d is LibPcapLiveDevice ? new NetworkDevice(d) : new PcapDevice(d));
+				if (d is LibPcapLiveDevice && ((LibPcapLiveDevice)d).Interface.FriendlyName != null)
+					list.Add(new NetworkDevice(d));
 			return list;
 		}
 	}
@@ -70,7 +75,7 @@ namespace Tamir.IPLib
 	{
 		internal NetworkDevice(LiveDevice device) : base(device) {}
 
-		/// <summary>The interface's friendly name (empty where the system gives none).</summary>
-		public string Description { get { return ((LibPcapLiveDevice)device).Interface.FriendlyName ?? string.Empty; } }
+		/// <summary>The interface's name as the system gives it (never null).</summary>
+		public string Description { get { return ((LibPcapLiveDevice)device).Interface.FriendlyName; } }
 	}
 }
