@@ -26,6 +26,7 @@ namespace NetSim.Library
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.TransportLayer, (int)System.Net.Sockets.ProtocolType.Tcp),
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.TransportLayer, (int)System.Net.Sockets.ProtocolType.Udp),
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.NetworkLayer, 0x0806),
+					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.NetworkLayer, IPv6Packet.EtherType),
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.TransportLayer, (int)System.Net.Sockets.ProtocolType.Icmp),
 				};
 			}
@@ -38,9 +39,10 @@ namespace NetSim.Library
 				case PacketGroup.NetworkLayer:
 					switch (identification)
 					{
-						// Network-layer identifications are EtherType values: 0x0800 is IPv4 and
-						// 0x0806 is ARP.
+						// Network-layer identifications are EtherType values: 0x0800 is IPv4,
+						// 0x86DD IPv6 (IPPacket tells them by the version) and 0x0806 is ARP.
 						case 0x0800:
+						case IPv6Packet.EtherType:
 							return IPPacket.CreatePacket(data, offset, len);
 						case 0x0806: 
 							return ArpPacket.CreatePacket(data, offset, len);
