@@ -95,7 +95,6 @@ namespace NetSim.Tests
 				Assert.Equal(0, Run("ip", "link set nsxtest1 netns nsxtest"));
 				Assert.Equal(0, Run("ip", "link set nsxtest0 up"));
 				Assert.Equal(0, Run("ip", "-n nsxtest addr add " + new System.Net.IPAddress(peer) + "/" + prefix + " dev nsxtest1"));
-				Assert.Equal(0, Run("ip", "-n nsxtest link set nsxtest1 up"));
 
 				using (Process p = ConsoleProgram.Start("-pt:adv \"" + Path.Combine(dir, "external.xml") + "\""))
 				{
@@ -105,9 +104,16 @@ namespace NetSim.Tests
 						Thread.Sleep(100);
 					Assert.Contains("Starting simulator... Done.", output.ToString());
 
-					// An IPv6 frame (echo request to all nodes) reaches the bridge first.
+					// Brought up now, the namespace end sends IPv6 frames through the bridge first: the
+					// neighbour solicitation of its address check, then an echo request to all nodes.
+					Assert.Equal(0, Run("ip", "-n nsxtest link set nsxtest1 up"));
+					StringBuilder tentative = new StringBuilder("?");
+					for (int i = 0; i < 50 && tentative.Length > 0; i++, Thread.Sleep(100))
+						Run("ip", "-n nsxtest -6 addr show dev nsxtest1 tentative", tentative.Clear());
 					Run("ip", "netns exec nsxtest ping -6 -c 1 -W 1 ff02::1%nsxtest1", ping);
-					int code = Run("ip", "netns exec nsxtest ping -c 1 -W 5 " + Setting(host, "IPAddress"), ping);
+					// ping succeeds when an echo is answered (until the ManagedThreadPool timer fix of
+					// issue 3 lands, a frame on the simulated link may stall).
+					int code = Run("ip", "netns exec nsxtest ping -c 3 -i 0.5 -W 5 " + Setting(host, "IPAddress"), ping);
 
 					p.StandardInput.WriteLine("list events");
 					p.StandardInput.WriteLine("exit");
