@@ -238,7 +238,8 @@ namespace NetSim.Library.Modules
 				// received FIN, +ACK
 				case ConnectionInfo.State.CloseWait:		// FIN - received, ACK - nothing else to send, waiting for close()
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
-						if (packet.AckNumber == socket.CInfo.OutWindowStart)
+						// a segment still bringing data came after the FIN that overtook it; the data phase takes it
+						if (packet.AckNumber == socket.CInfo.OutWindowStart && (packet.HigherLayerPacket == null || packet.HigherLayerPacket.GetBytesCount() == 0))
 						{	// data fully sent and acknowledged
 							notifyData = 3;		// disconnect 
 							socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
