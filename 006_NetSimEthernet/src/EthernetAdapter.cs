@@ -139,13 +139,16 @@ namespace NetSim.Ethernet
 				p = EthFrame.CreatePacket(macAddress, destAddress, frameType, pi.Packet);
 			}
 
-			RememberSentPacket(p);
-			waitingPackets.Enqueue(p);
-
 			// Another frame is already in flight; this one waits in the queue until the earlier
-			// send completes or finally fails.
-			if (sentPackets.Count > 1)
-				return;
+			// send completes or finally fails. The lock keeps two senders from both seeing the
+			// other's frame and leaving both queued.
+			lock(waitingPackets.SyncRoot) {
+				RememberSentPacket(p);
+				waitingPackets.Enqueue(p);
+
+				if (sentPackets.Count > 1)
+					return;
+			}
 
 			SendWaitingPacket();
 		}
