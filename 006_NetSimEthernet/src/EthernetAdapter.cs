@@ -237,7 +237,10 @@ namespace NetSim.Ethernet
 
 				PacketInfo pInfo = new PacketInfo(p.HigherLayerPacket, this);
 				pInfo.RawPacket = p;
-				node.ReceivePacket(pInfo);
+				// One frame at a time, as off a wire: frames taken up side by side reach TCP and the
+				// socket in another order than they came (the end of data before the data).
+				lock(this)
+					node.ReceivePacket(pInfo);
 			}
 		}
 
