@@ -623,9 +623,8 @@ namespace NetSim.Core
 		}
 
 		/// <summary>
-		/// For Tcp, the module starts the handshake before the reset. A reply that arrives during
-		/// that gap is lost, and the call then times out after ConnectTimeout. Datagram connect
-		/// only records the peer.
+		/// For Tcp, the wait is reset before the module starts the handshake, so that a reply
+		/// arriving at once is not lost. Datagram connect only records the peer.
 		/// </summary>
 		public void Connect(System.Net.EndPoint remoteEP)
 		{
@@ -637,8 +636,8 @@ namespace NetSim.Core
 			if (ProtocolType == ProtocolType.Tcp)
 			{
 				if (!Blocking) throw new SocketException(WSAENETDOWN);					//We are not supporting non-blocking client connections now
-				owningModule.Connect(this, r);
 				waitForConnect.Reset();
+				owningModule.Connect(this, r);
 				if (!waitForConnect.WaitOne(ConnectTimeout, false)) throw new SocketException(WSAENETDOWN);   //If no response till ConnectTimeout than throw SocketException
 			}
 			remoteEndPoint = remoteEP;
