@@ -848,10 +848,11 @@ namespace NetSim.Core
 							//data may get lost
 							if (queue.Count == 0) 
 							{
-								reset = true;
 								// Reset inside the lock so a NewData Set that happens after this
-								// check still wakes the WaitOne below.
+								// check still wakes the WaitOne below; the end of data is checked
+								// after the Reset, so that its Set is not lost either.
 								waitForData.Reset();
+								reset = !(CInfo != null && CInfo.ReceiveEnd);
 							}
 						}
 						if (reset) waitForData.WaitOne();
