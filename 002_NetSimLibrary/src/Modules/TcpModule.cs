@@ -238,8 +238,9 @@ namespace NetSim.Library.Modules
 				// received FIN, +ACK
 				case ConnectionInfo.State.CloseWait:		// FIN - received, ACK - nothing else to send, waiting for close()
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
-						// a segment still bringing data came after the FIN that overtook it; the data phase takes it
-						if (packet.AckNumber == socket.CInfo.OutWindowStart && (packet.HigherLayerPacket == null || packet.HigherLayerPacket.GetBytesCount() == 0))
+						// only an ACK of all the data still unacknowledged ends it: an older segment (data
+						// or a late ACK) that the FIN overtook acknowledges nothing new
+						if (packet.AckNumber == socket.CInfo.OutNewDataSeqNum(0) && packet.AckNumber != socket.CInfo.OutWindowStart)
 						{	// data fully sent and acknowledged
 							notifyData = 3;		// disconnect 
 							socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
