@@ -238,7 +238,9 @@ namespace NetSim.Library.Modules
 				// received FIN, +ACK
 				case ConnectionInfo.State.CloseWait:		// FIN - received, ACK - nothing else to send, waiting for close()
 					if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
-						if (packet.AckNumber == socket.CInfo.OutWindowStart)
+						// only an ACK of all the data still unacknowledged ends it: an older segment (data
+						// or a late ACK) that the FIN overtook acknowledges nothing new
+						if (packet.AckNumber == socket.CInfo.OutNewDataSeqNum(0) && packet.AckNumber != socket.CInfo.OutWindowStart)
 						{	// data fully sent and acknowledged
 							notifyData = 3;		// disconnect 
 							socket.CInfo.CurrentState = ConnectionInfo.State.Closed;
