@@ -623,9 +623,8 @@ namespace NetSim.Core
 		}
 
 		/// <summary>
-		/// For Tcp, the module starts the handshake before the reset. A reply that arrives during
-		/// that gap is lost, and the call then times out after ConnectTimeout. Datagram connect
-		/// only records the peer.
+		/// For Tcp, the wait is reset before the module starts the handshake, so that a reply
+		/// arriving at once is not lost. Datagram connect only records the peer.
 		/// </summary>
 		public void Connect(System.Net.EndPoint remoteEP)
 		{
@@ -637,8 +636,8 @@ namespace NetSim.Core
 			if (ProtocolType == ProtocolType.Tcp)
 			{
 				if (!Blocking) throw new SocketException(WSAENETDOWN);					//We are not supporting non-blocking client connections now
-				owningModule.Connect(this, r);
 				waitForConnect.Reset();
+				owningModule.Connect(this, r);
 				if (!waitForConnect.WaitOne(ConnectTimeout, false)) throw new SocketException(WSAENETDOWN);   //If no response till ConnectTimeout than throw SocketException
 			}
 			remoteEndPoint = remoteEP;
@@ -849,10 +848,11 @@ namespace NetSim.Core
 							//data may get lost
 							if (queue.Count == 0) 
 							{
-								reset = true;
 								// Reset inside the lock so a NewData Set that happens after this
-								// check still wakes the WaitOne below.
+								// check still wakes the WaitOne below; the end of data is checked
+								// after the Reset, so that its Set is not lost either.
 								waitForData.Reset();
+								reset = !(CInfo != null && CInfo.ReceiveEnd);
 							}
 						}
 						if (reset) waitForData.WaitOne();

@@ -139,13 +139,16 @@ namespace NetSim.Ethernet
 				p = EthFrame.CreatePacket(macAddress, destAddress, frameType, pi.Packet);
 			}
 
-			RememberSentPacket(p);
-			waitingPackets.Enqueue(p);
-
 			// Another frame is already in flight; this one waits in the queue until the earlier
-			// send completes or finally fails.
-			if (sentPackets.Count > 1)
-				return;
+			// send completes or finally fails. The lock keeps two senders from both seeing the
+			// other's frame and leaving both queued.
+			lock(waitingPackets.SyncRoot) {
+				RememberSentPacket(p);
+				waitingPackets.Enqueue(p);
+
+				if (sentPackets.Count > 1)
+					return;
+			}
 
 			SendWaitingPacket();
 		}
@@ -234,7 +237,10 @@ namespace NetSim.Ethernet
 
 				PacketInfo pInfo = new PacketInfo(p.HigherLayerPacket, this);
 				pInfo.RawPacket = p;
-				node.ReceivePacket(pInfo);
+				// One frame at a time, as off a wire: frames taken up side by side reach TCP and the
+				// socket in another order than they came (the end of data before the data).
+				lock(this)
+					node.ReceivePacket(pInfo);
 			}
 		}
 
