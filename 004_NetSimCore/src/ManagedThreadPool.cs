@@ -218,7 +218,8 @@ namespace NetSim.Core
 
 		public static void Resume()
 		{
-			lock (_poolLock)
+			// Not under the pool lock: a worker suspended while it held the lock keeps it until it
+			// is resumed.
 			{
 				try
 				{
