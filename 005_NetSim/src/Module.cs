@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static CrtDll;
 
 /// <summary>
 /// Winsock service-provider entry points for one simulated network. Each Wsp* call returns 0 on
@@ -153,9 +154,10 @@ internal class Module {
         v2 = null;
         try {
             v0 = null;
-            // An all-zero address means INADDR_ANY and is mapped to IPAddress.Any.
+            // An all-zero address means INADDR_ANY and is mapped to a new any-address, since
+            // Mono's read-only IPAddress.Any cannot be serialized across remoting.
             if (*(int*)((nint)name + 4) == 0) {
-                v0 = global::System.Net.IPAddress.Any;
+                v0 = new global::System.Net.IPAddress(0L);
             }
             else {
                 v0 = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));

@@ -16,7 +16,6 @@ using System.Runtime.Remoting.Channels.Ipc;
 #endregion Remoting
 
 using NetSim.Core;
-using HPA.CS.Interop.Shm;
 
 #region RemoteSockets
 

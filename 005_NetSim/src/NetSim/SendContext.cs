@@ -1,4 +1,3 @@
-using HPA.CS.Interop.Shm;
 
 namespace NetSim
 {

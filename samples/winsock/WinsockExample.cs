@@ -1,0 +1,203 @@
+using System;
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Runtime.Remoting;
+using System.Text;
+using System.Threading;
+using NetSim.Core;
+
+namespace NetSim.Examples
+{
+	/// <summary>
+	/// Plays the native Winsock hook's part against a simulator started with -rs:tcp: it opens
+	/// sockets on a virtual node through the RemoteSocketsManager, calls Module's Wsp* functions
+	/// with unmanaged memory as the hook does, and fetches a page from a web server through the
+	/// manager's Send and Receive.
+	///   mono run/WinsockExample.exe node webServerAddress [computer [port]]
+	/// </summary>
+	public static unsafe class WinsockExample
+	{
+		private const int Timeout = 10000;
+
+		/// <summary>One pending Send or Receive; the wrapper delegates complete it.</summary>
+		private class Completion
+		{
+			public ManualResetEvent Done = new ManualResetEvent(false);
+			public byte[] Data;
+			public int Bytes;
+		}
+
+		private static Hashtable callbacks = new Hashtable();
+		private static int* lpErrno;
+		private static _REDIRECTION* lpRedirection;
+
+		public static int Main(string[] args)
+		{
+			if (args.Length < 2)
+			{
+				Console.WriteLine("Usage: WinsockExample node webServerAddress [computer [port]]");
+				return 2;
+			}
+			string node = args[0];
+			IPAddress webServer = IPAddress.Parse(args[1]);
+			string computer = args.Length > 2 ? args[2] : "localhost";
+			ushort port = args.Length > 3 ? ushort.Parse(args[3]) : (ushort)9001;
+
+			// The hook's per-call blocks: the error slot and the redirection naming the simulator.
+			lpErrno = (int*)Alloc(sizeof(int));
+			lpRedirection = (_REDIRECTION*)Alloc(sizeof(_REDIRECTION));
+			byte[] name = Encoding.ASCII.GetBytes(computer);
+			for (int i = 0; i < name.Length && i < 31; i++)
+				lpRedirection->computer[i] = (sbyte)name[i];
+			lpRedirection->port = port;
+			sockaddr_in* address = (sockaddr_in*)Alloc(sizeof(sockaddr_in));
+
+			SocketCallbackObject.SetWrapperReceiveDelegate(Received);
+			SocketCallbackObject.SetWrapperSendDelegate(Sent);
+			SocketCallbackObject.SetWrapperAsyncSelectDelegate(AsyncSelected);
+
+			RemoteSocketsManager manager;
+			try
+			{
+				manager = RemoteSockets.GetManager(computer, port);
+			}
+			catch (ApplicationException e)
+			{
+				Console.WriteLine(e.Message);
+				SetAddress(address, IPAddress.Any, 8080);
+				Report("WspBind(0.0.0.0:8080) without a simulator", Module.WspBind(1, (sockaddr*)address, 16, lpErrno, lpRedirection));
+				return 1;
+			}
+			Console.WriteLine("Simulator at {0}:{1}, node {2}", computer, port, node);
+
+			int listener = NewSocket(manager, node);
+			int second = NewSocket(manager, node);
+			int client = NewSocket(manager, node);
+			Console.WriteLine("Sockets: {0} listener, {1} second, {2} client", listener, second, client);
+
+			SetAddress(address, IPAddress.Any, 8080);
+			Report("WspBind(0.0.0.0:8080)", Module.WspBind((uint)listener, (sockaddr*)address, 16, lpErrno, lpRedirection));
+			Report("WspBind(0.0.0.0:8080) second socket", Module.WspBind((uint)second, (sockaddr*)address, 16, lpErrno, lpRedirection));
+			Report("WspListen", Module.WspListen((uint)listener, 5, lpErrno, lpRedirection));
+
+			int* namelen = (int*)Alloc(sizeof(int));
+			*namelen = 16;
+			Report("WspGetSockName", Module.WspGetSockName((uint)listener, (sockaddr*)address, namelen, lpErrno, lpRedirection));
+			uint* textLength = (uint*)Alloc(sizeof(uint));
+			*textLength = 64;
+			ushort* text = (ushort*)Alloc(64);
+			Report("WspAddressToString", Module.WspAddressToString((sockaddr*)address, 16, null, text, textLength, lpErrno, lpRedirection));
+			Console.WriteLine("  listener address: {0}", new string((char*)text, 0, (int)*textLength / 2));
+
+			int* keepAlive = (int*)Alloc(sizeof(int));
+			*keepAlive = 1;
+			Report("WspSetSockOpt(SOL_SOCKET, SO_KEEPALIVE)", Module.WspSetSockOpt((uint)client, 0xffff, 8, (sbyte*)keepAlive, 4, lpErrno, lpRedirection));
+
+			SetAddress(address, webServer, 80);
+			Report("WspConnect(" + webServer + ":80)", Module.WspConnect((uint)client, (sockaddr*)address, 16, null, null, null, null, lpErrno, lpRedirection));
+
+			fd_set* readfds = (fd_set*)Alloc(sizeof(fd_set));
+			fd_set* writefds = (fd_set*)Alloc(sizeof(fd_set));
+			timeval* timeout = (timeval*)Alloc(sizeof(timeval));
+			readfds->fd_count = 1;
+			readfds->fd_array[0] = (uint)listener;
+			writefds->fd_count = 2;
+			writefds->fd_array[0] = (uint)client;
+			writefds->fd_array[1] = (uint)client;
+			timeout->tv_usec = 100000;
+			Report("WspSelect(read {listener}, write {client, client}, 0.1 s)", Module.WspSelect(0, readfds, writefds, null, timeout, lpErrno, lpRedirection));
+			Console.WriteLine("  ready to read: {0}, ready to write: {1}", Handles(readfds), Handles(writefds));
+
+			byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: " + webServer + "\r\n\r\n");
+			Completion send = new Completion();
+			((SocketCallbackObject)callbacks[client]).SetPendingSend(1, send);
+			manager.Send(client, request, request.Length, 1);
+			if (!send.Done.WaitOne(Timeout))
+				throw new TimeoutException("Send did not complete");
+			Console.WriteLine("Send: {0} of {1} bytes", send.Bytes, request.Length);
+
+			StringBuilder page = new StringBuilder();
+			for (int context = 2; ; context++)
+			{
+				Completion receive = new Completion();
+				((SocketCallbackObject)callbacks[client]).SetPendingReceive(context, receive);
+				manager.Receive(client, 4096, context);
+				if (!receive.Done.WaitOne(Timeout))
+					throw new TimeoutException("Receive did not complete");
+				if (receive.Bytes <= 0)
+					break;
+				page.Append(Encoding.ASCII.GetString(receive.Data, 0, receive.Bytes));
+			}
+			Console.WriteLine("Receive: {0} bytes", page.Length);
+			Console.WriteLine(page);
+
+			Report("WspShutdown(SD_BOTH)", Module.WspShutdown((uint)client, 2, lpErrno, lpRedirection));
+			foreach (int s in new int[] { client, second, listener })
+				Report("WspCloseSocket(" + s + ")", Module.WspCloseSocket((uint)s, lpErrno, lpRedirection));
+			return 0;
+		}
+
+		/// <summary>Zeroed unmanaged memory, as the hook's callers hand it in.</summary>
+		private static void* Alloc(int size)
+		{
+			byte* p = (byte*)Marshal.AllocHGlobal(size);
+			for (int i = 0; i < size; i++)
+				p[i] = 0;
+			return p;
+		}
+
+		private static int NewSocket(RemoteSocketsManager manager, string node)
+		{
+			SocketCallbackObject callback = new SocketCallbackObject();
+			int socket = manager.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, RemotingServices.Marshal(callback), node);
+			callback.SetHashCode(socket);
+			callbacks[socket] = callback;
+			return socket;
+		}
+
+		private static void SetAddress(sockaddr_in* address, IPAddress ip, ushort port)
+		{
+			address->sin_family = 2;
+			address->sin_port = (ushort)IPAddress.HostToNetworkOrder((short)port);
+			address->sin_addr = BitConverter.ToUInt32(ip.GetAddressBytes(), 0);
+		}
+
+		private static void Report(string call, int result)
+		{
+			if (result == -1)
+				Console.WriteLine("{0} = -1, error {1}", call, *lpErrno);
+			else
+				Console.WriteLine("{0} = {1}", call, result);
+		}
+
+		private static string Handles(fd_set* set)
+		{
+			string[] handles = new string[set->fd_count];
+			for (int i = 0; i < handles.Length; i++)
+				handles[i] = set->fd_array[i].ToString();
+			return "{" + String.Join(", ", handles) + "}";
+		}
+
+		private static void Received(byte[] data, int bytesTransferred, object state)
+		{
+			Completion completion = (Completion)state;
+			completion.Data = data;
+			completion.Bytes = bytesTransferred;
+			completion.Done.Set();
+		}
+
+		private static void Sent(int bytesTransferred, object state)
+		{
+			Completion completion = (Completion)state;
+			completion.Bytes = bytesTransferred;
+			completion.Done.Set();
+		}
+
+		private static void AsyncSelected(int socket, IntPtr hWnd, uint wMsg, AsyncSelectEvent events)
+		{
+			Console.WriteLine("AsyncSelect on socket {0}: {1}", socket, events);
+		}
+	}
+}
