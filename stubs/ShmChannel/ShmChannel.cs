@@ -46,7 +46,39 @@ namespace PHP.Core
 
 		public IMessageSink CreateMessageSink(string url, object remoteChannelData, out string objectURI)
 		{
-			return channel.CreateMessageSink(ToIpcUrl(url), remoteChannelData, out objectURI);
+			IMessageSink sink = channel.CreateMessageSink(ToIpcUrl(url), remoteChannelData, out objectURI);
+			return sink == null ? null : new IpcUrlSink(sink);
+		}
+
+		/// <summary>
+		/// A call made through a shm:// URL carries that URL to the server, whose IPC channel parses
+		/// only ipc:// URLs: the call is sent under the IPC URL instead.
+		/// </summary>
+		private class IpcUrlSink : IMessageSink
+		{
+			private readonly IMessageSink next;
+
+			public IpcUrlSink(IMessageSink next) { this.next = next; }
+
+			public IMessageSink NextSink { get { return next; } }
+
+			public IMessage SyncProcessMessage(IMessage msg)
+			{
+				return next.SyncProcessMessage(ToIpc(msg));
+			}
+
+			public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink)
+			{
+				return next.AsyncProcessMessage(ToIpc(msg), replySink);
+			}
+
+			private static IMessage ToIpc(IMessage msg)
+			{
+				IMethodMessage call = msg as IMethodMessage;
+				if (call != null && call.Uri != null && call.Uri.StartsWith(Scheme, StringComparison.OrdinalIgnoreCase))
+					msg.Properties["__Uri"] = ToIpcUrl(call.Uri);
+				return msg;
+			}
 		}
 
 		public object ChannelData { get { return channel.ChannelData; } }
