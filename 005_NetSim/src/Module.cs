@@ -67,8 +67,8 @@ internal class Module {
         }
         v0 = (sockaddr_in*)name;
         // The 4 address bytes are passed unchanged, because IPEndPoint's long constructor expects
-        // network byte order. The port is swapped from network to host order.
-        v2 = new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
+        // network byte order. The port is swapped from network to host order and read unsigned.
+        v2 = new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
         v1 = v2;
         return v1;
     }
@@ -162,7 +162,7 @@ internal class Module {
             else {
                 v0 = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));
             }
-            v2 = new global::System.Net.IPEndPoint(v0, (int)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
+            v2 = new global::System.Net.IPEndPoint(v0, (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
         }
         catch (global::System.ArgumentOutOfRangeException) {
             *lpErrno = 10049;

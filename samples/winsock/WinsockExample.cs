@@ -15,7 +15,7 @@ namespace NetSim.Examples
 	/// sockets on a virtual node through the RemoteSocketsManager, calls Module's Wsp* functions
 	/// with unmanaged memory as the hook does, and fetches a page from a web server through the
 	/// manager's Send and Receive.
-	///   mono run/WinsockExample.exe node webServerAddress [computer [port]]
+	///   mono run/WinsockExample.exe node webServerAddress pagePath [computer [port]]
 	/// </summary>
 	public static unsafe class WinsockExample
 	{
@@ -35,15 +35,16 @@ namespace NetSim.Examples
 
 		public static int Main(string[] args)
 		{
-			if (args.Length < 2)
+			if (args.Length < 3)
 			{
-				Console.WriteLine("Usage: WinsockExample node webServerAddress [computer [port]]");
+				Console.WriteLine("Usage: WinsockExample node webServerAddress pagePath [computer [port]]");
 				return 2;
 			}
 			string node = args[0];
 			IPAddress webServer = IPAddress.Parse(args[1]);
-			string computer = args.Length > 2 ? args[2] : "localhost";
-			ushort port = args.Length > 3 ? ushort.Parse(args[3]) : (ushort)9001;
+			string path = args[2];
+			string computer = args.Length > 3 ? args[3] : "localhost";
+			ushort port = args.Length > 4 ? ushort.Parse(args[4]) : (ushort)9001;
 
 			// The hook's per-call blocks: the error slot and the redirection naming the simulator.
 			lpErrno = (int*)Alloc(sizeof(int));
@@ -72,45 +73,29 @@ namespace NetSim.Examples
 			}
 			Console.WriteLine("Simulator at {0}:{1}, node {2}", computer, port, node);
 
-			int listener = NewSocket(manager, node);
-			int second = NewSocket(manager, node);
+			// The client first: the node's socket table lets a socket that is not bound take the
+			// web server's answer to a connect, so the sockets of the bind part come after.
 			int client = NewSocket(manager, node);
-			Console.WriteLine("Sockets: {0} listener, {1} second, {2} client", listener, second, client);
-
-			SetAddress(address, IPAddress.Any, 8080);
-			Report("WspBind(0.0.0.0:8080)", Module.WspBind((uint)listener, (sockaddr*)address, 16, lpErrno, lpRedirection));
-			Report("WspBind(0.0.0.0:8080) second socket", Module.WspBind((uint)second, (sockaddr*)address, 16, lpErrno, lpRedirection));
-			Report("WspListen", Module.WspListen((uint)listener, 5, lpErrno, lpRedirection));
-
-			int* namelen = (int*)Alloc(sizeof(int));
-			*namelen = 16;
-			Report("WspGetSockName", Module.WspGetSockName((uint)listener, (sockaddr*)address, namelen, lpErrno, lpRedirection));
-			uint* textLength = (uint*)Alloc(sizeof(uint));
-			*textLength = 64;
-			ushort* text = (ushort*)Alloc(64);
-			Report("WspAddressToString", Module.WspAddressToString((sockaddr*)address, 16, null, text, textLength, lpErrno, lpRedirection));
-			Console.WriteLine("  listener address: {0}", new string((char*)text, 0, (int)*textLength / 2));
-
 			int* keepAlive = (int*)Alloc(sizeof(int));
 			*keepAlive = 1;
 			Report("WspSetSockOpt(SOL_SOCKET, SO_KEEPALIVE)", Module.WspSetSockOpt((uint)client, 0xffff, 8, (sbyte*)keepAlive, 4, lpErrno, lpRedirection));
-
 			SetAddress(address, webServer, 80);
 			Report("WspConnect(" + webServer + ":80)", Module.WspConnect((uint)client, (sockaddr*)address, 16, null, null, null, null, lpErrno, lpRedirection));
+			PrintName("client", client, address);
 
 			fd_set* readfds = (fd_set*)Alloc(sizeof(fd_set));
 			fd_set* writefds = (fd_set*)Alloc(sizeof(fd_set));
 			timeval* timeout = (timeval*)Alloc(sizeof(timeval));
 			readfds->fd_count = 1;
-			readfds->fd_array[0] = (uint)listener;
+			readfds->fd_array[0] = (uint)client;
 			writefds->fd_count = 2;
 			writefds->fd_array[0] = (uint)client;
 			writefds->fd_array[1] = (uint)client;
 			timeout->tv_usec = 100000;
-			Report("WspSelect(read {listener}, write {client, client}, 0.1 s)", Module.WspSelect(0, readfds, writefds, null, timeout, lpErrno, lpRedirection));
+			Report("WspSelect(read {client}, write {client, client}, 0.1 s)", Module.WspSelect(0, readfds, writefds, null, timeout, lpErrno, lpRedirection));
 			Console.WriteLine("  ready to read: {0}, ready to write: {1}", Handles(readfds), Handles(writefds));
 
-			byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: " + webServer + "\r\n\r\n");
+			byte[] request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: " + webServer + "\r\n\r\n");
 			Completion send = new Completion();
 			((SocketCallbackObject)callbacks[client]).SetPendingSend(1, send);
 			manager.Send(client, request, request.Length, 1);
@@ -132,8 +117,16 @@ namespace NetSim.Examples
 			}
 			Console.WriteLine("Receive: {0} bytes", page.Length);
 			Console.WriteLine(page);
-
 			Report("WspShutdown(SD_BOTH)", Module.WspShutdown((uint)client, 2, lpErrno, lpRedirection));
+
+			int listener = NewSocket(manager, node);
+			int second = NewSocket(manager, node);
+			SetAddress(address, IPAddress.Any, 8080);
+			Report("WspBind(0.0.0.0:8080)", Module.WspBind((uint)listener, (sockaddr*)address, 16, lpErrno, lpRedirection));
+			Report("WspBind(0.0.0.0:8080) second socket", Module.WspBind((uint)second, (sockaddr*)address, 16, lpErrno, lpRedirection));
+			Report("WspListen", Module.WspListen((uint)listener, 5, lpErrno, lpRedirection));
+			PrintName("listener", listener, address);
+
 			foreach (int s in new int[] { client, second, listener })
 				Report("WspCloseSocket(" + s + ")", Module.WspCloseSocket((uint)s, lpErrno, lpRedirection));
 			return 0;
@@ -146,6 +139,17 @@ namespace NetSim.Examples
 			for (int i = 0; i < size; i++)
 				p[i] = 0;
 			return p;
+		}
+
+		/// <summary>getsockname, then the address as text.</summary>
+		private static void PrintName(string what, int socket, sockaddr_in* address)
+		{
+			int namelen = 16;
+			Report("WspGetSockName(" + what + ")", Module.WspGetSockName((uint)socket, (sockaddr*)address, &namelen, lpErrno, lpRedirection));
+			uint length = 64;
+			char* text = stackalloc char[32];
+			Report("WspAddressToString", Module.WspAddressToString((sockaddr*)address, 16, null, (ushort*)text, &length, lpErrno, lpRedirection));
+			Console.WriteLine("  {0} address: {1}", what, new string(text, 0, (int)length / 2));
 		}
 
 		private static int NewSocket(RemoteSocketsManager manager, string node)
