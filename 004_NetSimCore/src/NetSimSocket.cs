@@ -717,7 +717,8 @@ namespace NetSim.Core
 		public void GetSocketOption(SocketOptionLevel optionLevel, SocketOptionName optionName, byte[] optionValue)
 		{
 			object val = GetSocketOption(optionLevel, optionName);
-			// The int is written big-endian. For example, 65536 gives the bytes 00 01 00 00.
+			// The int is swapped to network order and then written high byte first, which gives
+			// host order: on a little-endian machine 65536 gives the bytes 00 00 01 00.
 			// Buffers shorter than four bytes are left unchanged without error, and a null option
 			// value throws.
 			if (val is int)
