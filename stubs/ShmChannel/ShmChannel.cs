@@ -47,37 +47,31 @@ namespace PHP.Core
 		public IMessageSink CreateMessageSink(string url, object remoteChannelData, out string objectURI)
 		{
 			IMessageSink sink = channel.CreateMessageSink(ToIpcUrl(url), remoteChannelData, out objectURI);
-			return sink == null ? null : new IpcUrlSink(sink);
+			return sink != null && url != null && url.StartsWith(Scheme, StringComparison.OrdinalIgnoreCase) ? new IpcUriSink(sink) : sink;
 		}
 
 		/// <summary>
-		/// A call made through a shm:// URL carries that URL to the server, whose IPC channel parses
-		/// only ipc:// URLs: the call is sent under the IPC URL instead.
+		/// A proxy made from a shm:// URL sends that URL as the call's URI, which the IPC server
+		/// cannot parse: it is sent as the ipc:// URL.
 		/// </summary>
-		private class IpcUrlSink : IMessageSink
+		private class IpcUriSink : IMessageSink
 		{
 			private readonly IMessageSink next;
 
-			public IpcUrlSink(IMessageSink next) { this.next = next; }
+			public IpcUriSink(IMessageSink next) { this.next = next; }
 
 			public IMessageSink NextSink { get { return next; } }
 
 			public IMessage SyncProcessMessage(IMessage msg)
 			{
-				return next.SyncProcessMessage(ToIpc(msg));
+				msg.Properties["__Uri"] = ToIpcUrl((string)msg.Properties["__Uri"]);
+				return next.SyncProcessMessage(msg);
 			}
 
 			public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink)
 			{
-				return next.AsyncProcessMessage(ToIpc(msg), replySink);
-			}
-
-			private static IMessage ToIpc(IMessage msg)
-			{
-				IMethodMessage call = msg as IMethodMessage;
-				if (call != null && call.Uri != null && call.Uri.StartsWith(Scheme, StringComparison.OrdinalIgnoreCase))
-					msg.Properties["__Uri"] = ToIpcUrl(call.Uri);
-				return msg;
+				msg.Properties["__Uri"] = ToIpcUrl((string)msg.Properties["__Uri"]);
+				return next.AsyncProcessMessage(msg, replySink);
 			}
 		}
 
