@@ -177,6 +177,10 @@ namespace NetSim.Tests
 				Assert.DoesNotContain("Wrong command", output.ToString());
 				Assert.Contains("Shutting down simulator... Done.", output.ToString());
 			});
+
+			// On the Ethernet sample the web server waits in Accept and RIP in ReceiveFrom through
+			// the pause: exit must still end the console (Run throws when it does not end).
+			Assert.Contains("Shutting down simulator... Done.", ConsoleProgram.Run(Path.Combine("samples", "ethernet", "ethernet.xml"), "pause\nresume\nexit\n", 15000));
 		}
 	}
 }

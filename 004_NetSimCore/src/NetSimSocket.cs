@@ -270,6 +270,7 @@ namespace NetSim.Core
 				incomingConnectionRequests = Queue.Synchronized(new Queue());
 			}
 			owningModule.RegisterNewSocket(this);
+			Simulator.GetInstance().StopEvent += new Simulator.StopEventDelegate(SimulatorStopEventHandler);
 		}
 
 		/// <summary>
@@ -289,6 +290,7 @@ namespace NetSim.Core
 				incomingConnectionRequests = Queue.Synchronized(new Queue());
 			}
 			owningModule.RegisterNewSocket(this);
+			Simulator.GetInstance().StopEvent += new Simulator.StopEventDelegate(SimulatorStopEventHandler);
 		}
 
 		/// <summary>
@@ -620,6 +622,18 @@ namespace NetSim.Core
 			owningModule.Close(this);
 			incomingData.Clear();
 			incomingOutOfBandData.Clear();
+			Simulator.GetInstance().StopEvent -= new Simulator.StopEventDelegate(SimulatorStopEventHandler);
+		}
+
+		/// <summary>
+		/// Ends the waits of Accept, Connect and Receive, so that a thread aborted by the Stop sees
+		/// its abort even when it was suspended and resumed in the wait (Mono does not end such a
+		/// wait on an abort).
+		/// </summary>
+		private void SimulatorStopEventHandler()
+		{
+			waitForConnect.Set();
+			waitForData.Set();
 		}
 
 		/// <summary>
