@@ -270,6 +270,7 @@ namespace NetSim.Core
 				incomingConnectionRequests = Queue.Synchronized(new Queue());
 			}
 			owningModule.RegisterNewSocket(this);
+			Simulator.GetInstance().StopEvent += new Simulator.StopEventDelegate(SimulatorStopEventHandler);
 		}
 
 		/// <summary>
@@ -289,6 +290,7 @@ namespace NetSim.Core
 				incomingConnectionRequests = Queue.Synchronized(new Queue());
 			}
 			owningModule.RegisterNewSocket(this);
+			Simulator.GetInstance().StopEvent += new Simulator.StopEventDelegate(SimulatorStopEventHandler);
 		}
 
 		/// <summary>
@@ -620,6 +622,18 @@ namespace NetSim.Core
 			owningModule.Close(this);
 			incomingData.Clear();
 			incomingOutOfBandData.Clear();
+			Simulator.GetInstance().StopEvent -= new Simulator.StopEventDelegate(SimulatorStopEventHandler);
+		}
+
+		/// <summary>
+		/// Ends the waits of Accept, Connect and Receive, so that a thread aborted by the Stop sees
+		/// its abort even when it was suspended and resumed in the wait (Mono does not end such a
+		/// wait on an abort).
+		/// </summary>
+		private void SimulatorStopEventHandler()
+		{
+			waitForConnect.Set();
+			waitForData.Set();
 		}
 
 		/// <summary>
@@ -716,7 +730,8 @@ namespace NetSim.Core
 		public void GetSocketOption(SocketOptionLevel optionLevel, SocketOptionName optionName, byte[] optionValue)
 		{
 			object val = GetSocketOption(optionLevel, optionName);
-			// The int is written big-endian. For example, 65536 gives the bytes 00 01 00 00.
+			// The int is swapped to network order and then written high byte first, which gives
+			// host order: on a little-endian machine 65536 gives the bytes 00 00 01 00.
 			// Buffers shorter than four bytes are left unchanged without error, and a null option
 			// value throws.
 			if (val is int)

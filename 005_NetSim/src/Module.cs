@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static CrtDll;
 
 /// <summary>
 /// Winsock service-provider entry points for one simulated network. Each Wsp* call returns 0 on
@@ -66,8 +67,8 @@ internal class Module {
         }
         v0 = (sockaddr_in*)name;
         // The 4 address bytes are passed unchanged, because IPEndPoint's long constructor expects
-        // network byte order. The port is swapped from network to host order.
-        v2 = new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
+        // network byte order. The port is swapped from network to host order and read unsigned.
+        v2 = new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
         v1 = v2;
         return v1;
     }
@@ -153,14 +154,15 @@ internal class Module {
         v2 = null;
         try {
             v0 = null;
-            // An all-zero address means INADDR_ANY and is mapped to IPAddress.Any.
+            // An all-zero address means INADDR_ANY and is mapped to a new any-address, since
+            // Mono's read-only IPAddress.Any cannot be serialized across remoting.
             if (*(int*)((nint)name + 4) == 0) {
-                v0 = global::System.Net.IPAddress.Any;
+                v0 = new global::System.Net.IPAddress(0L);
             }
             else {
                 v0 = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));
             }
-            v2 = new global::System.Net.IPEndPoint(v0, (int)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
+            v2 = new global::System.Net.IPEndPoint(v0, (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
         }
         catch (global::System.ArgumentOutOfRangeException) {
             *lpErrno = 10049;
