@@ -18,18 +18,13 @@ namespace NetSim.Tests
 	/// as in GuiTests and its own menu handlers are called; the test pumps the window's messages
 	/// while it waits, as the program's message loop does.
 	/// </summary>
-	public class GuiRunTests : IDisposable
+	public class GuiRunTests : MainFormTests
 	{
-		private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-		private readonly string savedDirectory = Environment.CurrentDirectory;
-		private MainForm main;
-
-		public void Dispose()
+		public override void Dispose()
 		{
 			if (SimulatorControl.Instance.Running)
 				SimulatorControl.Instance.Stop();
-			Environment.CurrentDirectory = savedDirectory;
-			if (main != null) main.Dispose();
+			base.Dispose();
 		}
 
 		private object Call(string method)
@@ -40,15 +35,6 @@ namespace NetSim.Tests
 		private T Field<T>(string name)
 		{
 			return (T)typeof(MainForm).GetField(name, Any).GetValue(main);
-		}
-
-		private void StartMainForm()
-		{
-			Environment.CurrentDirectory = Paths.Run;
-			main = (MainForm)typeof(MainForm).GetConstructor(Any, null, Type.EmptyTypes, null).Invoke(null);
-			typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, main);
-			using (SplashScreen splash = new SplashScreen())
-				Assert.True((bool)typeof(MainForm).GetMethod("Initialize", Any).Invoke(main, new object[] {splash}));
 		}
 
 		/// <summary>Handles the window's messages until the condition holds (false after 20 s).</summary>
@@ -77,7 +63,7 @@ namespace NetSim.Tests
 				"<Node name=\"Alpha\" class=\"NetSim.Core.Node\"><Adapter name=\"eth0\" class=\"NetSim.Core.SimpleAdapter\" config=\"adapter.xml\" link=\"Wire\"/></Node>" +
 				"<Node name=\"Beta\" class=\"NetSim.Core.Node\"><Adapter name=\"eth0\" class=\"NetSim.Core.SimpleAdapter\" link=\"Wire\"/></Node>" +
 				"</Nodes></Network></NetSim>");
-			StartMainForm();
+			Assert.True(StartMainForm());
 			main.Show();
 			typeof(MainForm).GetMethod("OpenProject", Any).Invoke(main, new object[] {file});
 			TextBox output = Field<TextBox>("outputTextBox");
@@ -185,7 +171,7 @@ namespace NetSim.Tests
 			// Mono keeps HKLM in files under MONO_REGISTRY_PATH: the test's own, empty one
 			Paths.Scratch("gui-help");
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(HelpFolder, "registry"));
-			StartMainForm();
+			Assert.True(StartMainForm());
 
 			// the update server stand-in, reached through http_proxy as the README starts the GUI
 			string version = Path.Combine(HelpFolder, "version.txt");

@@ -16,17 +16,8 @@ namespace NetSim.Tests
 	/// made without being shown (the test command gives them an X display), and their own
 	/// handlers are called as the menus and buttons call them.
 	/// </summary>
-	public class GuiTests : IDisposable
+	public class GuiTests : MainFormTests
 	{
-		private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-		private readonly string savedDirectory = Environment.CurrentDirectory;
-		private MainForm main;
-
-		public void Dispose()
-		{
-			Environment.CurrentDirectory = savedDirectory;
-			if (main != null) main.Dispose();
-		}
 
 		private static object Call(object target, string method, params object[] args)
 		{
@@ -40,16 +31,6 @@ namespace NetSim.Tests
 
 		private ProjectData Project {get {return Field<ProjectData>(main, "projectData");}}
 		private GeneralData General {get {return Field<GeneralData>(main, "generalData");}}
-
-		/// <summary>Starts the main form as Main does, in run/ where GuiConfig.xml is.</summary>
-		private bool StartMainForm()
-		{
-			Environment.CurrentDirectory = Paths.Run;
-			main = (MainForm)typeof(MainForm).GetConstructor(Any, null, Type.EmptyTypes, null).Invoke(null);
-			typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, main);
-			using (SplashScreen splash = new SplashScreen())
-				return (bool)Call(main, "Initialize", splash);
-		}
 
 		private ProjectData NewProject(string name)
 		{
@@ -214,6 +195,30 @@ namespace NetSim.Tests
 			System.Xml.XmlDocument document;
 			project.SaveDocument(out document);
 			return document.OuterXml;
+		}
+	}
+
+	/// <summary>The main form started as Main does, and put away after each test.</summary>
+	public abstract class MainFormTests : IDisposable
+	{
+		protected const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+		private readonly string savedDirectory = Environment.CurrentDirectory;
+		protected MainForm main;
+
+		public virtual void Dispose()
+		{
+			Environment.CurrentDirectory = savedDirectory;
+			if (main != null) main.Dispose();
+		}
+
+		/// <summary>Starts the main form as Main does, in run/ where GuiConfig.xml is.</summary>
+		protected bool StartMainForm()
+		{
+			Environment.CurrentDirectory = Paths.Run;
+			main = (MainForm)typeof(MainForm).GetConstructor(Any, null, Type.EmptyTypes, null).Invoke(null);
+			typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, main);
+			using (SplashScreen splash = new SplashScreen())
+				return (bool)typeof(MainForm).GetMethod("Initialize", Any).Invoke(main, new object[] {splash});
 		}
 	}
 }

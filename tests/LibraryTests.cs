@@ -233,18 +233,26 @@ namespace NetSim.Tests
 			sim.Stop();
 		}
 
+		/// <summary>Connects a TCP socket on Web to one that HostB accepts on port 5000.</summary>
+		private static NetSimSocket Connect(out NetSimSocket client)
+		{
+			NetSimSocket listener = Socket("HostB", ProtocolType.Tcp);
+			listener.Bind(new IPEndPoint(System.Net.IPAddress.Any, 5000));
+			listener.Listen(1);
+			client = Socket("Web", ProtocolType.Tcp);
+			client.Connect(new IPEndPoint(System.Net.IPAddress.Parse("10.0.3.10"), 5000));
+			NetSimSocket server = Within(() => listener.Accept());
+			return server;
+		}
+
 		[Fact]
 		public void TcpConnectsTransfersBothWaysAndCloses() { Run(TcpBody); }
 
 		private static void TcpBody()
 		{
 			Simulator sim = Configure();
-			NetSimSocket listener = Socket("HostB", ProtocolType.Tcp);
-			listener.Bind(new IPEndPoint(System.Net.IPAddress.Any, 5000));
-			listener.Listen(1);
-			NetSimSocket client = Socket("Web", ProtocolType.Tcp);
-			client.Connect(new IPEndPoint(System.Net.IPAddress.Parse("10.0.3.10"), 5000));
-			NetSimSocket server = Within(() => listener.Accept());
+			NetSimSocket client;
+			NetSimSocket server = Connect(out client);
 			Assert.Equal(ConnectionInfo.State.Established, client.CInfo.CurrentState);
 			Assert.True(Eventually(() => server.CInfo.CurrentState == ConnectionInfo.State.Established));
 
@@ -267,12 +275,8 @@ namespace NetSim.Tests
 		private static void ResendBody()
 		{
 			Simulator sim = Configure();
-			NetSimSocket listener = Socket("HostB", ProtocolType.Tcp);
-			listener.Bind(new IPEndPoint(System.Net.IPAddress.Any, 5000));
-			listener.Listen(1);
-			NetSimSocket client = Socket("Web", ProtocolType.Tcp);
-			client.Connect(new IPEndPoint(System.Net.IPAddress.Parse("10.0.3.10"), 5000));
-			NetSimSocket server = Within(() => listener.Accept());
+			NetSimSocket client;
+			NetSimSocket server = Connect(out client);
 
 			sim.EnableDisableLink("CoaxB", false);
 			client.Send(Encoding.ASCII.GetBytes("late"));		// lost, and so is its first resend 2 s later
