@@ -135,6 +135,13 @@ namespace NetSim.Tests
 
 			foreach (int s in new int[] { client, accepted, listener })
 				manager.CloseSocket(s);
+
+			// A socket closed before it was bound lingers in the node's table; a connect on the
+			// same node right after still gets the answer to its own SYN.
+			manager.CloseSocket(Open(manager, "HostB", new SocketCallbackObject()));
+			int next = Open(manager, "HostB", new SocketCallbackObject());
+			manager.Connect(next, new IPEndPoint(IPAddress.Parse("10.0.3.80"), 80));
+			manager.CloseSocket(next);
 		}
 
 		[Fact]

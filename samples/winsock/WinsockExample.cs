@@ -73,14 +73,19 @@ namespace NetSim.Examples
 			}
 			Console.WriteLine("Simulator at {0}:{1}, node {2}", computer, port, node);
 
-			// The client first: the node's socket table lets a socket that is not bound take the
-			// web server's answer to a connect, so the sockets of the bind part come after.
+			// Like a program, the example reports a failed call and does not go on with that socket.
 			int client = NewSocket(manager, node);
+			if (client == -1)
+			{
+				Console.WriteLine("Socket on node {0} refused", node);
+				return 1;
+			}
 			int* keepAlive = (int*)Alloc(sizeof(int));
 			*keepAlive = 1;
 			Report("WspSetSockOpt(SOL_SOCKET, SO_KEEPALIVE)", Module.WspSetSockOpt((uint)client, 0xffff, 8, (sbyte*)keepAlive, 4, lpErrno, lpRedirection));
 			SetAddress(address, webServer, 80);
-			Report("WspConnect(" + webServer + ":80)", Module.WspConnect((uint)client, (sockaddr*)address, 16, null, null, null, null, lpErrno, lpRedirection));
+			if (Report("WspConnect(" + webServer + ":80)", Module.WspConnect((uint)client, (sockaddr*)address, 16, null, null, null, null, lpErrno, lpRedirection)) == -1)
+				return 1;
 			PrintName("client", client, address);
 
 			fd_set* readfds = (fd_set*)Alloc(sizeof(fd_set));
@@ -122,10 +127,13 @@ namespace NetSim.Examples
 			int listener = NewSocket(manager, node);
 			int second = NewSocket(manager, node);
 			SetAddress(address, IPAddress.Any, 8080);
-			Report("WspBind(0.0.0.0:8080)", Module.WspBind((uint)listener, (sockaddr*)address, 16, lpErrno, lpRedirection));
+			bool bound = Report("WspBind(0.0.0.0:8080)", Module.WspBind((uint)listener, (sockaddr*)address, 16, lpErrno, lpRedirection)) != -1;
 			Report("WspBind(0.0.0.0:8080) second socket", Module.WspBind((uint)second, (sockaddr*)address, 16, lpErrno, lpRedirection));
-			Report("WspListen", Module.WspListen((uint)listener, 5, lpErrno, lpRedirection));
-			PrintName("listener", listener, address);
+			if (bound)
+			{
+				Report("WspListen", Module.WspListen((uint)listener, 5, lpErrno, lpRedirection));
+				PrintName("listener", listener, address);
+			}
 
 			foreach (int s in new int[] { client, second, listener })
 				Report("WspCloseSocket(" + s + ")", Module.WspCloseSocket((uint)s, lpErrno, lpRedirection));
@@ -168,12 +176,13 @@ namespace NetSim.Examples
 			address->sin_addr = BitConverter.ToUInt32(ip.GetAddressBytes(), 0);
 		}
 
-		private static void Report(string call, int result)
+		private static int Report(string call, int result)
 		{
 			if (result == -1)
 				Console.WriteLine("{0} = -1, error {1}", call, *lpErrno);
 			else
 				Console.WriteLine("{0} = {1}", call, result);
+			return result;
 		}
 
 		private static string Handles(fd_set* set)

@@ -276,6 +276,7 @@ namespace NetSim.Library.Modules
 			sdp.LocalPort = (ushort)((System.Net.IPEndPoint)socket.LocalEndPoint).Port;
 
 
+			socket.SetRemoteEndPoint(remoteEP.Address, (ushort)remoteEP.Port);
 			PacketInfo pInfo = new PacketInfo(sdp);
 			pInfo.Socket = socket;
 			pInfo.RemoteAddress = IPAddress.CreateAddress(remoteEP.Address);
