@@ -87,10 +87,14 @@ namespace NetSim.Tests
 
 			// a command typed into the command window; Return is pressed with the caret before the
 			// new line the text box adds
-			Assert.True(Until(() => command.Text.EndsWith("netsim> ")), command.Text);
-			command.AppendText("list nodes" + Environment.NewLine);
-			command.SelectionStart = command.Text.Length - Environment.NewLine.Length;
-			typeof(MainForm).GetMethod("commandTextBox_KeyPress", Any).Invoke(main, new object[] {command, new KeyPressEventArgs('\r')});
+			Action<string> type = delegate(string line)
+			{
+				Assert.True(Until(() => command.Text.EndsWith("netsim> ")), command.Text);
+				command.AppendText(line + Environment.NewLine);
+				command.SelectionStart = command.Text.Length - Environment.NewLine.Length;
+				typeof(MainForm).GetMethod("commandTextBox_KeyPress", Any).Invoke(main, new object[] {command, new KeyPressEventArgs('\r')});
+			};
+			type("list nodes");
 			Assert.True(Until(() => command.Text.Contains("Alpha [enabled]")), command.Text);
 
 			// disabling from the node's menu turns its label red, enabling turns it back
@@ -117,13 +121,36 @@ namespace NetSim.Tests
 			Assert.Contains("resume\n", command.Text);
 			Assert.DoesNotContain("Wrong command", command.Text);
 
-			// Stop ends the console with exit; the controls return to stopped
+			// Stop, while paused, ends the console with exit; the controls return to stopped, not paused
+			Call("simulationPauseMenuItem_Click");
 			Call("simulationStopMenuItem_Click");
 			Assert.True(Until(() => !SimulatorControl.Instance.Running && output.Text.Contains("Simulator stopped.")), output.Text);
 			Assert.DoesNotContain("kill signal", output.Text);
 			Assert.True(Field<MenuItem>("simulationStartMenuItem").Enabled);
 			Assert.False(Field<MenuItem>("simulationStopMenuItem").Enabled);
+			Assert.False(Field<MenuItem>("simulationPauseMenuItem").Checked);
+			Assert.False(Field<ToolBarButton>("pauseToolBarButton").Pushed);
 			Assert.True(command.ReadOnly);
+
+			// a run ended by exit typed in the command window; the run after it gets the callbacks
+			// and the log again
+			Func<string, int> count = what => output.Text.Split(new string[] {what}, StringSplitOptions.None).Length - 1;
+			Call("simulationStartMenuItem_Click");
+			Assert.True(Until(() => count("Connected to the simulator.") == 2), output.Text);
+			type("exit");
+			Assert.True(Until(() => !SimulatorControl.Instance.Running && count("Simulator stopped.") == 2), output.Text);
+			Call("simulationStartMenuItem_Click");
+			Assert.True(Until(() => count("Connected to the simulator.") == 3), output.Text);
+			Assert.True(Until(() => errors.Items.Count > 0), "no log entry in the new run");
+			DisplayElement.LastSelected = alpha;
+			Call("enableDisableMenuItem_Click");
+			Assert.True(Until(() => !alpha.Enabled && label.BackColor == Color.Red), "label not red in the new run");
+			Call("simulationStopMenuItem_Click");
+			Assert.True(Until(() => !SimulatorControl.Instance.Running && count("Simulator stopped.") == 3), output.Text);
+
+			// the log threads of all three runs have ended, so that Exit ends the program (Mono
+			// gives a thread's name to its system thread)
+			Assert.True(Until(() => Array.FindAll(Directory.GetDirectories("/proc/self/task"), task => File.ReadAllText(Path.Combine(task, "comm")).Trim() == "CheckingSimLog").Length == 0), "a log thread is left");
 		}
 
 		/// <summary>

@@ -1114,6 +1114,8 @@ namespace NetSim.Gui {
       stopToolBarButton.Enabled = !enable ? false : projectLoaded;
       simulationPauseMenuItem.Enabled = !enable ? false : projectLoaded;
       pauseToolBarButton.Enabled = !enable ? false : projectLoaded;
+      // a stopped simulator is not paused
+      if (!enable) simulationPauseMenuItem.Checked = pauseToolBarButton.Pushed = false;
       this.enableDisableMenuItem.Visible = enable;
       // Renaming or deleting elements is blocked while the simulator runs. Only enable/disable is
       // offered then.

@@ -278,6 +278,9 @@ namespace NetSim.Gui
 				MainForm.Instance.projectData.SimulatorStopped();
 			Console.WriteLine("Simulator stopped.");
 			simulatorProcess = null;
+			// the next Start connects anew; the log thread wakes and ends
+			remoteControl = null;
+			WaitForNewLogEntry.Set();
 		}
 
 		public void Pause(bool pause)
