@@ -126,6 +126,7 @@ namespace NetSim.Tests
 			Call("simulationStopMenuItem_Click");
 			Assert.True(Until(() => !SimulatorControl.Instance.Running && output.Text.Contains("Simulator stopped.")), output.Text);
 			Assert.DoesNotContain("kill signal", output.Text);
+			Assert.True(Until(() => command.Text.Contains("Shutting down simulator... Done.")), command.Text);
 			Assert.True(Field<MenuItem>("simulationStartMenuItem").Enabled);
 			Assert.False(Field<MenuItem>("simulationStopMenuItem").Enabled);
 			Assert.False(Field<MenuItem>("simulationPauseMenuItem").Checked);

@@ -656,6 +656,8 @@ namespace NetSim.Core
 
 		public void Stop()
 		{
+			// a paused simulator is resumed first: under Mono aborting a suspended worker crashes the runtime
+			Resume();
 			running = false;
             
 			stopDelegate();
