@@ -109,14 +109,15 @@ namespace NetSim.Tests
 			Assert.True(Until(() => alpha.Enabled && label.BackColor != Color.Red), "label still red");
 
 			// Pause pauses the simulator at its prompt, a second press resumes it
+			Func<TextBox, string, int> count = (box, what) => box.Text.Split(new string[] {what}, StringSplitOptions.None).Length - 1;
 			Assert.True(Until(() => command.Text.EndsWith("netsim> ")), command.Text);
-			int prompts = command.Text.Split(new string[] {"netsim> "}, StringSplitOptions.None).Length;
+			int prompts = count(command, "netsim> ");
 			Call("simulationPauseMenuItem_Click");
 			Assert.True(Field<MenuItem>("simulationPauseMenuItem").Checked);
 			Assert.True(Field<ToolBarButton>("pauseToolBarButton").Pushed);
 			Call("simulationPauseMenuItem_Click");
 			Assert.False(Field<ToolBarButton>("pauseToolBarButton").Pushed);
-			Assert.True(Until(() => command.Text.Split(new string[] {"netsim> "}, StringSplitOptions.None).Length == prompts + 2), command.Text);
+			Assert.True(Until(() => count(command, "netsim> ") == prompts + 2), command.Text);
 			Assert.Contains("pause\n", command.Text);
 			Assert.Contains("resume\n", command.Text);
 			Assert.DoesNotContain("Wrong command", command.Text);
@@ -135,19 +136,18 @@ namespace NetSim.Tests
 
 			// a run ended by exit typed in the command window; the run after it gets the callbacks
 			// and the log again
-			Func<string, int> count = what => output.Text.Split(new string[] {what}, StringSplitOptions.None).Length - 1;
 			Call("simulationStartMenuItem_Click");
-			Assert.True(Until(() => count("Connected to the simulator.") == 2), output.Text);
+			Assert.True(Until(() => count(output, "Connected to the simulator.") == 2), output.Text);
 			type("exit");
-			Assert.True(Until(() => !SimulatorControl.Instance.Running && count("Simulator stopped.") == 2), output.Text);
+			Assert.True(Until(() => !SimulatorControl.Instance.Running && count(output, "Simulator stopped.") == 2), output.Text);
 			Call("simulationStartMenuItem_Click");
-			Assert.True(Until(() => count("Connected to the simulator.") == 3), output.Text);
+			Assert.True(Until(() => count(output, "Connected to the simulator.") == 3), output.Text);
 			Assert.True(Until(() => errors.Items.Count > 0), "no log entry in the new run");
 			DisplayElement.LastSelected = alpha;
 			Call("enableDisableMenuItem_Click");
 			Assert.True(Until(() => !alpha.Enabled && label.BackColor == Color.Red), "label not red in the new run");
 			Call("simulationStopMenuItem_Click");
-			Assert.True(Until(() => !SimulatorControl.Instance.Running && count("Simulator stopped.") == 3), output.Text);
+			Assert.True(Until(() => !SimulatorControl.Instance.Running && count(output, "Simulator stopped.") == 3), output.Text);
 
 			// the log threads of all three runs have ended, so that Exit ends the program (Mono
 			// gives a thread's name to its system thread)
