@@ -259,6 +259,9 @@ namespace NetSim.Tests
 			client.Send(Encoding.ASCII.GetBytes("question"));
 			byte[] buffer = new byte[100];
 			Assert.Equal("question", Encoding.ASCII.GetString(buffer, 0, Within(() => server.Receive(buffer))));
+			// an asynchronous send and receive without a callback, waited for in the End call
+			Assert.Equal(4, client.EndSend(client.BeginSend(Encoding.ASCII.GetBytes("more"), 0, 4, SocketFlags.None, null, null)));
+			Assert.Equal(4, Within(() => server.EndReceive(server.BeginReceive(buffer, 0, 100, SocketFlags.None, null, null))));
 			server.Send(Encoding.ASCII.GetBytes("answer"));
 			server.Shutdown(SocketShutdown.Send);
 			Assert.Equal("answer", ReceiveAll(client));		// then 0: the FIN was taken

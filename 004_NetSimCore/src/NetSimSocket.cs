@@ -516,9 +516,9 @@ namespace NetSim.Core
 				aState.AsyncResult.Exception = e;
 			}
 			// Marked complete before the callback runs, so an End call made inside the callback
-			// does not block.
+			// does not block. Without a callback the caller waits in the End call.
 			aState.AsyncResult.SetCompleted();
-			aState.Callback(aState.AsyncResult);
+			if (aState.Callback != null) aState.Callback(aState.AsyncResult);
 		}
 
 		/// <summary>
@@ -554,7 +554,7 @@ namespace NetSim.Core
 				aState.AsyncResult.Exception = e;
 			}
 			aState.AsyncResult.SetCompleted();
-			aState.Callback(aState.AsyncResult);
+			if (aState.Callback != null) aState.Callback(aState.AsyncResult);
 		}
 
 		/// <summary>
