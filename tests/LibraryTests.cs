@@ -263,6 +263,7 @@ namespace NetSim.Tests
 			Assert.Equal(4, client.EndSend(client.BeginSend(Encoding.ASCII.GetBytes("more"), 0, 4, SocketFlags.None, null, null)));
 			Assert.Equal(4, Within(() => server.EndReceive(server.BeginReceive(buffer, 0, 100, SocketFlags.None, null, null))));
 			server.Send(Encoding.ASCII.GetBytes("answer"));
+			Assert.Equal(6, Within(() => client.Receive(buffer, SocketFlags.Peek)));	// the peeked bytes stay for the next read
 			server.Shutdown(SocketShutdown.Send);
 			Assert.Equal("answer", ReceiveAll(client));		// then 0: the FIN was taken
 			Assert.Equal(ConnectionInfo.State.CloseWait, client.CInfo.CurrentState);

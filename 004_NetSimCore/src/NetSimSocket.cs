@@ -841,6 +841,7 @@ namespace NetSim.Core
 			DataQueueEntry entry;
 			int entryOffset;
 			int length;
+			int rest;
 			while(true)
 			{
 				if (queue.Count == 0)
@@ -887,14 +888,16 @@ namespace NetSim.Core
 						{
 							entry = (DataQueueEntry)queue.Peek();
 							entryOffset = entry.Offset;
-							// The entry is updated in place under the lock. With Peek on a stream
-							// socket, Offset and Length still advance, so a later read starts
-							// after the peeked bytes.
+							// The entry is updated in place under the lock. Peek leaves it as it
+							// is, so a later read gets the peeked bytes again.
 							length = Math.Min(entry.Length, size);
-							entry.Offset += length;
-							entry.Length -= length;
-							if (entry.Length == 0 || SocketType == SocketType.Dgram) 
-								if ((socketFlags & SocketFlags.Peek) == 0) queue.Dequeue();
+							rest = entry.Length - length;
+							if ((socketFlags & SocketFlags.Peek) == 0)
+							{
+								entry.Offset += length;
+								entry.Length = rest;
+								if (rest == 0 || SocketType == SocketType.Dgram) queue.Dequeue();
+							}
 						
 							break;
 						}
@@ -914,7 +917,7 @@ namespace NetSim.Core
 			// while holding it.
 			Buffer.BlockCopy(entry.Data, entryOffset, buffer, offset , length);
 			remoteEP = entry.RemoteEP;
-			if (entry.Length > 0 && (SocketType == SocketType.Dgram || SocketType == SocketType.Rdm))
+			if (rest > 0 && (SocketType == SocketType.Dgram || SocketType == SocketType.Rdm))
 			{
 				throw new System.Net.Sockets.SocketException(WSAENETDOWN);
 			}
