@@ -364,9 +364,10 @@ namespace NetSim.Core
 					if (blocking)
 					{
 						// Reset before waiting so an earlier Set cannot make WaitOne return at
-						// once. The while loop re-checks the count if that wait was missed.
+						// once, then check the count again, so that a request queued and signalled
+						// before the Reset is not missed.
 						waitForConnect.Reset();
-						waitForConnect.WaitOne();
+						if (incomingConnectionRequests.Count == 0) waitForConnect.WaitOne();
 					}
 					else
 					{
