@@ -15,8 +15,9 @@ namespace NetSim.Core
 		
 		public SocketCallbackObject()
         {
-			pendingRecvOperations = new Hashtable();
-			pendingSendOperations = new Hashtable();
+			// Synchronized: completions arrive on remoting threads while the client registers more.
+			pendingRecvOperations = Hashtable.Synchronized(new Hashtable());
+			pendingSendOperations = Hashtable.Synchronized(new Hashtable());
         }
 
         public void SetHashCode(int hash)
