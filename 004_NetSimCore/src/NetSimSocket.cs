@@ -434,8 +434,8 @@ namespace NetSim.Core
 			}
 
 			/// <summary>
-			/// Each read makes a new event that starts signalled if the operation has already
-			/// finished. SetCompleted signals only the most recently made one.
+			/// The first read makes the event, signalled if the operation has already finished;
+			/// later reads return the same event, which SetCompleted signals.
 			/// </summary>
 			public System.Threading.WaitHandle AsyncWaitHandle
 			{
@@ -443,7 +443,7 @@ namespace NetSim.Core
 				{ 
 					lock(this)
 					{
-						waitHandle = new System.Threading.ManualResetEvent(isCompleted);
+						if (waitHandle == null) waitHandle = new System.Threading.ManualResetEvent(isCompleted);
 						return waitHandle;
 					}
 				}
