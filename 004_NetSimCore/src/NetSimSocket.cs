@@ -322,6 +322,9 @@ namespace NetSim.Core
 								default: error = true; break;
 							}
 							break;
+						default:
+							error = true;
+							break;
 					}
 					break;
 				default:
