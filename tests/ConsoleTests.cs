@@ -46,7 +46,7 @@ namespace NetSim.Tests
 		{
 			string output = ConsoleProgram.Run(Simple,
 				"help\nlist nodes\ndisable node Alpha\ndisable node Alpha\nlist nodes\nenable node Alpha\n" +
-				"disable link \"Wire\"\nlist links\ndisable node Gamma\nlist events\nlist\nexit\n");
+				"disable link \"Wire\"\nlist links\ndisable node Gamma\nlist events\nlist\n\"\"\nexit\n");
 			Assert.Contains("disable link <name>", output);
 			Assert.Contains("Alpha [enabled]", output);
 			Assert.Contains("node \"Alpha\" disabled", output);

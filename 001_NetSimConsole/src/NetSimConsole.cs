@@ -30,7 +30,7 @@ namespace NetSim.Console {
 
         private static void Logo() {
             Version v = Assembly.GetAssembly(typeof(Simulator)).GetName().Version;
-            System.Console.WriteLine("Network Simulator {0}.{1} build {2}", v.Major, v.Minor, v.Revision);
+            System.Console.WriteLine("Network Simulator {0}.{1} build {2}", v.Major, v.Minor, v.Build);
         }
         private static void Usage() {
             System.Console.WriteLine("Usage:");
@@ -175,8 +175,10 @@ namespace NetSim.Console {
                 if (line.Length == 0)
                     continue;
                 // line is non-empty after Trim, but a line made only of quotes gives an empty
-                // list, and cmds[0] would then throw.
+                // list, which is skipped like an empty line.
                 IList cmds = LineToCommands(line);
+                if (cmds.Count == 0)
+                    continue;
                 bool error = false;
                 switch((string)cmds[0]) {
                 case "exit":
@@ -229,9 +231,8 @@ namespace NetSim.Console {
             bool esc = false;
             StringBuilder cmd = new StringBuilder();
             foreach (char c in line) {
-                // A backslash is consumed here and only sets esc; esc is never cleared afterwards,
-                // so once one backslash appears, every later quote on the line is taken literally
-                // and every later backslash is kept.
+                // A backslash is consumed here and only sets esc, which the next character clears:
+                // a quote or backslash right after it is kept, any other character is read as usual.
                 if (!esc && c == '\\') {
                     esc = true;
                     continue;
@@ -244,17 +245,18 @@ namespace NetSim.Console {
                         ret.Add(cmd.ToString());
                         cmd.Remove(0, cmd.Length);
                     }
-                    continue;
+                    break;
                 case '"':
                     if (esc)
                         cmd.Append(c);
                     else
                         inCommand = !inCommand;
-                    continue;
+                    break;
                 default:
                     cmd.Append(c);
                     break;
                 }
+                esc = false;
             }
             // Flushes the last word, which has no trailing separator; an unclosed quote still
             // yields its text. A line of only quotes yields an empty list.
