@@ -181,9 +181,13 @@ namespace NetSim.Tests
 			Assert.Equal(0, Module.WspGetSockName((uint)listener, (sockaddr*)name, &namelen, lpErrno, redirection));
 			Assert.Equal(0x50c3, name->sin_port);
 			Assert.Equal(0u, name->sin_addr);
+			// The text ends in a null, counted in the length, whatever the buffer held before.
 			uint length = 64;
+			for (int i = 0; i < 32; i++)
+				text[i] = 'x';
 			Assert.Equal(0, Module.WspAddressToString((sockaddr*)name, 16, null, (ushort*)text, &length, lpErrno, redirection));
-			Assert.Equal("0.0.0.0:50000", new string(text, 0, (int)length / 2));
+			Assert.Equal("0.0.0.0:50000", new string(text));
+			Assert.Equal(28u, length);
 			length = 8;
 			Assert.Equal(-1, Module.WspAddressToString((sockaddr*)name, 16, null, (ushort*)text, &length, lpErrno, redirection));
 			Assert.Equal(10014, *lpErrno);

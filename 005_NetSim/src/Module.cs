@@ -99,8 +99,8 @@ internal class Module {
     }
 
     /// <summary>
-    /// Formats the address as "a.b.c.d:port" in UTF-16. The length in and out is in bytes, not
-    /// characters.
+    /// Formats the address as "a.b.c.d:port" in UTF-16 with a terminating null. The length in and
+    /// out is in bytes, not characters, and the length out counts the null.
     /// </summary>
     public static unsafe int WspAddressToString(sockaddr* lpsaAddress, uint dwAddressLength, _WSAPROTOCOL_INFOW* lpProtocolInfo, ushort* lpszAddressString, uint* lpdwAddressStringLength, int* lpErrno, _REDIRECTION* lpRedirection) {
         string v0;
@@ -119,7 +119,7 @@ internal class Module {
         }
 
         v0 = v4.ToString();
-        if ((uint)(v0.Length * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
+        if ((uint)((v0.Length + 1) * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
             *lpErrno = 10014;
             v2 = -1;
             return v2;
@@ -131,8 +131,9 @@ internal class Module {
             *(char*)((nint)lpszAddressString + v1 * 2) = v3.Current;
             v1++;
         }
+        *(char*)((nint)lpszAddressString + v1 * 2) = '\0';
 
-        *(int*)lpdwAddressStringLength = v0.Length * 2;
+        *(int*)lpdwAddressStringLength = (v0.Length + 1) * 2;
         v2 = 0;
         return v2;
     }

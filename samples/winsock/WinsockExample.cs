@@ -157,7 +157,7 @@ namespace NetSim.Examples
 			uint length = 64;
 			char* text = stackalloc char[32];
 			Report("WspAddressToString", Module.WspAddressToString((sockaddr*)address, 16, null, (ushort*)text, &length, lpErrno, lpRedirection));
-			Console.WriteLine("  {0} address: {1}", what, new string(text, 0, (int)length / 2));
+			Console.WriteLine("  {0} address: {1}", what, new string(text));
 		}
 
 		private static int NewSocket(RemoteSocketsManager manager, string node)
