@@ -53,9 +53,8 @@ namespace NetSim.Ethernet
 				Char[] sep = {':', '-'};
 				string[] numbers = str.Split(sep);
 
-				// A string with no separators yields one element, passes this check and then fails
-				// indexing with IndexOutOfRangeException, which is not converted.
-				if (numbers.Length > 1 && numbers.Length != EthMacAddress.MacAddressLen)
+				// A string with no separators yields one element and is rejected here too.
+				if (numbers.Length != EthMacAddress.MacAddressLen)
 					throw new FormatException(String.Format("Wrong MAC address format: expecting {0} hexadecimal numbers separated by ':' or '-'", MacAddressLen));
 
 				byte[] arr = new byte[EthMacAddress.MacAddressLen];

@@ -130,7 +130,7 @@ namespace NetSim.Ethernet
 				try {
 					// Frame types above 65535 cannot fit the 16-bit field, so such packets are
 					// dropped with a notice.
-					frameType = (ushort)pi.Packet.Type;
+					frameType = checked((ushort)pi.Packet.Type);
 				} catch (OverflowException e) {
 					Simulator.GetInstance().Events.Notice(String.Format("The packet with frame type '{0}' cannot be inserted into the Ethernet frame", pi.Packet.Type), e);
 					return;
