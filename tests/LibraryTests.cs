@@ -318,6 +318,17 @@ namespace NetSim.Tests
 				Assert.Contains(path == "/index.html" ? "Served by SimpleWebServer" : "No such page", page);
 				client.Close();
 			}
+
+			// a page with a character above 255 (the euro sign) is sent in UTF-8
+			System.Xml.XmlDocument config = new System.Xml.XmlDocument();
+			config.LoadXml("<SimpleWebServer><WebPage path=\"/price.html\">5 \u20AC</WebPage></SimpleWebServer>");
+			((NetSim.Library.Applications.SimpleWebServer)sim.GetNode("Web").GetApplication("WebServer")).XmlConfigure(config);
+			NetSimSocket buyer = Socket("HostB", ProtocolType.Tcp);
+			buyer.Connect(new IPEndPoint(System.Net.IPAddress.Parse("10.0.3.80"), 80));
+			buyer.Send(Encoding.ASCII.GetBytes("GET /price.html HTTP/1.1\r\nHost: web\r\n\r\n"));
+			byte[] buffer = new byte[100];
+			Assert.Equal("5 \u20AC", Encoding.UTF8.GetString(buffer, 0, Within(() => buyer.Receive(buffer))));
+			buyer.Close();
 			sim.Stop();
 		}
 

@@ -95,10 +95,7 @@ namespace NetSim.Library.Applications
 			if (page != null)
 			{
 				// write page
-				char[] buf = page.ToCharArray();
-				byte[] sendBuff = new byte[buf.Length];
-				for (int i = 0; i < buf.Length; i++)
-					sendBuff[i] = Convert.ToByte(buf[i]);
+				byte[] sendBuff = Encoding.UTF8.GetBytes(page);	// any character of the page, also those above 255
 
 				s.Send(sendBuff);
 			}
