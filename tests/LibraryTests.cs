@@ -286,6 +286,52 @@ namespace NetSim.Tests
 			Assert.Equal("late", Encoding.ASCII.GetString(buffer, 0, Within(() => server.Receive(buffer), 3000)));
 		}
 
+		/// <summary>Hands HostB a TCP segment from RouterB (10.0.3.1) as its IP module does; RouterB has no
+		/// TCP module, so HostB's answers reach a Probe on RouterB.</summary>
+		private static void FromRouterB(Node hostB, TcpPacket segment)
+		{
+			PacketInfo pInfo = new PacketInfo(segment);
+			pInfo.RemoteAddress = IPAddress.Parse("10.0.3.1");
+			pInfo.ThisMachine = IPAddress.Parse("10.0.3.10");
+			hostB.NewPacketToReceive(hostB.GetModule("IP").ID, pInfo);
+		}
+
+		private static TcpPacket[] Segments(Probe probe)
+		{
+			return Array.ConvertAll(Array.FindAll(probe.Seen.ToArray(), p => p is TcpPacket), p => (TcpPacket)p);
+		}
+
+		[Fact]
+		public void TcpAcknowledgesAFinSentAgainAfterBothEndsClosed() { Run(FinAgainBody); }
+
+		private static void FinAgainBody()
+		{
+			Simulator sim = Configure();
+			Node hostB = sim.GetNode("HostB");
+			Probe routerB = Probe.On(sim.GetNode("RouterB"));
+			NetSimSocket listener = Socket("HostB", ProtocolType.Tcp);
+			listener.Bind(new IPEndPoint(System.Net.IPAddress.Any, 5000));
+			listener.Listen(1);
+			FromRouterB(hostB, new TcpPacket(4000, 5000, 100, 0, TcpPacket.CodeBits.SYN, 65535, 0));
+			Assert.True(Eventually(() => Segments(routerB).Length == 1), "no SYN+ACK");
+			FromRouterB(hostB, new TcpPacket(4000, 5000, 101, Segments(routerB)[0].SeqNumber + 1, TcpPacket.CodeBits.ACK, 65535, 0));
+			NetSimSocket server = Within(() => listener.Accept());
+			Assert.True(Eventually(() => server.CInfo.CurrentState == ConnectionInfo.State.Established));
+
+			// both ends close at once: HostB's FIN and RouterB's FIN+ACK cross
+			server.Shutdown(SocketShutdown.Send);
+			Assert.True(Eventually(() => Segments(routerB).Length == 2), "no FIN");
+			uint finAck = Segments(routerB)[1].SeqNumber + 1;
+			FromRouterB(hostB, new TcpPacket(4000, 5000, 101, finAck, TcpPacket.CodeBits.FIN | TcpPacket.CodeBits.ACK, 65535, 0));
+			Assert.True(Eventually(() => Segments(routerB).Length == 3), "the FIN was not acknowledged");
+			Assert.Equal(ConnectionInfo.State.LastAck, server.CInfo.CurrentState);
+			// that ACK is lost, so RouterB sends its FIN+ACK again: it is acknowledged again, with no SYN
+			FromRouterB(hostB, new TcpPacket(4000, 5000, 101, finAck, TcpPacket.CodeBits.FIN | TcpPacket.CodeBits.ACK, 65535, 0));
+			Assert.True(Eventually(() => Segments(routerB).Length == 4), "the FIN sent again was not answered");
+			Assert.Equal(TcpPacket.CodeBits.ACK, Segments(routerB)[3].Bits);
+			Assert.Equal(ConnectionInfo.State.TimedWait, server.CInfo.CurrentState);
+		}
+
 		[Fact]
 		public void RipLearnsTheOtherNetworkAndAgesItOut() { Run(RipBody); }
 

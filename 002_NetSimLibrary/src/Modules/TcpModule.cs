@@ -297,7 +297,7 @@ namespace NetSim.Library.Modules
 					if ((packet.Bits & TcpPacket.CodeBits.FIN) != 0)
 						if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
 						{	// we got both ACK and FIN, all done
-							notifyConnection = 2;
+							notifyConnection = 3;
 							notifyData = 3;
 							socket.CInfo.CurrentState = ConnectionInfo.State.TimedWait;
 						}
