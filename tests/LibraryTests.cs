@@ -333,6 +333,23 @@ namespace NetSim.Tests
 		}
 
 		[Fact]
+		public void TcpAnswersASegmentForNoSocketWithAResetButNotAReset() { Run(NoSocketBody); }
+
+		private static void NoSocketBody()
+		{
+			Simulator sim = Configure();
+			Node hostB = sim.GetNode("HostB");
+			Probe routerB = Probe.On(sim.GetNode("RouterB"));
+			// HostB has no socket on port 5001: an RST stays unanswered (else the two would reset each other endlessly), an ACK gets an RST
+			FromRouterB(hostB, new TcpPacket(4000, 5001, 100, 0, TcpPacket.CodeBits.RST, 0, 0));
+			FromRouterB(hostB, new TcpPacket(4000, 5001, 100, 1, TcpPacket.CodeBits.ACK, 65535, 0));
+			Assert.True(Eventually(() => Segments(routerB).Length > 0), "no RST for the ACK");
+			Thread.Sleep(500);
+			Assert.Single(Segments(routerB));
+			Assert.Equal(TcpPacket.CodeBits.RST, Segments(routerB)[0].Bits);
+		}
+
+		[Fact]
 		public void RipLearnsTheOtherNetworkAndAgesItOut() { Run(RipBody); }
 
 		private static void RipBody()

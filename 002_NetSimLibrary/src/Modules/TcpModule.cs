@@ -87,7 +87,7 @@ namespace NetSim.Library.Modules
 			{
 				// Find the matching socket
 				NetSimSocket socket = SockModule.FindSocket(ProtocolType.Tcp, remoteAddr, tcpPacket.SourcePort, localAddr, tcpPacket.DestinationPort);
-				// No socket for these endpoints: answer with RST and drop the packet.
+				// No socket for these endpoints: answer with RST (unless it is one) and drop the packet.
 				if (socket == null)
 					this.HandleClosedSocket(ref pInfo, tcpPacket);		// closed socket, let's send info that the socket is closed
 				else
@@ -502,6 +502,11 @@ namespace NetSim.Library.Modules
 		/// <param name="packet">The packet that attempted to complete a connection.</param>
 		protected void HandleClosedSocket(ref PacketInfo pInfo, TcpPacket packet)
 		{
+			if ((packet.Bits & TcpPacket.CodeBits.RST) != 0)
+			{	// an RST is dropped unanswered, else two nodes without the socket reset each other endlessly
+				pInfo = null;
+				return;
+			}
 			// Change last received packet and generate new packet for sending
 			TcpPacket pkt = new TcpPacket(packet.DestinationPort, packet.SourcePort, 0, 0, TcpPacket.CodeBits.RST, 0, 0);
 			PacketInfo info = new PacketInfo(pkt);
