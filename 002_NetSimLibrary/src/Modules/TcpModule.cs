@@ -572,7 +572,8 @@ namespace NetSim.Library.Modules
 				tcpInfo.Socket = pInfo.Socket;
 
 				// State is set before sending, so a fast reply is matched against the new state.
-				socket.CInfo.CurrentState = ConnectionInfo.State.SynRecvd;
+				lock (socket.CInfo)		// state changes take the lock that received packets take
+					socket.CInfo.CurrentState = ConnectionInfo.State.SynRecvd;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
@@ -586,7 +587,8 @@ namespace NetSim.Library.Modules
 				tcpInfo.ThisMachine = pInfo.ThisMachine;
 				tcpInfo.Socket = pInfo.Socket;
 
-				socket.CInfo.CurrentState = ConnectionInfo.State.FinWait1;
+				lock (socket.CInfo)		// state changes take the lock that received packets take
+					socket.CInfo.CurrentState = ConnectionInfo.State.FinWait1;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
@@ -599,7 +601,8 @@ namespace NetSim.Library.Modules
 				tcpInfo.ThisMachine = pInfo.ThisMachine;
 				tcpInfo.Socket = pInfo.Socket;
 
-				socket.CInfo.CurrentState = ConnectionInfo.State.SynSent;
+				lock (socket.CInfo)		// state changes take the lock that received packets take
+					socket.CInfo.CurrentState = ConnectionInfo.State.SynSent;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
