@@ -87,7 +87,7 @@ namespace NetSim.Library.Modules
 			{
 				// Find the matching socket
 				NetSimSocket socket = SockModule.FindSocket(ProtocolType.Tcp, remoteAddr, tcpPacket.SourcePort, localAddr, tcpPacket.DestinationPort);
-				// No socket for these endpoints: answer with RST and drop the packet.
+				// No socket for these endpoints: answer with RST (unless it is one) and drop the packet.
 				if (socket == null)
 					this.HandleClosedSocket(ref pInfo, tcpPacket);		// closed socket, let's send info that the socket is closed
 				else
@@ -297,7 +297,7 @@ namespace NetSim.Library.Modules
 					if ((packet.Bits & TcpPacket.CodeBits.FIN) != 0)
 						if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
 						{	// we got both ACK and FIN, all done
-							notifyConnection = 2;
+							notifyConnection = 3;
 							notifyData = 3;
 							socket.CInfo.CurrentState = ConnectionInfo.State.TimedWait;
 						}
@@ -502,6 +502,11 @@ namespace NetSim.Library.Modules
 		/// <param name="packet">The packet that attempted to complete a connection.</param>
 		protected void HandleClosedSocket(ref PacketInfo pInfo, TcpPacket packet)
 		{
+			if ((packet.Bits & TcpPacket.CodeBits.RST) != 0)
+			{	// an RST is dropped unanswered, else two nodes without the socket reset each other endlessly
+				pInfo = null;
+				return;
+			}
 			// Change last received packet and generate new packet for sending
 			TcpPacket pkt = new TcpPacket(packet.DestinationPort, packet.SourcePort, 0, 0, TcpPacket.CodeBits.RST, 0, 0);
 			PacketInfo info = new PacketInfo(pkt);
@@ -567,7 +572,8 @@ namespace NetSim.Library.Modules
 				tcpInfo.Socket = pInfo.Socket;
 
 				// State is set before sending, so a fast reply is matched against the new state.
-				socket.CInfo.CurrentState = ConnectionInfo.State.SynRecvd;
+				lock (socket.CInfo)		// state changes take the lock that received packets take
+					socket.CInfo.CurrentState = ConnectionInfo.State.SynRecvd;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
@@ -581,7 +587,8 @@ namespace NetSim.Library.Modules
 				tcpInfo.ThisMachine = pInfo.ThisMachine;
 				tcpInfo.Socket = pInfo.Socket;
 
-				socket.CInfo.CurrentState = ConnectionInfo.State.FinWait1;
+				lock (socket.CInfo)		// state changes take the lock that received packets take
+					socket.CInfo.CurrentState = ConnectionInfo.State.FinWait1;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
@@ -594,7 +601,8 @@ namespace NetSim.Library.Modules
 				tcpInfo.ThisMachine = pInfo.ThisMachine;
 				tcpInfo.Socket = pInfo.Socket;
 
-				socket.CInfo.CurrentState = ConnectionInfo.State.SynSent;
+				lock (socket.CInfo)		// state changes take the lock that received packets take
+					socket.CInfo.CurrentState = ConnectionInfo.State.SynSent;
 				RemeberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
