@@ -345,6 +345,15 @@ namespace NetSim.Tests
 		}
 
 		[Fact]
+		public void IPv6LoopbackIsALocalAddress() { Run(LoopbackBody); }
+
+		private static void LoopbackBody()
+		{
+			Simulator sim = Configure();
+			Assert.True(sim.GetNode("HostA").IsLocalAddress(IPAddress.Parse("::1")));
+		}
+
+		[Fact]
 		public void FragmentsReassembleInAnyOrder() { Run(FragmentsBody); }
 
 		private static void FragmentsBody()

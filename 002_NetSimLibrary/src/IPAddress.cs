@@ -35,7 +35,7 @@ namespace NetSim.Library
         {
             get
             {
-                return IPAddress.CreateAddress(System.Net.IPAddress.Loopback);
+                return IPAddress.CreateAddress(IPVersion == 6 ? System.Net.IPAddress.IPv6Loopback : System.Net.IPAddress.Loopback);
             }
         }
         #endregion
