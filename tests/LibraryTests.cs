@@ -210,6 +210,12 @@ namespace NetSim.Tests
 			int length = Within(() => receiver.ReceiveFrom(buffer, ref from));
 			Assert.Equal(datagram, new ArraySegment<byte>(buffer, 0, length));
 			Assert.Equal("10.0.1.10", ((IPEndPoint)from).Address.ToString());
+
+			// CoaxB's frames made to carry 1000 bytes: RouterB splits each fragment again, the middle one too
+			typeof(EthernetAdapter).GetField("maxTransferUnit", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sim.GetNode("RouterB").GetAdapter("eth1"), 1000);
+			Socket("HostA", ProtocolType.Udp).SendTo(datagram, new IPEndPoint(System.Net.IPAddress.Parse("10.0.3.10"), 7000));
+			length = Within(() => receiver.ReceiveFrom(buffer, ref from));
+			Assert.Equal(datagram, new ArraySegment<byte>(buffer, 0, length));
 			sim.Stop();
 		}
 

@@ -225,9 +225,6 @@ namespace NetSim.Library.Modules
 		{
 			// Payload length without the IP header; this is the amount split into fragments.
 			int dataLength = higherLayerPacket.GetBytesCount();
-			// The caller's MoreFragments bit is cleared here and set again on every piece except
-			// the last.
-			flags &= ~IPv4Packet.Flags.MoreFragments;			// there must be no rest, this is the end
 
 
 			// HeaderLen counts 32-bit words, so 5 means 20 bytes; with MTU 1500 that gives 1480
@@ -265,6 +262,8 @@ namespace NetSim.Library.Modules
 
 					bool lastFragment = (offset + fragmentLength) == dataLength;
 					ushort packetLength = (ushort)(headerLen*4 + fragmentLength);
+					// The last piece keeps the caller's MoreFragments, so a middle fragment split
+					// again still says more follow.
 					IPv4Packet.Flags packetFlags = lastFragment ? flags : (flags | IPv4Packet.Flags.MoreFragments);
 					// Adding to the incoming fragmentOffset makes re-fragmenting an existing
 					// fragment keep its position in the original datagram.
