@@ -452,7 +452,7 @@ namespace NetSim.Library.Modules
 				{
 					// The packet type becomes the IPv4 protocol field. It must fit in a byte, or
 					// the packet is dropped with a warning.
-					protocol = (byte)pInfo.Packet.Type;
+					protocol = checked((byte)pInfo.Packet.Type);
 				}
 				catch(OverflowException)
 				{
