@@ -236,6 +236,15 @@ namespace NetSim.Tests
 			Assert.True(Eventually(() => probe.Icmp(IcmpPacket.MessageType.DestinationUnreacheable) != null), "no unreachable");
 			Assert.True(Eventually(() => probe.Icmp(IcmpPacket.MessageType.TimeToLiveExceeded) != null), "no time exceeded");
 			Assert.Equal(7, ((IcmpEchoPacket)probe.Icmp(IcmpPacket.MessageType.EchoReply)).Identifier);
+			// the time exceeded message, read back from its bytes, quotes the expired datagram's header
+			IcmpPacket exceeded = probe.Icmp(IcmpPacket.MessageType.TimeToLiveExceeded);
+			ByteArrayList bytes = new ByteArrayList(exceeded.GetBytesCount());
+			exceeded.AppendBytes(bytes);
+			Packet parsed = sim.CreatePacket(Packet.PacketGroup.TransportLayer, 1, bytes.Bytes);
+			byte[] quoted = ((DataPacket)parsed.HigherLayerPacket).Data;
+			IPv4Packet expired = IPv4Packet.CreatePacket(quoted, 0, quoted.Length);
+			Assert.Equal(99, expired.Identification);
+			Assert.Equal(IPAddress.Parse("10.0.3.10"), expired.DestinationIP);
 			sim.Stop();
 		}
 

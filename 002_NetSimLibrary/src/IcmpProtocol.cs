@@ -55,6 +55,8 @@ namespace NetSim.Library
 				return IcmpEchoPacket.CreatePacket(data, offset, len);
 			case MessageType.DestinationUnreacheable:
 				return IcmpUnreacheablePacket.CreatePacket(data, offset, len);
+			case MessageType.TimeToLiveExceeded:
+				return IcmpTimeExceededPacket.CreatePacket(data, offset, len);
 			}
 			return new IcmpPacket(data, offset, len);
 		}
