@@ -114,7 +114,7 @@ namespace NetSim.Library
 			this.serviceType = serviceType;
 			this.totalLength = totalLength;
 			this.identification = identification;
-			this.flags = flags | Flags.DoNotFragment;
+			this.flags = flags;
 			this.fragmentOffset = fragmentOffset;
 			this.ttl = ttl;
 			this.protocol = protocol;
