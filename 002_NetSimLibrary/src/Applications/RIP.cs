@@ -126,7 +126,7 @@ namespace NetSim.Library.Applications
 
 			byte command = message[offset++];
 			byte version = message[offset++];
-			length -= 2;
+			length -= 4;
 			offset += 2;	// skip reserved field
 
 			// now we process input in 20 byte sized chunks
