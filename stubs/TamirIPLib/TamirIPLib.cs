@@ -67,6 +67,7 @@ namespace Tamir.IPLib
 
 		public void PcapStartCapture() { device.StartCapture(); }
 		public void PcapStopCapture() { device.StopCapture(); }
+		public void PcapClose() { device.Close(); }
 		public void PcapSendPacket(byte[] packet) { device.SendPacket(new ReadOnlySpan<byte>(packet), null); }
 	}
 

@@ -104,7 +104,10 @@ namespace NetSim.Library.Modules
 		private void SimulatorStopEventHandler()
 		{
 			if (device != null)
+			{
 				device.PcapStopCapture();
+				device.PcapClose();
+			}
 		}
 
 		/// <summary>
