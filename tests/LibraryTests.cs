@@ -210,6 +210,12 @@ namespace NetSim.Tests
 			int length = Within(() => receiver.ReceiveFrom(buffer, ref from));
 			Assert.Equal(datagram, new ArraySegment<byte>(buffer, 0, length));
 			Assert.Equal("10.0.1.10", ((IPEndPoint)from).Address.ToString());
+
+			// CoaxB's frames made to carry 1000 bytes: RouterB splits each fragment again, the middle one too
+			typeof(EthernetAdapter).GetField("maxTransferUnit", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sim.GetNode("RouterB").GetAdapter("eth1"), 1000);
+			Socket("HostA", ProtocolType.Udp).SendTo(datagram, new IPEndPoint(System.Net.IPAddress.Parse("10.0.3.10"), 7000));
+			length = Within(() => receiver.ReceiveFrom(buffer, ref from));
+			Assert.Equal(datagram, new ArraySegment<byte>(buffer, 0, length));
 			sim.Stop();
 		}
 
@@ -230,6 +236,15 @@ namespace NetSim.Tests
 			Assert.True(Eventually(() => probe.Icmp(IcmpPacket.MessageType.DestinationUnreacheable) != null), "no unreachable");
 			Assert.True(Eventually(() => probe.Icmp(IcmpPacket.MessageType.TimeToLiveExceeded) != null), "no time exceeded");
 			Assert.Equal(7, ((IcmpEchoPacket)probe.Icmp(IcmpPacket.MessageType.EchoReply)).Identifier);
+			// the time exceeded message, read back from its bytes, quotes the expired datagram's header
+			IcmpPacket exceeded = probe.Icmp(IcmpPacket.MessageType.TimeToLiveExceeded);
+			ByteArrayList bytes = new ByteArrayList(exceeded.GetBytesCount());
+			exceeded.AppendBytes(bytes);
+			Packet parsed = sim.CreatePacket(Packet.PacketGroup.TransportLayer, 1, bytes.Bytes);
+			byte[] quoted = ((DataPacket)parsed.HigherLayerPacket).Data;
+			IPv4Packet expired = IPv4Packet.CreatePacket(quoted, 0, quoted.Length);
+			Assert.Equal(99, expired.Identification);
+			Assert.Equal(IPAddress.Parse("10.0.3.10"), expired.DestinationIP);
 			sim.Stop();
 		}
 
@@ -420,6 +435,15 @@ namespace NetSim.Tests
 			foreach (RoutingTable.Entry e in table)
 				count++;
 			Assert.Equal(2, count);
+		}
+
+		[Fact]
+		public void IPv6LoopbackIsALocalAddress() { Run(LoopbackBody); }
+
+		private static void LoopbackBody()
+		{
+			Simulator sim = Configure();
+			Assert.True(sim.GetNode("HostA").IsLocalAddress(IPAddress.Parse("::1")));
 		}
 
 		[Fact]
