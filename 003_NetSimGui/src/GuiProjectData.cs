@@ -1,5 +1,6 @@
 using System.Xml;
 using System.Drawing;
+using System.Security;
 
 namespace NetSim.Gui
 {
@@ -75,11 +76,11 @@ namespace NetSim.Gui
 			// The Nodes or Links container is created under the root element if it is missing.
 			XmlNode nodes = XmlData.GetXmlNode(document.DocumentElement, XmlNodeParentNames[(int)kind], true);
 			XmlDocumentFragment tmpNode = nodes.OwnerDocument.CreateDocumentFragment();
-			// name and icon go into the markup as they are, so they must not hold characters that
-			// break an attribute value, or InnerXml throws XmlException. There is no duplicate
+			// name and icon are escaped for the markup, so quotes, ampersands and angle brackets
+			// read back as they were. There is no duplicate
 			// check: adding the same name twice creates two elements, and GetBasicItem returns the
 			// first. A point (10, 20) is written as x="10" y="20".
-			tmpNode.InnerXml = string.Format("<{5} name=\"{0}\" icon=\"{1}\" x=\"{2}\" y=\"{3}\" {4}/>", name, icon, point.X, point.Y, colorAttribute, XmlNodeNames[(int)kind]);
+			tmpNode.InnerXml = string.Format("<{5} name=\"{0}\" icon=\"{1}\" x=\"{2}\" y=\"{3}\" {4}/>", SecurityElement.Escape(name), SecurityElement.Escape(icon), point.X, point.Y, colorAttribute, XmlNodeNames[(int)kind]);
 
 			return nodes.AppendChild(tmpNode.FirstChild);
 		}
