@@ -1770,7 +1770,7 @@ namespace NetSim.Gui {
             // end with a path separator.
             String file = key.GetValue("InstallDir").ToString() + "License.txt";
             if (!File.Exists(file)) error = false;
-            else Process.Start(Instance.generalData.ExternalEditor, file);
+            else Process.Start(Instance.generalData.ExternalEditor, String.Format("\"{0}\"", file));
           }
         }
       }

@@ -405,7 +405,8 @@ namespace NetSim.Gui
 			if( attr == null ) throw new DataProcessingException( "No configuration file is associated with this item." );
 			string fileName = Path.Combine( Path.GetDirectoryName( MainForm.Instance.projectData.FileName ), attr.InnerText );
 			if( !File.Exists( fileName ) ) throw new DataProcessingException( string.Format( "File '{0}' doesn't exist.", fileName ) );
-			Process.Start( MainForm.Instance.generalData.ExternalEditor, fileName );
+			// quoted, so that a path with spaces reaches the editor as one argument
+			Process.Start( MainForm.Instance.generalData.ExternalEditor, string.Format( "\"{0}\"", fileName ) );
 		}
 
 		// When Node or Link is renamed or moved we must change paths in all config files
@@ -679,7 +680,8 @@ namespace NetSim.Gui
 			if( attr == null ) throw new DataProcessingException( "No configuration file is associated with this item." );
 			string fileName = Path.Combine( Path.GetDirectoryName( MainForm.Instance.projectData.FileName ), attr.InnerText );
 			if( !File.Exists( fileName ) ) throw new DataProcessingException( string.Format( "File '{0}' doesn't exist.", fileName ) );
-			Process.Start( MainForm.Instance.generalData.ExternalEditor, fileName );
+			// quoted, so that a path with spaces reaches the editor as one argument
+			Process.Start( MainForm.Instance.generalData.ExternalEditor, string.Format( "\"{0}\"", fileName ) );
 		}
 
 		#endregion	// Associated file management
