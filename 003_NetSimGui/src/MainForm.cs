@@ -56,10 +56,11 @@ namespace NetSim.Gui
 		public void Save()
 		{
 			// x
-			XmlData.GetXmlAttribute( XmlGuiNode, "x", true ).InnerText = ( (Left*100) / owner.Zoom ).ToString();
+			// in the panel's scrolled area, so that the place does not depend on the scroll
+			XmlData.GetXmlAttribute( XmlGuiNode, "x", true ).InnerText = ( ((Left - MainForm.Instance.mainPanel.AutoScrollPosition.X)*100) / owner.Zoom ).ToString();
 
 			// y
-			XmlData.GetXmlAttribute( XmlGuiNode, "y", true ).InnerText = ( (Top*100) / owner.Zoom).ToString();
+			XmlData.GetXmlAttribute( XmlGuiNode, "y", true ).InnerText = ( ((Top - MainForm.Instance.mainPanel.AutoScrollPosition.Y)*100) / owner.Zoom).ToString();
 
 			// color
 			XmlData.GetXmlAttribute( XmlGuiNode, "color", true ).InnerText = Color.ToArgb().ToString( "x" );
