@@ -1259,6 +1259,8 @@ namespace NetSim.Gui {
         e.Cancel = true;
         return;
       }
+      // a folder that is there already, maybe with another project, is not removed on a failure
+      bool existed = System.IO.Directory.Exists(dialog.FileName);
       try {
         /////////////////////////////////////////////////////////////////
         // create the directory
@@ -1281,7 +1283,7 @@ namespace NetSim.Gui {
       } catch (Exception exc) {
         MessageBox.Show(this, String.Format("Error creating the project: {0}", exc.Message), "Cannot create new project", MessageBoxButtons.OK, MessageBoxIcon.Error);
         // cleanup
-        try { System.IO.Directory.Delete(dialog.FileName, true); }
+        try { if (!existed) System.IO.Directory.Delete(dialog.FileName, true); }
         catch {}
       }
     }
