@@ -1641,8 +1641,13 @@ namespace NetSim.Gui {
 
     private void bottomTabControlHideCheck(object state) {
       // This runs on a thread-pool thread, queued on MouseLeave. The delay gives the pointer time
-      // to move onto a child control of the bottom panel before deciding to collapse it.
-      Thread.Sleep(500); //wait
+      // to move onto a child control of the bottom panel before deciding to collapse it; the
+      // check then runs on the window's thread, which owns the controls it reads and resizes.
+      if (InvokeRequired) {
+        Thread.Sleep(500); //wait
+        BeginInvoke(new WaitCallback(this.bottomTabControlHideCheck), new object[] {state});
+        return;
+      }
       int frame = 7;
       Point pos = Control.MousePosition;
       Point pointScreen = this.bottomTabControl.Parent.PointToScreen(this.bottomTabControl.Location);
