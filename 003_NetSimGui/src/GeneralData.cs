@@ -564,8 +564,14 @@ namespace NetSim.Gui
 			XmlDocument document = new XmlDocument();
 			// Every call reads the file again and returns an element of a new document. To insert
 			// it into another document, it must be imported first.
-			document.Load(reader);
-			reader.Close();
+			try
+			{
+				document.Load(reader);
+			}
+			finally
+			{
+				reader.Close();
+			}
 			
 			return document.DocumentElement;
 		}

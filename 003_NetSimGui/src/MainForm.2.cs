@@ -1071,7 +1071,9 @@ namespace NetSim.Gui {
           }
           // Only the areas under this node's link lines are repainted while dragging, instead of
           // the whole panel. Winding fill joins overlapping rectangles into one region.
-          Instance.mainPanel.Invalidate(new Region(gPath), false);
+          Region region = new Region(gPath);
+          Instance.mainPanel.Invalidate(region, false);
+          region.Dispose();
           gPath.Dispose();
         }
         else Instance.mainPanel.Invalidate(false);
@@ -1221,10 +1223,12 @@ namespace NetSim.Gui {
         projectData.RepaintEvent += new ProjectData.RepaintDelegate(RepaintElement);
         projectData.Load(configFile);
         // Controls are enabled only after a successful load. On an exception they stay disabled,
-        // although projectData is already assigned.
+        // and the half-loaded project is dropped.
         SetFocusProjectControls(true);
         zoomComboBox.Text = projectData.Zoom.ToString() + "%";
       } catch (Exception exc) {
+        projectData = null;
+        mainPanel.Controls.Clear();
         MessageBox.Show(this, "Error loading project: " + exc.Message, "Cannot load project", MessageBoxButtons.OK, MessageBoxIcon.Error);
       }
     }
@@ -1492,6 +1496,7 @@ namespace NetSim.Gui {
       SizeF sf = e.Graphics.MeasureString(de.Name, f);
       e.Graphics.FillRectangle(Brushes.DarkBlue, e.Bounds);
       if (de != null) e.Graphics.DrawString(de.Name, f, Brushes.White, e.Bounds.X + 5, e.Bounds.Y);
+      f.Dispose();
     }
 
     private void captionMenuItem_MeasureItem(object sender, MeasureItemEventArgs e) {

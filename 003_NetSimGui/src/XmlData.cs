@@ -41,7 +41,7 @@ namespace NetSim.Gui
 			{
 				// FileMode.Open never creates the file. A missing file raises
 				// FileNotFoundException, which is wrapped below.
-				stream = new FileStream(fileName, FileMode.Open);
+				stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 				XmlTextReader reader = new XmlTextReader(stream);
 				// Schema violations found by the validating reader surface as XmlSchemaException
 				// and are reported apart from plain XML syntax errors.
@@ -100,8 +100,14 @@ namespace NetSim.Gui
 			// XmlTextWriter creates the file or overwrites an existing one.
 			XmlTextWriter writer = new XmlTextWriter(file, System.Text.Encoding.UTF8);
 			writer.Formatting = Formatting.Indented;
-			document.Save(writer);
-			writer.Close();
+			try
+			{
+				document.Save(writer);
+			}
+			finally
+			{
+				writer.Close();
+			}
 		}
 
 		/// <summary>
