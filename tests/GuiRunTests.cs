@@ -154,35 +154,10 @@ namespace NetSim.Tests
 			Assert.True(Until(() => Array.FindAll(Directory.GetDirectories("/proc/self/task"), task => File.ReadAllText(Path.Combine(task, "comm")).Trim() == "CheckingSimLog").Length == 0), "a log thread is left");
 		}
 
-		/// <summary>
-		/// Calls a Help handler and returns what the modal dialog it opens says (its caption and
-		/// texts), closing it; null when it opens none.
-		/// </summary>
+		/// <summary>Calls a Help handler and returns what the modal dialog it opens says (see ModalDialog).</summary>
 		private string Dialog(string handler)
 		{
-			string seen = null;
-			using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
-			{
-				timer.Interval = 100;
-				timer.Tick += delegate
-				{
-					foreach (Form form in Application.OpenForms)
-						if (form.Modal)
-						{
-							seen = form.Text + ":";
-							// Mono's message box draws its text itself
-							FieldInfo message = form.GetType().GetField("msgbox_text", Any);
-							if (message != null) seen += " " + message.GetValue(form);
-							foreach (Control control in form.Controls)
-								if (control is Label) seen += " " + control.Text;
-							form.Close();
-							return;
-						}
-				};
-				timer.Start();
-				Call(handler);
-			}
-			return seen;
+			return ModalDialog(delegate { Call(handler); });
 		}
 
 		private static readonly string HelpFolder = Path.Combine(Paths.Root, "tests", "results", "gui-help");

@@ -116,6 +116,73 @@ namespace NetSim.Tests
 
 			Exception missing = Assert.Throws<DataProcessingException>(delegate { new ProjectData().Load(file + ".missing"); });
 			Assert.Contains("was not found", missing.Message);
+
+			// saved at 200% with the panel scrolled, the project opens at 100% with the places halved
+			main.Show();
+			Project.AddBasicItem((PredefinedNode)General.PredefinedNodes[0], new Point(900, 600));
+			ComboBox zoom = Field<ComboBox>(main, "zoomComboBox");
+			zoom.Text = "200%";
+			Call(main, "zoomComboBox_Validating", zoom, new CancelEventArgs());
+			node = (DisplayElement)Project.GetObjectList(BasicObjectKind.Node)[0];
+			Point zoomed = node.Location;
+			Field<Panel>(main, "mainPanel").AutoScrollPosition = new Point(200, 150);
+			Assert.NotEqual(zoomed, node.Location);
+			Call(main, "fileSaveMenuItem_Click", null, EventArgs.Empty);
+			Assert.True((bool)Call(main, "CloseCurrentProject"));
+			Call(main, "OpenProject", file);
+			Assert.Equal(new Point(zoomed.X / 2, zoomed.Y / 2), ((DisplayElement)Project.GetObjectList(BasicObjectKind.Node)[0]).Location);
+		}
+
+		[Fact]
+		public void NewProjectOverAnotherProjectsFolderLeavesIt()
+		{
+			Assert.True(StartMainForm());
+			string dir = Path.Combine(Paths.Run, "Projects", "test-Taken");
+			if (Directory.Exists(dir)) Directory.Delete(dir, true);
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "test-Taken.xml"), "<NetSim><Network/></NetSim>");
+			SaveFileDialog dialog = new SaveFileDialog();
+			dialog.FileName = dir;
+			string error = ModalDialog(delegate { Call(main, "newProjectFileDialog_FileOk", dialog, new CancelEventArgs()); });
+			Assert.StartsWith("Cannot create new project: Error creating the project: ", error);
+			Assert.Equal("<NetSim><Network/></NetSim>", File.ReadAllText(Path.Combine(dir, "test-Taken.xml")));
+			Assert.Null(Project);
+		}
+
+		[Fact]
+		public void ProjectInAFolderWithASpaceKeepsNamesAndOpensConfigInTheEditor()
+		{
+			Assert.True(StartMainForm());
+			string dir = Path.Combine(Paths.Scratch("gui-space"), "My network");
+			Directory.CreateDirectory(dir);
+			string file = Path.Combine(dir, "net.xml");
+			File.WriteAllText(Path.Combine(dir, "wire.xml"), "<SimpleLink/>");
+			File.WriteAllText(file, "<NetSim><Network><Links><Link name=\"Wire\" class=\"NetSim.Core.SimpleLink\" config=\"wire.xml\"/></Links>" +
+				"<Nodes><Node name=\"R&amp;D &quot;lab&quot; &lt;1&gt;\" class=\"NetSim.Core.Node\"/></Nodes></Network></NetSim>");
+
+			// a name the GUI data does not know yet is added to it, and read back after a save
+			ProjectData project = new ProjectData();
+			project.Load(file);
+			DisplayElement node = (DisplayElement)project.GetObjectList(BasicObjectKind.Node)[0];
+			Assert.Equal("R&D \"lab\" <1>", node.Name);
+			node.MoveXY(50, 60);
+			Point moved = node.Location;
+			project.Save();
+			Call(main, "OpenProject", file);
+			node = (DisplayElement)Project.GetObjectList(BasicObjectKind.Node)[0];
+			Assert.Equal("R&D \"lab\" <1>", node.Name);
+			Assert.Equal(moved, node.Location);
+
+			// Edit configuration file gives the editor the whole path
+			string editor = Path.Combine(Path.GetDirectoryName(dir), "editor.sh");
+			File.WriteAllText(editor, "#!/bin/sh\ncp \"$1\" \"$0.opened\"\n");
+			System.Diagnostics.Process.Start("chmod", "+x \"" + editor + "\"").WaitForExit();
+			typeof(GeneralData).GetField("externalEditor", Any).SetValue(General, editor);
+			DisplayElement.LastSelected = (DisplayElement)Project.GetObjectList(BasicObjectKind.Link)[0];
+			Call(main, "editConfigFileMenuItem_Click", null, EventArgs.Empty);
+			for (int i = 0; i < 100 && !File.Exists(editor + ".opened"); i++)
+				System.Threading.Thread.Sleep(100);
+			Assert.Equal("<SimpleLink/>", File.ReadAllText(editor + ".opened"));
 		}
 
 		[Fact]
@@ -209,6 +276,37 @@ namespace NetSim.Tests
 		{
 			Environment.CurrentDirectory = savedDirectory;
 			if (main != null) main.Dispose();
+		}
+
+		/// <summary>
+		/// Runs the call and returns what the modal dialog it opens says (its caption and texts),
+		/// closing it; null when it opens none.
+		/// </summary>
+		protected static string ModalDialog(Action call)
+		{
+			string seen = null;
+			using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+			{
+				timer.Interval = 100;
+				timer.Tick += delegate
+				{
+					foreach (Form form in Application.OpenForms)
+						if (form.Modal)
+						{
+							seen = form.Text + ":";
+							// Mono's message box draws its text itself
+							FieldInfo message = form.GetType().GetField("msgbox_text", Any);
+							if (message != null) seen += " " + message.GetValue(form);
+							foreach (Control control in form.Controls)
+								if (control is Label) seen += " " + control.Text;
+							form.Close();
+							return;
+						}
+				};
+				timer.Start();
+				call();
+			}
+			return seen;
 		}
 
 		/// <summary>Starts the main form as Main does, in run/ where GuiConfig.xml is.</summary>
