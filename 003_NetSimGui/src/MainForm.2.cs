@@ -1071,7 +1071,9 @@ namespace NetSim.Gui {
           }
           // Only the areas under this node's link lines are repainted while dragging, instead of
           // the whole panel. Winding fill joins overlapping rectangles into one region.
-          Instance.mainPanel.Invalidate(new Region(gPath), false);
+          Region region = new Region(gPath);
+          Instance.mainPanel.Invalidate(region, false);
+          region.Dispose();
           gPath.Dispose();
         }
         else Instance.mainPanel.Invalidate(false);
@@ -1221,10 +1223,12 @@ namespace NetSim.Gui {
         projectData.RepaintEvent += new ProjectData.RepaintDelegate(RepaintElement);
         projectData.Load(configFile);
         // Controls are enabled only after a successful load. On an exception they stay disabled,
-        // although projectData is already assigned.
+        // and the half-loaded project is dropped.
         SetFocusProjectControls(true);
         zoomComboBox.Text = projectData.Zoom.ToString() + "%";
       } catch (Exception exc) {
+        projectData = null;
+        mainPanel.Controls.Clear();
         MessageBox.Show(this, "Error loading project: " + exc.Message, "Cannot load project", MessageBoxButtons.OK, MessageBoxIcon.Error);
       }
     }
@@ -1259,6 +1263,8 @@ namespace NetSim.Gui {
         e.Cancel = true;
         return;
       }
+      // a folder that is there already, maybe with another project, is not removed on a failure
+      bool existed = System.IO.Directory.Exists(dialog.FileName);
       try {
         /////////////////////////////////////////////////////////////////
         // create the directory
@@ -1281,7 +1287,7 @@ namespace NetSim.Gui {
       } catch (Exception exc) {
         MessageBox.Show(this, String.Format("Error creating the project: {0}", exc.Message), "Cannot create new project", MessageBoxButtons.OK, MessageBoxIcon.Error);
         // cleanup
-        try { System.IO.Directory.Delete(dialog.FileName, true); }
+        try { if (!existed) System.IO.Directory.Delete(dialog.FileName, true); }
         catch {}
       }
     }
@@ -1490,6 +1496,7 @@ namespace NetSim.Gui {
       SizeF sf = e.Graphics.MeasureString(de.Name, f);
       e.Graphics.FillRectangle(Brushes.DarkBlue, e.Bounds);
       if (de != null) e.Graphics.DrawString(de.Name, f, Brushes.White, e.Bounds.X + 5, e.Bounds.Y);
+      f.Dispose();
     }
 
     private void captionMenuItem_MeasureItem(object sender, MeasureItemEventArgs e) {
@@ -1639,8 +1646,13 @@ namespace NetSim.Gui {
 
     private void bottomTabControlHideCheck(object state) {
       // This runs on a thread-pool thread, queued on MouseLeave. The delay gives the pointer time
-      // to move onto a child control of the bottom panel before deciding to collapse it.
-      Thread.Sleep(500); //wait
+      // to move onto a child control of the bottom panel before deciding to collapse it; the
+      // check then runs on the window's thread, which owns the controls it reads and resizes.
+      if (InvokeRequired) {
+        Thread.Sleep(500); //wait
+        BeginInvoke(new WaitCallback(this.bottomTabControlHideCheck), new object[] {state});
+        return;
+      }
       int frame = 7;
       Point pos = Control.MousePosition;
       Point pointScreen = this.bottomTabControl.Parent.PointToScreen(this.bottomTabControl.Location);
@@ -1770,7 +1782,7 @@ namespace NetSim.Gui {
             // end with a path separator.
             String file = key.GetValue("InstallDir").ToString() + "License.txt";
             if (!File.Exists(file)) error = false;
-            else Process.Start(Instance.generalData.ExternalEditor, file);
+            else Process.Start(Instance.generalData.ExternalEditor, String.Format("\"{0}\"", file));
           }
         }
       }

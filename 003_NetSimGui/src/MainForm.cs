@@ -56,10 +56,11 @@ namespace NetSim.Gui
 		public void Save()
 		{
 			// x
-			XmlData.GetXmlAttribute( XmlGuiNode, "x", true ).InnerText = ( (Left*100) / owner.Zoom ).ToString();
+			// in the panel's scrolled area, so that the place does not depend on the scroll
+			XmlData.GetXmlAttribute( XmlGuiNode, "x", true ).InnerText = ( ((Left - MainForm.Instance.mainPanel.AutoScrollPosition.X)*100) / owner.Zoom ).ToString();
 
 			// y
-			XmlData.GetXmlAttribute( XmlGuiNode, "y", true ).InnerText = ( (Top*100) / owner.Zoom).ToString();
+			XmlData.GetXmlAttribute( XmlGuiNode, "y", true ).InnerText = ( ((Top - MainForm.Instance.mainPanel.AutoScrollPosition.Y)*100) / owner.Zoom).ToString();
 
 			// color
 			XmlData.GetXmlAttribute( XmlGuiNode, "color", true ).InnerText = Color.ToArgb().ToString( "x" );
@@ -405,7 +406,8 @@ namespace NetSim.Gui
 			if( attr == null ) throw new DataProcessingException( "No configuration file is associated with this item." );
 			string fileName = Path.Combine( Path.GetDirectoryName( MainForm.Instance.projectData.FileName ), attr.InnerText );
 			if( !File.Exists( fileName ) ) throw new DataProcessingException( string.Format( "File '{0}' doesn't exist.", fileName ) );
-			Process.Start( MainForm.Instance.generalData.ExternalEditor, fileName );
+			// quoted, so that a path with spaces reaches the editor as one argument
+			Process.Start( MainForm.Instance.generalData.ExternalEditor, string.Format( "\"{0}\"", fileName ) );
 		}
 
 		// When Node or Link is renamed or moved we must change paths in all config files
@@ -679,7 +681,8 @@ namespace NetSim.Gui
 			if( attr == null ) throw new DataProcessingException( "No configuration file is associated with this item." );
 			string fileName = Path.Combine( Path.GetDirectoryName( MainForm.Instance.projectData.FileName ), attr.InnerText );
 			if( !File.Exists( fileName ) ) throw new DataProcessingException( string.Format( "File '{0}' doesn't exist.", fileName ) );
-			Process.Start( MainForm.Instance.generalData.ExternalEditor, fileName );
+			// quoted, so that a path with spaces reaches the editor as one argument
+			Process.Start( MainForm.Instance.generalData.ExternalEditor, string.Format( "\"{0}\"", fileName ) );
 		}
 
 		#endregion	// Associated file management
