@@ -58,5 +58,16 @@ namespace NetSim.Tests
 			Assert.Contains("Wrong command.", output);
 			Assert.Contains("Shutting down simulator... Done.", output);
 		}
+
+		[Fact]
+		public void NetworkWithoutNodesStartsPausesAndStops()
+		{
+			string file = Path.Combine(Paths.Scratch("nonodes"), "net.xml");
+			File.WriteAllText(file, "<NetSim><Network><Links><Link name=\"Wire\" class=\"NetSim.Core.SimpleLink\"/></Links><Nodes/></Network></NetSim>");
+			string output = ConsoleProgram.Run("\"" + file + "\"", "pause\nresume\nexit\n");
+			Assert.Contains("Starting simulator... Done.", output);
+			Assert.Contains("Shutting down simulator... Done.", output);
+			Assert.DoesNotContain("Error occured", output);
+		}
 	}
 }

@@ -649,7 +649,8 @@ namespace NetSim.Core
 			if (UseRemoteControl)
 				StartRemoteControl();
 			
-			startDelegate();
+			if (startDelegate != null)
+				startDelegate();
 
 			running = true;
 		}
@@ -660,7 +661,8 @@ namespace NetSim.Core
 			Resume();
 			running = false;
             
-			stopDelegate();
+			if (stopDelegate != null)
+				stopDelegate();
 
 	        if (UseRemoteControl)
 				StopRemoteControl();
@@ -682,7 +684,8 @@ namespace NetSim.Core
 
 			ManagedThreadPool.Pause();
 
-			suspendDelegate();
+			if (suspendDelegate != null)
+				suspendDelegate();
 		}
 
 		public void Resume()
@@ -690,7 +693,8 @@ namespace NetSim.Core
 			if (running)
 				return;
 			
-			resumeDelegate();
+			if (resumeDelegate != null)
+				resumeDelegate();
 
 			ManagedThreadPool.Resume();
 
