@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using NetSim.Core;
 using Xunit;
@@ -36,6 +37,42 @@ namespace NetSim.Tests
 			Thread.Sleep(100);
 			ManagedThreadPool.QueueUserWorkItem(delegate { early.Set(); }, null, 1000000L);  // 0.1 s
 			Assert.True(early.WaitOne(2000), "the earlier job did not run at its time");
+		}
+
+		[Fact]
+		public void EventLogGivesEachEntryToOneReader()
+		{
+			// Two readers take entries while they are logged, as the console and a remote client do.
+			EventLog log = new EventLog();
+			int taken = 0;
+			bool done = false;
+			Exception failure = null;
+			ThreadStart read = delegate()
+			{
+				try
+				{
+					Event e;
+					while (!Volatile.Read(ref done))
+						if (log.GetLogEntry(out e, true))
+							Interlocked.Increment(ref taken);
+				}
+				catch (Exception x) { failure = x; }
+			};
+			Thread first = new Thread(read), second = new Thread(read);
+			first.Start();
+			second.Start();
+			// Each entry is logged once the one before it was taken, so both readers find it the only one.
+			for (int i = 1; i <= 20000 && failure == null; i++)
+			{
+				log.Notice("entry");
+				while (Volatile.Read(ref taken) < i && failure == null)
+					Thread.Yield();
+			}
+			Volatile.Write(ref done, true);
+			first.Join();
+			second.Join();
+			Assert.Null(failure);
+			Assert.Equal(20000, taken);
 		}
 	}
 }

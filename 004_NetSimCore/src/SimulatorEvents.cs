@@ -71,8 +71,9 @@ namespace NetSim.Core
 			events.Add(new Event(Event.EventType.Warning, message, exception));
 			// Handlers run on the logging thread and receive only the type. The entry itself is
 			// read through GetLogEntry.
-			if (h != null)
-				h(Event.EventType.Warning);
+			NewEntryDelegate handler = h;
+			if (handler != null)
+				handler(Event.EventType.Warning);
 		}
 	
 	
@@ -84,8 +85,9 @@ namespace NetSim.Core
 		public void Error(string message, Exception exception)
 		{
 			events.Add(new Event(Event.EventType.Error, message, exception));
-			if (h != null)
-				h(Event.EventType.Error);
+			NewEntryDelegate handler = h;
+			if (handler != null)
+				handler(Event.EventType.Error);
 		}
 	
 		public void Notice(string message)
@@ -96,8 +98,9 @@ namespace NetSim.Core
 		public void Notice(string message, Exception exception)
 		{
 			events.Add(new Event(Event.EventType.Notice, message, exception));
-			if (h != null)
-				h(Event.EventType.Notice);
+			NewEntryDelegate handler = h;
+			if (handler != null)
+				handler(Event.EventType.Notice);
 		}
 
 
@@ -111,13 +114,13 @@ namespace NetSim.Core
 		public bool GetLogEntry(out Event e, bool remove)
 		{
 			e = null;
-			if (events.Count == 0)
-				return false;
 
-			// Reading and removing happen under one lock, so two readers do not take the same
-			// entry.
+			// Checking, reading and removing happen under one lock, so two readers do not take the
+			// same entry.
 			lock (events.SyncRoot)
 			{
+				if (events.Count == 0)
+					return false;
 				e = (Event) events[0];
 				if (remove) events.RemoveAt(0);
 			}
