@@ -40,6 +40,35 @@ namespace NetSim.Tests
 		}
 
 		[Fact]
+		public void SynchronizedDoubleHashtableKeepsKeysAndValuesInStep()
+		{
+			// One thread adds a pair while another removes it by its key: the tables must agree.
+			DoubleHashtable table = DoubleHashtable.Synchronized(new DoubleHashtable());
+			bool done = false;
+			Exception failure = null;
+			Thread remover = new Thread(delegate()
+			{
+				try
+				{
+					while (!Volatile.Read(ref done))
+						table.RemoveByKey(1);
+				}
+				catch (Exception e) { failure = e; }
+			});
+			remover.Start();
+			for (int i = 0; i < 200000; i++)
+			{
+				try { table.Add(1, "one"); }
+				catch (ArgumentException) { }
+			}
+			Volatile.Write(ref done, true);
+			remover.Join();
+			Assert.Null(failure);
+			table.RemoveByKey(1);
+			Assert.Null(table.GetKey("one"));
+		}
+
+		[Fact]
 		public void EventLogGivesEachEntryToOneReader()
 		{
 			// Two readers take entries while they are logged, as the console and a remote client do.

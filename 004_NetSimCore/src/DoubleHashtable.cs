@@ -76,7 +76,8 @@ namespace NetSim.Core
 		/// </summary>
 		public void Add(object key, object value)
 		{
-			// Only Add takes syncRoot. GetValue, GetKey and the Remove methods run without it.
+			// Add takes syncRoot in a synchronized wrapper, the Remove methods always. GetValue and
+			// GetKey run without it.
 			if (isSynchronized == true)
 			{
 				lock (syncRoot)
@@ -131,13 +132,16 @@ namespace NetSim.Core
 			{
 				throw new ArgumentNullException("key");
 			}
-			// A missing key gives null here, so removing an absent key changes nothing.
-			object value = keysToValues[key];
-			if (value != null) // hashtable can contain null values
+			lock (syncRoot)
 			{
-				valuesToKeys.Remove(value);
+				// A missing key gives null here, so removing an absent key changes nothing.
+				object value = keysToValues[key];
+				if (value != null) // hashtable can contain null values
+				{
+					valuesToKeys.Remove(value);
+				}
+				keysToValues.Remove(key);
 			}
-			keysToValues.Remove(key);
 		}
 
 		public void RemoveByValue(object value)
@@ -146,12 +150,15 @@ namespace NetSim.Core
 			{
 				throw new ArgumentNullException("value");
 			}
-			object key = valuesToKeys[value];
-			if (key != null) // hashtable can contain null values
+			lock (syncRoot)
 			{
-				keysToValues.Remove(key);
+				object key = valuesToKeys[value];
+				if (key != null) // hashtable can contain null values
+				{
+					keysToValues.Remove(key);
+				}
+				valuesToKeys.Remove(value);
 			}
-			valuesToKeys.Remove(value);
 		}
 	}
 }
