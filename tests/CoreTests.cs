@@ -103,5 +103,17 @@ namespace NetSim.Tests
 			Assert.Null(failure);
 			Assert.Equal(20000, taken);
 		}
+
+		[Fact]
+		public void ReorderCountsQueuedBytesFromTheExpectedNumber()
+		{
+			PacketReorder reorder = new PacketReorder();
+			byte[] data;
+			bool last;
+			reorder.Add(100, new byte[] { 1 }, 100, true, false, out data, out last);
+			Assert.Equal(1, reorder.Available(100));
+			reorder.Add(101, new byte[] { 2, 3, 4 }, 100, true, false, out data, out last);
+			Assert.Equal(4, reorder.Available(100));
+		}
 	}
 }

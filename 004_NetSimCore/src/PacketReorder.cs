@@ -141,27 +141,26 @@ namespace NetSim.Core
     [MethodImplAttribute(MethodImplOptions.Synchronized)]
     public int Available(uint startSeqNum)
     {
-      // Starts one past startSeqNum, so a packet beginning exactly at startSeqNum passes the
-      // strict "before" test. The final "- 1" offsets that extra step.
-      uint lastSeqNum = SeqNumIncrement(startSeqNum, 1);
+      // The run starts at startSeqNum; a packet beginning at or before the reached point extends it.
+      uint lastSeqNum = startSeqNum;
 
       // Go through all the queuedPackets
       for (int i = 0; i < queuedPackets.Count; ++i)
       {
-        // Only packets that start before the reached point and reach beyond it extend the run. The
-        // scan follows list order, so it does not wrap around.
+        // Only packets that start at or before the reached point and reach beyond it extend the
+        // run. The scan follows list order, so it does not wrap around.
         uint currentSeqNum = (uint)queuedPackets.GetKey(i);
         byte[] currentByte = (byte[])queuedPackets.GetByIndex(i);
 
         uint lastAndNewSeqNum = SeqNumIncrement(currentSeqNum, (uint)(currentByte.Length));
 
         // Increase the largest seqNum as long as there is no missing sequence.
-        if (SeqNumCompare(currentSeqNum, lastSeqNum) < 0 &&
+        if (SeqNumCompare(currentSeqNum, lastSeqNum) <= 0 &&
           SeqNumCompare(lastSeqNum, lastAndNewSeqNum) < 0	)
           lastSeqNum = lastAndNewSeqNum;
       }
 
-      return SeqNumDifference(startSeqNum, lastSeqNum) - 1;
+      return SeqNumDifference(startSeqNum, lastSeqNum);
     }
 
     /// <summary>
