@@ -1,4 +1,5 @@
 using System.IO;
+using NetSim.Core;
 using Xunit;
 
 namespace NetSim.Tests
@@ -31,6 +32,24 @@ namespace NetSim.Tests
 
 			File.WriteAllText(file, "<NetSim><Network><Links/><Nodes><Node name=\"A\" class=\"No.Such\"/></Nodes></Network></NetSim>");
 			Assert.Contains("Type No.Such cannot be found in any extension assembly.", ConsoleProgram.Run("-pt:simple \"" + file + "\"", "\n"));
+		}
+
+		[Fact]
+		public void ConfigurationFilesAreOnlyRead()
+		{
+			Isolated.Run(ConfigureFromFileOpenForReading);
+		}
+
+		private static void ConfigureFromFileOpenForReading()
+		{
+			// A link's file held open by a reader that lets others only read it is configured from.
+			string dir = Paths.Scratch("readonlyconfig");
+			File.WriteAllText(Path.Combine(dir, "wire.xml"), "<Link/>");
+			File.WriteAllText(Path.Combine(dir, "net.xml"), "<NetSim><Network><Links>" +
+				"<Link name=\"Wire\" class=\"NetSim.Core.SimpleLink\" config=\"wire.xml\"/></Links><Nodes/></Network></NetSim>");
+			using (new FileStream(Path.Combine(dir, "wire.xml"), FileMode.Open, FileAccess.Read, FileShare.Read))
+				Simulator.GetInstance().Configure(Path.Combine(dir, "net.xml"));
+			Assert.NotNull(Simulator.GetInstance().GetLink("Wire"));
 		}
 
 		[Fact]

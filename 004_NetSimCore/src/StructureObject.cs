@@ -36,7 +36,7 @@ namespace NetSim.Core
 				string fullPath;
 				fullPath = System.IO.Path.GetDirectoryName (Simulator.GetInstance ().MainConfigFile);
 				fullPath = System.IO.Path.Combine (fullPath, filePath);
-				str = new System.IO.FileStream (fullPath, System.IO.FileMode.Open);
+				str = new System.IO.FileStream (fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
 				XmlTextReader rdr = new XmlTextReader (str);
 				// With no resolver on either reader, external DTDs and entities named in the file
