@@ -28,16 +28,17 @@ namespace NetSim.Core
         public static uint GetThreadStartAddress(int pid, int tid)
         {
             string q = String.Format("SELECT * FROM Win32_Thread WHERE ProcessHandle = {0} AND Handle = {1}", pid, tid);
-            ManagementObjectSearcher s = new ManagementObjectSearcher(q);
-            ManagementObjectCollection c = s.Get();
+            using (ManagementObjectSearcher s = new ManagementObjectSearcher(q))
+            using (ManagementObjectCollection c = s.Get())
+            {
+                if (c.Count != 1)
+                    return 0;
 
-            if (c.Count != 1)
-                return 0;
+                foreach (ManagementObject o in c)
+                    return (uint)o.Properties["StartAddress"].Value;
 
-            foreach (ManagementObject o in c)
-                return (uint)o.Properties["StartAddress"].Value;
-
-            return 0; // won't reach this
+                return 0; // won't reach this
+            }
         }
 	}
 }

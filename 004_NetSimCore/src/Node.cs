@@ -190,6 +190,7 @@ namespace NetSim.Core
 				}
 				catch (ArgumentException e)
 				{
+					modules.RemoveAt(id);
 					throw new InitializationException(String.Format("Two modules have the same name '{0}'", m.Name), e);
 				}
 			}

@@ -60,7 +60,7 @@ namespace NetSim.Core
 			if (ob is PriorityQueueEntry)
 			{
 				PriorityQueueEntry pqeOb = (PriorityQueueEntry)ob;
-				return this.Key == pqeOb.Key;
+				return object.Equals(this.Key, pqeOb.Key);
 			}
 			else
 			{

@@ -186,6 +186,10 @@ namespace NetSim.Core
 			{
 				throw new InitializationException(String.Format("Main configuration file {0} does not conform to the XML schema", configPath), e);
 			}
+			finally
+			{
+				reader.Close();
+			}
 		}
 
 		private void LoadExtensions(XmlNodeList list)
@@ -398,7 +402,7 @@ namespace NetSim.Core
 					throw new InitializationException(String.Format("Type {0} in assembly {1} does not have default constructor", className, assembly.GetName()));
 
 				if (type != objectType && !type.IsSubclassOf(objectType) &&
-                    objectType.IsInterface && type.FindInterfaces(new TypeFilter(InterfaceFilter), objectType).Length == 0)
+                    (!objectType.IsInterface || type.FindInterfaces(new TypeFilter(InterfaceFilter), objectType).Length == 0))
 					throw new InitializationException(String.Format("Type {0} in assembly {1} should inherit from {2}", className, assembly.GetName(), objectType.FullName));
                 
 				instance = constructor.Invoke(null);
