@@ -1,4 +1,5 @@
 using System.IO;
+using NetSim.Core;
 using Xunit;
 
 namespace NetSim.Tests
@@ -34,6 +35,24 @@ namespace NetSim.Tests
 		}
 
 		[Fact]
+		public void ConfigurationFilesAreOnlyRead()
+		{
+			Isolated.Run(ConfigureFromFileOpenForReading);
+		}
+
+		private static void ConfigureFromFileOpenForReading()
+		{
+			// A link's file held open by a reader that lets others only read it is configured from.
+			string dir = Paths.Scratch("readonlyconfig");
+			File.WriteAllText(Path.Combine(dir, "wire.xml"), "<Link/>");
+			File.WriteAllText(Path.Combine(dir, "net.xml"), "<NetSim><Network><Links>" +
+				"<Link name=\"Wire\" class=\"NetSim.Core.SimpleLink\" config=\"wire.xml\"/></Links><Nodes/></Network></NetSim>");
+			using (new FileStream(Path.Combine(dir, "wire.xml"), FileMode.Open, FileAccess.Read, FileShare.Read))
+				Simulator.GetInstance().Configure(Path.Combine(dir, "net.xml"));
+			Assert.NotNull(Simulator.GetInstance().GetLink("Wire"));
+		}
+
+		[Fact]
 		public void SimplePromptStopsOnEnter()
 		{
 			string output = ConsoleProgram.Run("-pt:simple " + Simple, "\n");
@@ -57,6 +76,17 @@ namespace NetSim.Tests
 			Assert.Contains("node \"Gamma\" doesn't exist", output);
 			Assert.Contains("Wrong command.", output);
 			Assert.Contains("Shutting down simulator... Done.", output);
+		}
+
+		[Fact]
+		public void NetworkWithoutNodesStartsPausesAndStops()
+		{
+			string file = Path.Combine(Paths.Scratch("nonodes"), "net.xml");
+			File.WriteAllText(file, "<NetSim><Network><Links><Link name=\"Wire\" class=\"NetSim.Core.SimpleLink\"/></Links><Nodes/></Network></NetSim>");
+			string output = ConsoleProgram.Run("\"" + file + "\"", "pause\nresume\nexit\n");
+			Assert.Contains("Starting simulator... Done.", output);
+			Assert.Contains("Shutting down simulator... Done.", output);
+			Assert.DoesNotContain("Error occured", output);
 		}
 	}
 }

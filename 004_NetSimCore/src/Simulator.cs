@@ -186,6 +186,10 @@ namespace NetSim.Core
 			{
 				throw new InitializationException(String.Format("Main configuration file {0} does not conform to the XML schema", configPath), e);
 			}
+			finally
+			{
+				reader.Close();
+			}
 		}
 
 		private void LoadExtensions(XmlNodeList list)
@@ -398,7 +402,7 @@ namespace NetSim.Core
 					throw new InitializationException(String.Format("Type {0} in assembly {1} does not have default constructor", className, assembly.GetName()));
 
 				if (type != objectType && !type.IsSubclassOf(objectType) &&
-                    objectType.IsInterface && type.FindInterfaces(new TypeFilter(InterfaceFilter), objectType).Length == 0)
+                    (!objectType.IsInterface || type.FindInterfaces(new TypeFilter(InterfaceFilter), objectType).Length == 0))
 					throw new InitializationException(String.Format("Type {0} in assembly {1} should inherit from {2}", className, assembly.GetName(), objectType.FullName));
                 
 				instance = constructor.Invoke(null);
@@ -649,7 +653,8 @@ namespace NetSim.Core
 			if (UseRemoteControl)
 				StartRemoteControl();
 			
-			startDelegate();
+			if (startDelegate != null)
+				startDelegate();
 
 			running = true;
 		}
@@ -660,7 +665,8 @@ namespace NetSim.Core
 			Resume();
 			running = false;
             
-			stopDelegate();
+			if (stopDelegate != null)
+				stopDelegate();
 
 	        if (UseRemoteControl)
 				StopRemoteControl();
@@ -682,7 +688,8 @@ namespace NetSim.Core
 
 			ManagedThreadPool.Pause();
 
-			suspendDelegate();
+			if (suspendDelegate != null)
+				suspendDelegate();
 		}
 
 		public void Resume()
@@ -690,7 +697,8 @@ namespace NetSim.Core
 			if (running)
 				return;
 			
-			resumeDelegate();
+			if (resumeDelegate != null)
+				resumeDelegate();
 
 			ManagedThreadPool.Resume();
 
