@@ -384,12 +384,12 @@ namespace NetSim.Console {
             // Stage reached so far: 0 configuring, 1 starting, 2 running, 3 stopping, 4 done. The
             // catch block reads it to say where a failure happened; it must be advanced only after
             // each step succeeds.
-            int cs = 0;
+            int stage = 0;
             try {
                 System.Console.Write("Configuring simulator... ");
                 Simulator.GetInstance().Configure(configFile);
                 System.Console.WriteLine("Done.");
-                cs = 1;
+                stage = 1;
                 
                 // Remote options are applied after Configure and before Start, so the simulator
                 // starts with them already set.
@@ -403,21 +403,21 @@ namespace NetSim.Console {
                 System.Console.Write("Starting simulator... ");
                 Simulator.GetInstance().Start();
                 System.Console.WriteLine("Done.");
-                cs = 2;
+                stage = 2;
 
                 ControlRunningSimulator();
-                cs = 3;
+                stage = 3;
 
                 System.Console.Write("Shutting down simulator... ");
                 Simulator.GetInstance().Stop();
                 System.Console.WriteLine("Done.");
-                cs = 4;
+                stage = 4;
             }
             catch (Exception e) {
                 // A failure after stage 3, during Stop, still counts as stage 3. Stage 4 cannot be
                 // reached here, so when stays empty only when no case matches.
                 string when = string.Empty;
-                switch(cs) {
+                switch(stage) {
                 case 0:
                     when = "while configuring simulator";
                     break;
