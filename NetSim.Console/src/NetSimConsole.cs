@@ -29,8 +29,8 @@ namespace NetSim.Console {
         private static string configFile = null;
 
         private static void Logo() {
-            Version v = Assembly.GetAssembly(typeof(Simulator)).GetName().Version;
-            System.Console.WriteLine("Network Simulator {0}.{1} build {2}", v.Major, v.Minor, v.Build);
+            Version version = Assembly.GetAssembly(typeof(Simulator)).GetName().Version;
+            System.Console.WriteLine("Network Simulator {0}.{1} build {2}", version.Major, version.Minor, version.Build);
         }
         private static void Usage() {
             System.Console.WriteLine("Usage:");
@@ -272,13 +272,13 @@ namespace NetSim.Console {
             error = true;
             if (commands.Count != 1)
                 return;
-            IList l;
+            IList objects;
             switch((string)commands[0]) {
             case "nodes":
-                l = Simulator.GetInstance().Nodes;
+                objects = Simulator.GetInstance().Nodes;
                 break;
             case "links":
-                l = Simulator.GetInstance().Links;
+                objects = Simulator.GetInstance().Links;
                 break;
             case "events":
                 // Events report their own error flag, which is always false, so an empty log is
@@ -288,7 +288,7 @@ namespace NetSim.Console {
             default:
                 return;
             }
-            foreach (StructureObject so in l)
+            foreach (StructureObject so in objects)
                 System.Console.WriteLine("{0} [{1}]{2}", so.Name, so.Enabled ? "enabled" : "disabled", so.CanDisable ? "" : "*");
             error = false;
         }
