@@ -227,7 +227,7 @@ namespace NetSim.Console {
         /// </summary>
         private static IList LineToCommands(string line) {
             ArrayList ret = new ArrayList();
-            bool inCommand = false;
+            bool inQuotes = false;
             bool esc = false;
             StringBuilder cmd = new StringBuilder();
             foreach (char c in line) {
@@ -239,7 +239,7 @@ namespace NetSim.Console {
                 }
                 switch(c) {
                 case ' ': case '\t':
-                    if (inCommand)
+                    if (inQuotes)
                         cmd.Append(c);
                     else if (cmd.Length > 0) {
                         ret.Add(cmd.ToString());
@@ -250,7 +250,7 @@ namespace NetSim.Console {
                     if (esc)
                         cmd.Append(c);
                     else
-                        inCommand = !inCommand;
+                        inQuotes = !inQuotes;
                     break;
                 default:
                     cmd.Append(c);
