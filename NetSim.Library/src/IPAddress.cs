@@ -77,7 +77,7 @@ namespace NetSim.Library
 		{
 			get
 			{
-				return 0x0800;
+				return (int)Packet.NetworkLayerPacketType.IP;
 			}
 		}
 

@@ -89,7 +89,7 @@ namespace NetSim.Library
 		protected override int BytesCount() { return 4; }
 
 		public override PacketGroup Group { get { return PacketGroup.TransportLayer; } }
-		public override int Type { get { return 1; } }
+		public override int Type { get { return (int)TransportLayerPacketType.ICMP; } }
 	}
 
 	public class IcmpEchoPacket : IcmpPacket
@@ -113,7 +113,7 @@ namespace NetSim.Library
 			this.type			= (MessageType)data[offset];
 			this.code			= data[offset+1];
 			offset += 4;
-			Debug.Assert((byte)this.type == 0 || this.type == MessageType.EchoRequest);
+			Debug.Assert(this.type == MessageType.EchoReply || this.type == MessageType.EchoRequest);
 			this.identifier		= ByteArrayList.ToUInt16(data, offset);
 			offset += 2;
 			this.sequenceNumber = ByteArrayList.ToUInt16(data, offset);

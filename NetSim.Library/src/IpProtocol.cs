@@ -99,7 +99,7 @@ namespace NetSim.Library
 			int higherLayerPacketDataLen = this.totalLength - (4 * this.headerLen);
 			if(higherLayerPacketDataLen <= (len - (offset - startOffset)))
 			{
-				if(((byte)flags & 1) == 0 && fragmentOffset == 0)
+				if((flags & Flags.MoreFragments) == 0 && fragmentOffset == 0)
 					this.HigherLayerPacket = Simulator.GetInstance().CreatePacket(PacketGroup.TransportLayer, protocol, data, offset, higherLayerPacketDataLen);
 				if(this.HigherLayerPacket == null)
 					this.HigherLayerPacket = UnknownPacket.CreatePacket(data, offset, higherLayerPacketDataLen);

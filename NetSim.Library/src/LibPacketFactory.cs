@@ -22,10 +22,10 @@ namespace NetSim.Library
 				// affecting the factory.
 				return new NetSim.Core.PacketFactory.SupportedPacket[]
 				{
-					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.NetworkLayer, 0x0800),
+					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.NetworkLayer, (int)Packet.NetworkLayerPacketType.IP),
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.TransportLayer, (int)System.Net.Sockets.ProtocolType.Tcp),
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.TransportLayer, (int)System.Net.Sockets.ProtocolType.Udp),
-					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.NetworkLayer, 0x0806),
+					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.NetworkLayer, (int)Packet.NetworkLayerPacketType.ARP),
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.NetworkLayer, IPv6Packet.EtherType),
 					new NetSim.Core.PacketFactory.SupportedPacket(PacketGroup.TransportLayer, (int)System.Net.Sockets.ProtocolType.Icmp),
 				};
@@ -41,10 +41,10 @@ namespace NetSim.Library
 					{
 						// Network-layer identifications are EtherType values: 0x0800 is IPv4,
 						// 0x86DD IPv6 (IPPacket tells them by the version) and 0x0806 is ARP.
-						case 0x0800:
+						case (int)Packet.NetworkLayerPacketType.IP:
 						case IPv6Packet.EtherType:
 							return IPPacket.CreatePacket(data, offset, len);
-						case 0x0806: 
+						case (int)Packet.NetworkLayerPacketType.ARP: 
 							return ArpPacket.CreatePacket(data, offset, len);
 					}
 					// An unknown identification breaks out to the exception below instead of

@@ -164,7 +164,7 @@ namespace NetSim.Library.Modules
 			// The rebuilt header has no options (20 bytes), and its fields come from the offset-0
 			// fragment.
 			IPv4Packet packet = new IPv4Packet(	5, fragment.ServiceType, (ushort)(20 + originalDataLength), 
-												fragment.Identification, (IPv4Packet.Flags)0x00, 0, 
+												fragment.Identification, IPv4Packet.Flags.None, 0, 
 												fragment.TimeToLive, fragment.Protocol, 
 												fragment.SourceIPv4, fragment.DestinationIPv4);
 			// The joined bytes are parsed by the protocol number into a real transport packet.
