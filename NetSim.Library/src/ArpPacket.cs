@@ -49,8 +49,7 @@ namespace NetSim.Library
 		{
 			if(p.Op != ArpPacket.Operation.ArpRequest)
 				throw new ArgumentException("ArpPacket with operation set to request expected.");
-			ArpPacket	response = CreatePacket(p.HardwareTypeField, p.ProtocolTypeField, p.HardwareAddressLen, p.ProtocolAddressLen, Operation.ArpResponse, hwAddress.GetAddressBytes(), p.TargetProtocolAddress, p.SenderHardwareAddress, p.SenderProtocolAddress);
-			return response;
+			return CreatePacket(p.HardwareTypeField, p.ProtocolTypeField, p.HardwareAddressLen, p.ProtocolAddressLen, Operation.ArpResponse, hwAddress.GetAddressBytes(), p.TargetProtocolAddress, p.SenderHardwareAddress, p.SenderProtocolAddress);
 		}
 
 		public static ArpPacket CreatePacket(HardwareType hwType, NetworkLayerPacketType protoType, byte hwAddrLen, byte protoAddrLen, Operation operation, byte[] senderHwAddr, byte[] senderProtoAddr, byte[] targetHwAddr, byte[] targetProtoAddr)

@@ -66,8 +66,7 @@ namespace NetSim.Library
 		{
 			get
 			{	// IP packet group
-				// The double semicolon is an empty statement and has no effect.
-				return Packet.PacketGroup.NetworkLayer;;
+				return Packet.PacketGroup.NetworkLayer;
 			}
 		}
 		/// <summary>

@@ -160,7 +160,7 @@ namespace NetSim.Library
 				payload = ((DataPacket)request.HigherLayerPacket).Data;
 			else
 				payload = new byte[0];
-			return new IcmpEchoPacket(MessageType.EchoReply, (byte)0, request.identifier, request.sequenceNumber, payload);
+			return new IcmpEchoPacket(MessageType.EchoReply, 0, request.identifier, request.sequenceNumber, payload);
 		}
 	}
 
@@ -206,8 +206,7 @@ namespace NetSim.Library
 			ByteArrayList buf = new ByteArrayList(packet.GetBytesCount());
 			packet.AppendBytes(buf);
 			int len = Math.Min(packet.HeaderLengthBytes + 8, buf.Count);
-			DataPacket data = DataPacket.CreatePacket(buf.Bytes, 0, len);
-			this.HigherLayerPacket = data;
+			this.HigherLayerPacket = DataPacket.CreatePacket(buf.Bytes, 0, len);
 		}
 
 		protected IcmpUnreacheablePacket(byte[] data, int offset, int len) : base()
@@ -269,8 +268,7 @@ namespace NetSim.Library
 			ByteArrayList buf = new ByteArrayList(packet.GetBytesCount());
 			packet.AppendBytes(buf);
 			int len = Math.Min(packet.HeaderLengthBytes + 8, buf.Count);
-			DataPacket data = DataPacket.CreatePacket(buf.Bytes, 0, len);
-			this.HigherLayerPacket = data;
+			this.HigherLayerPacket = DataPacket.CreatePacket(buf.Bytes, 0, len);
 		}
 
 		protected IcmpTimeExceededPacket(byte[] data, int offset, int len) : base()

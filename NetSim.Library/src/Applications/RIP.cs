@@ -186,7 +186,7 @@ namespace NetSim.Library.Applications
 				{
 					// add new entry
 					RoutingTable.Entry newEntry = new RoutingTable.Entry(network, mask, nextHop, null);
-					newEntry.PrivateData = new TableEntryData(metric+1, (ushort)routeTag, 
+					newEntry.PrivateData = new TableEntryData(metric+1, routeTag, 
 						Simulator.Timer.GetTimeAfterDelay(RouteEntryRemovalTimeout*10000L));
 					rt.Add(newEntry);
 				}
@@ -209,7 +209,7 @@ namespace NetSim.Library.Applications
 						{
 							existingEntry.Gateway = nextHop;
 							teData.Distance = metric+1;
-							teData.RouteTag = (ushort)routeTag;
+							teData.RouteTag = routeTag;
 							teData.Expires = Simulator.Timer.GetTimeAfterDelay(RouteEntryRemovalTimeout*10000L);						
 						}
 						else

@@ -77,7 +77,7 @@ namespace NetSim.Library.Applications
 				pageFound = false;
 			else
 			{
-				string r = firstLine.ToString().Substring(0, endOfFirstLine);
+				string r = firstLine.Substring(0, endOfFirstLine);
 				int endOfPath = r.IndexOf(" HTTP/1.1");
 				if ((endOfPath < 4) || (r.Substring(0, 4) != "GET "))
 					pageFound = false;

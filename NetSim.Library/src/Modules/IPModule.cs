@@ -178,8 +178,7 @@ namespace NetSim.Library.Modules
 				// later datagram reusing the ID starts fresh.
 				if(fragments.Add(ipv4Packet))
 				{	// we made the packet - replace contents of pInfo
-					IPv4Packet combinedPacket = fragments.GetCombinedPacket();
-					pInfo.Packet = combinedPacket;
+					pInfo.Packet = fragments.GetCombinedPacket();
 					this.fragments.Remove(ipv4Packet.Identification);					// forget fragments
 				}
 				else pInfo = null;														// don't want to go...

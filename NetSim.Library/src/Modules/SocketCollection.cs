@@ -50,10 +50,6 @@ namespace NetSim.Library.Modules
 						if (remoteIPFit)
 							if (remotePort == 0 || remotePortMatch)
 								retSocket = socket;
-
-				// Kept so every socket is visited; an exact match later in the table still
-				// overrides a wildcard fit found earlier.
-				continue;
 			}
 
 			return retSocket;
