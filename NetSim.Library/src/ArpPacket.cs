@@ -45,11 +45,11 @@ namespace NetSim.Library
 			return new ArpPacket(data, offset, len);
 		}
 
-		public static ArpPacket SwitchToArpResponse(ArpPacket p, NetworkAddress hwAddress)
+		public static ArpPacket SwitchToArpResponse(ArpPacket request, NetworkAddress hwAddress)
 		{
-			if(p.Op != ArpPacket.Operation.ArpRequest)
+			if(request.Op != ArpPacket.Operation.ArpRequest)
 				throw new ArgumentException("ArpPacket with operation set to request expected.");
-			return CreatePacket(p.HardwareTypeField, p.ProtocolTypeField, p.HardwareAddressLen, p.ProtocolAddressLen, Operation.ArpResponse, hwAddress.GetAddressBytes(), p.TargetProtocolAddress, p.SenderHardwareAddress, p.SenderProtocolAddress);
+			return CreatePacket(request.HardwareTypeField, request.ProtocolTypeField, request.HardwareAddressLen, request.ProtocolAddressLen, Operation.ArpResponse, hwAddress.GetAddressBytes(), request.TargetProtocolAddress, request.SenderHardwareAddress, request.SenderProtocolAddress);
 		}
 
 		public static ArpPacket CreatePacket(HardwareType hwType, NetworkLayerPacketType protoType, byte hwAddrLen, byte protoAddrLen, Operation operation, byte[] senderHwAddr, byte[] senderProtoAddr, byte[] targetHwAddr, byte[] targetProtoAddr)

@@ -109,8 +109,8 @@ namespace NetSim.Library
 				byte maskBit = 1 << 7;		//  consider the bits most-significant first
 				for(int j = 0; j < 8; j++)
 				{
-                    byte bitsEqu = (byte)((addrBytes[i] & maskBit) ^ (networkBytes[i] & maskBit));
-					if ((maskBytes[i] & maskBit) != 0 && bitsEqu != 0) // we found a bit, where addrBytes addr is outside the network
+                    byte differingBits = (byte)((addrBytes[i] & maskBit) ^ (networkBytes[i] & maskBit));
+					if ((maskBytes[i] & maskBit) != 0 && differingBits != 0) // we found a bit, where addrBytes addr is outside the network
 					    return false;
 					maskBit >>= 1;
 				}
@@ -279,10 +279,10 @@ namespace NetSim.Library
 		/// <returns>There bytes are the same for both.</returns>
 		public override bool Equals(Object obj)
 		{
-			IPv4Address addr2 = obj as IPv4Address;
-			if (addr2 == null)
+			IPv4Address other = obj as IPv4Address;
+			if (other == null)
 				return false;
-			return ipAddress.Equals(addr2.ipAddress);
+			return ipAddress.Equals(other.ipAddress);
 		}
 
 		/// <summary>
@@ -330,11 +330,11 @@ namespace NetSim.Library
 
 			// Compare bytes one by one and return the result
 			Byte[] bytes = ipAddress.GetAddressBytes();
-			Byte[] bytes2 = addr.ipAddress.GetAddressBytes();
+			Byte[] otherBytes = addr.ipAddress.GetAddressBytes();
 			Int32 diff = 0;
 			for (int i = 0; i < this.Length; i++)
 			{
-				diff = bytes[i] - bytes2[i];
+				diff = bytes[i] - otherBytes[i];
 				if (diff != 0)
 					break;
 			}
@@ -436,10 +436,10 @@ namespace NetSim.Library
 		/// <returns>There bytes are the same for both.</returns>
 		public override bool Equals(Object obj)
 		{
-			IPv6Address addr2 = obj as IPv6Address;
-			if (addr2 == null)
+			IPv6Address other = obj as IPv6Address;
+			if (other == null)
 				return false;
-			return ipAddress.Equals(addr2.ipAddress);
+			return ipAddress.Equals(other.ipAddress);
 		}
 
 		/// <summary>
@@ -485,13 +485,13 @@ namespace NetSim.Library
 
 			// Compare bytes one by one and return the result
 			Byte[] bytes = ipAddress.GetAddressBytes();
-			Byte[] bytes2 = addr.ipAddress.GetAddressBytes();
+			Byte[] otherBytes = addr.ipAddress.GetAddressBytes();
 			Int32 diff = 0;
 			for (int i = 0; i < this.Length; i++)
 			{
 				// As in IPv4, returns the raw difference of the first unequal bytes, scanning most
 				// significant first.
-				diff = bytes[i] - bytes2[i];
+				diff = bytes[i] - otherBytes[i];
 				if (diff != 0)
 					break;
 			}

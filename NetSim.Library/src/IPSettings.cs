@@ -24,25 +24,25 @@ namespace NetSim.Library
 
 		public override bool CanSendPacketTo(NetworkAddress address)
 		{
-			IPAddress ipaddress = address as IPAddress;
-			if (ipaddress == null)
+			IPAddress destination = address as IPAddress;
+			if (destination == null)
 				return false; // the address is not an ipaddress and so it could not be on our subnet
 
 			// A destination is reachable only when it lies in the same network as the local
 			// address under the configured mask.
-			return IPAddress.IsInNetwork(ipaddress, ipAddress, mask);
+			return IPAddress.IsInNetwork(destination, ipAddress, mask);
 		}
 
 		public override bool ShouldReceive(NetworkAddress address, out NetworkAddress localAddress)
 		{
 			localAddress = null;
-			IPAddress ipAddress = address as IPAddress;
-			if (ipAddress == null)
+			IPAddress destination = address as IPAddress;
+			if (destination == null)
 				return false; // the address is not an ipaddress and therefore could not be addressed to us
 
 			// an address is a broadcast if all the bits in the address are 1
 			// so we compare against the address or if the sender is sending a broadcast
-			if (ipAddress.Equals(this.ipAddress) || ipAddress.Equals(IPv4Address.Broadcast))
+			if (destination.Equals(this.ipAddress) || destination.Equals(IPv4Address.Broadcast))
 			{
 				// The reported local address is always this node's own address, even when the
 				// packet was a broadcast.
