@@ -140,11 +140,11 @@ namespace NetSim.Library.Modules
 			if (sentPackets.CheckAndRemove(packetBytes))
 				return;	// this packet was just sent from this emulator - not interested
 
-			Packet pkg = Simulator.GetInstance().CreatePacket(Packet.PacketGroup.LinkLayer, device.PcapDataLink, packetBytes);
-			if (pkg != null)
+			Packet packet = Simulator.GetInstance().CreatePacket(Packet.PacketGroup.LinkLayer, device.PcapDataLink, packetBytes);
+			if (packet != null)
 			{
-				PacketInfo pInfo = new PacketInfo(pkg);
-				pInfo.RawPacket = pkg;
+				PacketInfo pInfo = new PacketInfo(packet);
+				pInfo.RawPacket = packet;
 				SendNewPacket(pInfo);
 			}
 

@@ -480,28 +480,28 @@ namespace NetSim.Library.Modules
 			if(pInfo.NextHopDestination != null) return;			// already initialized
 
 
-			RoutingTable.Entry r = routingTable.Get((IPAddress) pInfo.RemoteAddress);
-			if(r != null)
+			RoutingTable.Entry route = routingTable.Get((IPAddress) pInfo.RemoteAddress);
+			if(route != null)
 			{	
-				if(r.Gateway != null) 
+				if(route.Gateway != null) 
 				{	// find route to the gateway
 					// Routing is resolved toward the gateway, but the final destination address is
 					// restored afterwards.
 					var old = pInfo.RemoteAddress;
-					pInfo.RemoteAddress = r.Gateway;
+					pInfo.RemoteAddress = route.Gateway;
 					base.Node.InitPacketInfo(pInfo);
 					pInfo.RemoteAddress= old;
 				}
 				else
 				{	// direct route
-					pInfo.UseAdapter = this.Node.GetAdapter(r.Device);
+					pInfo.UseAdapter = this.Node.GetAdapter(route.Device);
 				}
 
 				
 				// A route whose gateway or device gives no adapter is reported here, and the
 				// caller then treats it as unreachable.
 				if(pInfo.UseAdapter == null)				
-					Simulator.GetInstance().Events.Warning(string.Format("Wrong entry in the StaticRouter routing table: '{0}'", r));	
+					Simulator.GetInstance().Events.Warning(string.Format("Wrong entry in the StaticRouter routing table: '{0}'", route));	
 			}
 			return;
 		}

@@ -21,14 +21,14 @@ namespace NetSim.Library.Modules
 		public override void ReceivePacket(ref PacketInfo pInfo)
 		{
 			// assert the packet is of correct type
-			IcmpPacket p = pInfo.Packet as IcmpPacket;
-			if (p == null)
+			IcmpPacket icmpPacket = pInfo.Packet as IcmpPacket;
+			if (icmpPacket == null)
 				return;	// this shall not happen, we checked it before
 
-			if (p.MsgType == IcmpPacket.MessageType.EchoRequest)
+			if (icmpPacket.MsgType == IcmpPacket.MessageType.EchoRequest)
 			{
 				// send back reply
-				ProcessEchoRequest((IcmpEchoPacket)p, pInfo.RemoteAddress, pInfo.ThisMachine);
+				ProcessEchoRequest((IcmpEchoPacket)icmpPacket, pInfo.RemoteAddress, pInfo.ThisMachine);
 				pInfo = null;
 			}
 		}

@@ -144,8 +144,8 @@ namespace NetSim.Library.Modules
 			{
 				SocketFlags flags = 0;
 				if((sdp.Options & SocketDataPacket.TransferOptions.OutOfBandData) != 0) flags |= SocketFlags.OutOfBand;	// transform options into socket flags
-				System.Net.IPEndPoint RemoteIPEndPoint = new System.Net.IPEndPoint(remoteIP.ToSystemIPAddress(), sdp.RemotePort);
-				socket.NewData(sdp.Data, flags, RemoteIPEndPoint);														// save data so as not to discard, application takes it later
+				System.Net.IPEndPoint remoteEndPoint = new System.Net.IPEndPoint(remoteIP.ToSystemIPAddress(), sdp.RemotePort);
+				socket.NewData(sdp.Data, flags, remoteEndPoint);														// save data so as not to discard, application takes it later
 			}
 
 

@@ -185,8 +185,8 @@ namespace NetSim.Library.Modules
 					{
 						if ((packet.Bits & TcpPacket.CodeBits.ACK) != 0)
 						{	// ACK bit should coincide with the outgoing SYN bit and we should now transport to the connected state
-							uint SeqNumber = socket.CInfo.OutWindowStart + 1;
-							if (packet.AckNumber != SeqNumber)
+							uint nextSeqNumber = socket.CInfo.OutWindowStart + 1;
+							if (packet.AckNumber != nextSeqNumber)
 							{	// Invalid ACK bit
 								notifyConnection = 1;
 								notifyData = -1;
@@ -194,7 +194,7 @@ namespace NetSim.Library.Modules
 							}
 							else
 							{
-								socket.CInfo.OutWindowStart = SeqNumber;		// update the offset to allow sending data
+								socket.CInfo.OutWindowStart = nextSeqNumber;		// update the offset to allow sending data
 								// The remote SYN takes one sequence number, so the first expected
 								// data byte is its SeqNumber + 1; e.g. SeqNumber 1000 gives
 								// InWindowStart 1001.
