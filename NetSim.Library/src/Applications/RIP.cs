@@ -159,7 +159,7 @@ namespace NetSim.Library.Applications
 		private void ProcessOneEntry(byte[] message, int offset, IPAddress nextHop)
 		{
 			// parse route entry
-			ushort tmp = ByteArrayList.ToUInt16(message, offset);
+			ushort addressFamily = ByteArrayList.ToUInt16(message, offset);
 			offset += 2;
 			ushort routeTag = ByteArrayList.ToUInt16(message, offset);
 			offset += 2;
@@ -167,12 +167,12 @@ namespace NetSim.Library.Applications
 			offset += 4;
 			IPv4Address mask = IPv4Address.CreateAddress(message, offset);
 			offset += 4;
-			IPv4Address nextHop2 = IPv4Address.CreateAddress(message, offset);
+			IPv4Address entryNextHop = IPv4Address.CreateAddress(message, offset);
 			offset += 4;
 			uint metric = ByteArrayList.ToUInt32(message, offset);
 			offset += 4;
 
-			if (tmp != 2)	// Address family
+			if (addressFamily != 2)	// Address family
 				return;	// we are interested in IPv4 addresses only
 
 			// add the entry to the rotuing table

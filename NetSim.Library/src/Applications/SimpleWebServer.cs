@@ -40,15 +40,15 @@ namespace NetSim.Library.Applications
 
 			while (true)
 			{
-				NetSimSocket s = listeningSocket.Accept();
+				NetSimSocket socket = listeningSocket.Accept();
 
-				ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessRequest), s);
+				ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessRequest), socket);
 			}
 		}
 
 		private void ProcessRequest(object state)
 		{
-			NetSimSocket s = (NetSimSocket)state;
+			NetSimSocket socket = (NetSimSocket)state;
 			byte[] buffer = new byte[10000];
 
 			// read request
@@ -58,7 +58,7 @@ namespace NetSim.Library.Applications
 			string msgstr;
 			do
 			{
-				length = s.Receive(buffer, offset, buffer.Length - offset, SocketFlags.None);
+				length = socket.Receive(buffer, offset, buffer.Length - offset, SocketFlags.None);
 				for (int i = offset; i < offset + length; i++)
 					request.Append(Convert.ToChar(buffer[i]));
 				msgstr = request.ToString();
@@ -71,19 +71,19 @@ namespace NetSim.Library.Applications
 			// find page
 			bool pageFound = true;
 			string page = null; 
-			string firstLine = request.ToString();
-			int endOfFirstLine = firstLine.IndexOf("\r\n");
+			string requestText = request.ToString();
+			int endOfFirstLine = requestText.IndexOf("\r\n");
 			if (endOfFirstLine < 0)
 				pageFound = false;
 			else
 			{
-				string r = firstLine.Substring(0, endOfFirstLine);
-				int endOfPath = r.IndexOf(" HTTP/1.1");
-				if ((endOfPath < 4) || (r.Substring(0, 4) != "GET "))
+				string requestLine = requestText.Substring(0, endOfFirstLine);
+				int endOfPath = requestLine.IndexOf(" HTTP/1.1");
+				if ((endOfPath < 4) || (requestLine.Substring(0, 4) != "GET "))
 					pageFound = false;
 
 				if (pageFound)
-					page = (string)pages[r.Substring(4, endOfPath - 4)];
+					page = (string)pages[requestLine.Substring(4, endOfPath - 4)];
 			}
 
 			if (page == null)
@@ -97,13 +97,13 @@ namespace NetSim.Library.Applications
 				// write page
 				byte[] sendBuff = Encoding.UTF8.GetBytes(page);	// any character of the page, also those above 255
 
-				s.Send(sendBuff);
+				socket.Send(sendBuff);
 			}
 
-			s.Shutdown(SocketShutdown.Both);
+			socket.Shutdown(SocketShutdown.Both);
 			// wait some time so the data is sent
 			Thread.Sleep(3);
-			s.Close();
+			socket.Close();
 		}
 
 
