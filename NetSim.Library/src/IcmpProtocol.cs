@@ -89,7 +89,7 @@ namespace NetSim.Library
 		protected override int BytesCount() { return 4; }
 
 		public override PacketGroup Group { get { return PacketGroup.TransportLayer; } }
-		public override int Type { get { return 1; } }
+		public override int Type { get { return (int)TransportLayerPacketType.ICMP; } }
 	}
 
 	public class IcmpEchoPacket : IcmpPacket
@@ -113,7 +113,7 @@ namespace NetSim.Library
 			this.type			= (MessageType)data[offset];
 			this.code			= data[offset+1];
 			offset += 4;
-			Debug.Assert((byte)this.type == 0 || this.type == MessageType.EchoRequest);
+			Debug.Assert(this.type == MessageType.EchoReply || this.type == MessageType.EchoRequest);
 			this.identifier		= ByteArrayList.ToUInt16(data, offset);
 			offset += 2;
 			this.sequenceNumber = ByteArrayList.ToUInt16(data, offset);
@@ -160,7 +160,7 @@ namespace NetSim.Library
 				payload = ((DataPacket)request.HigherLayerPacket).Data;
 			else
 				payload = new byte[0];
-			return new IcmpEchoPacket(MessageType.EchoReply, (byte)0, request.identifier, request.sequenceNumber, payload);
+			return new IcmpEchoPacket(MessageType.EchoReply, 0, request.identifier, request.sequenceNumber, payload);
 		}
 	}
 
@@ -206,8 +206,7 @@ namespace NetSim.Library
 			ByteArrayList buf = new ByteArrayList(packet.GetBytesCount());
 			packet.AppendBytes(buf);
 			int len = Math.Min(packet.HeaderLengthBytes + 8, buf.Count);
-			DataPacket data = DataPacket.CreatePacket(buf.Bytes, 0, len);
-			this.HigherLayerPacket = data;
+			this.HigherLayerPacket = DataPacket.CreatePacket(buf.Bytes, 0, len);
 		}
 
 		protected IcmpUnreacheablePacket(byte[] data, int offset, int len) : base()
@@ -269,8 +268,7 @@ namespace NetSim.Library
 			ByteArrayList buf = new ByteArrayList(packet.GetBytesCount());
 			packet.AppendBytes(buf);
 			int len = Math.Min(packet.HeaderLengthBytes + 8, buf.Count);
-			DataPacket data = DataPacket.CreatePacket(buf.Bytes, 0, len);
-			this.HigherLayerPacket = data;
+			this.HigherLayerPacket = DataPacket.CreatePacket(buf.Bytes, 0, len);
 		}
 
 		protected IcmpTimeExceededPacket(byte[] data, int offset, int len) : base()
