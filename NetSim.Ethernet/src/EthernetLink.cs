@@ -82,7 +82,7 @@ namespace NetSim.Ethernet
 			int size = state.Packet.GetBytesCount();
 			// Transmission time in 100 ns ticks: a 1,514 byte frame at 1,310,720 bytes per second
 			// takes 11,551 ticks.
-			long time = (long)((size * 10000000L) / Speed);
+			long time = (size * 10000000L) / Speed;
 			nextAvailableAt = Simulator.Timer.GetTimeAfterDelay(time, availableAt);
 			try {
 				foreach (IAdapter adapter in adapters)
