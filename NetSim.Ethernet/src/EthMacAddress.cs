@@ -57,11 +57,11 @@ namespace NetSim.Ethernet
 				if (numbers.Length != EthMacAddress.MacAddressLen)
 					throw new FormatException(String.Format("Wrong MAC address format: expecting {0} hexadecimal numbers separated by ':' or '-'", MacAddressLen));
 
-				byte[] arr = new byte[EthMacAddress.MacAddressLen];
+				byte[] bytes = new byte[EthMacAddress.MacAddressLen];
 				for (int i = 0; i < EthMacAddress.MacAddressLen; ++i)
-					arr[i] = Byte.Parse(numbers[i], System.Globalization.NumberStyles.HexNumber);
+					bytes[i] = Byte.Parse(numbers[i], System.Globalization.NumberStyles.HexNumber);
 
-				return new EthMacAddress(arr, 0);
+				return new EthMacAddress(bytes, 0);
 			}
 			catch (OverflowException e) {
 				throw new FormatException(String.Format("Wrong MAC address format: expecting {0} hexadecimal numbers separated by ':' or '-'", MacAddressLen), e);

@@ -203,8 +203,8 @@ namespace NetSim.Ethernet
 			} else {
 				// Binary exponential backoff capped at 2^10 slots, e.g. third attempt waits 0 to 8
 				// slots; the upper bound of Next is exclusive so 8 is included.
-				int n = Math.Min(10, sendCount);
-				int offset = Simulator.Random.Next(0, (1 << n) + 1);
+				int backoffExponent = Math.Min(10, sendCount);
+				int offset = Simulator.Random.Next(0, (1 << backoffExponent) + 1);
 
 				ManagedThreadPool.QueueUserWorkItem(new WaitCallback(SendPacketCallback), p,
 					offset * ethLink.CollisionSlot);

@@ -18,14 +18,14 @@ namespace NetSim.Ethernet
 
 		public override void ReceivePacket(ref PacketInfo pInfo)
 		{
-			EthFrame f = pInfo.RawPacket as EthFrame;
-			if (f == null)
+			EthFrame frame = pInfo.RawPacket as EthFrame;
+			if (frame == null)
 				return;
 
-			addrToAdapters[f.Source] = pInfo.UseAdapter;
+			addrToAdapters[frame.Source] = pInfo.UseAdapter;
 			// Null for an unlearned destination, which differs from the incoming adapter, so the
 			// frame is sent with only the arrival adapter excluded.
-			IAdapter destinationAdapter = (IAdapter) addrToAdapters[f.Destination];
+			IAdapter destinationAdapter = (IAdapter) addrToAdapters[frame.Destination];
 			if (destinationAdapter != pInfo.UseAdapter) {
 				pInfo.ExcludeAdapter = pInfo.UseAdapter;
 				pInfo.UseAdapter = destinationAdapter;
