@@ -39,19 +39,19 @@ namespace NetSim.Core
 		/// <summary>
 		/// Holds the SendNewPacketEvent handlers. Synchronized add and remove lock this instance.
 		/// </summary>
-		private NewPacketDelegate d;
+		private NewPacketDelegate sendNewPacketHandlers;
 
 		public event NewPacketDelegate SendNewPacketEvent
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
 			{
-				this.d += value;
+				this.sendNewPacketHandlers += value;
 			}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove
 			{
-				this.d -= value;
+				this.sendNewPacketHandlers -= value;
 			}
 		}
 
@@ -66,29 +66,29 @@ namespace NetSim.Core
 		{
 			// At least one SendNewPacketEvent handler has to be attached before SendNewPacket is
 			// called.
-			d(ID, (PacketInfo) state);
+			sendNewPacketHandlers(ID, (PacketInfo) state);
 		}
 
-		private NewPacketDelegate f;
+		private NewPacketDelegate receiveNewPacketHandlers;
 
 		public event NewPacketDelegate ReceiveNewPacketEvent
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
 			{
-				this.f += value;
+				this.receiveNewPacketHandlers += value;
 			}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove
 			{
-				this.f -= value;
+				this.receiveNewPacketHandlers -= value;
 			}
 		}
 
 		protected void ReceiveNewPacket(object moduleID, PacketInfo pInfo)
 		{
 			// Unlike SendNewPacket, this runs the handlers on the caller's thread.
-			f(moduleID, pInfo);
+			receiveNewPacketHandlers(moduleID, pInfo);
 		}
 	}
 }

@@ -44,13 +44,13 @@ namespace NetSim.Core
 		/// <param name="eventType"></param>
 		public delegate void NewEntryDelegate(Event.EventType eventType);
 
-		private NewEntryDelegate h;
+		private NewEntryDelegate newEntryHandlers;
 		public event NewEntryDelegate NewEntryEvent
 		{
 			// The event uses a plain delegate field, so add and remove are synchronized to keep
 			// concurrent subscriptions from being lost.
-			[MethodImpl(MethodImplOptions.Synchronized)] add { h +=value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { h-= value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] add { newEntryHandlers +=value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { newEntryHandlers-= value; }
 		}
 
 		/// <summary>
@@ -71,7 +71,7 @@ namespace NetSim.Core
 			events.Add(new Event(Event.EventType.Warning, message, exception));
 			// Handlers run on the logging thread and receive only the type. The entry itself is
 			// read through GetLogEntry.
-			NewEntryDelegate handler = h;
+			NewEntryDelegate handler = newEntryHandlers;
 			if (handler != null)
 				handler(Event.EventType.Warning);
 		}
@@ -85,7 +85,7 @@ namespace NetSim.Core
 		public void Error(string message, Exception exception)
 		{
 			events.Add(new Event(Event.EventType.Error, message, exception));
-			NewEntryDelegate handler = h;
+			NewEntryDelegate handler = newEntryHandlers;
 			if (handler != null)
 				handler(Event.EventType.Error);
 		}
@@ -98,7 +98,7 @@ namespace NetSim.Core
 		public void Notice(string message, Exception exception)
 		{
 			events.Add(new Event(Event.EventType.Notice, message, exception));
-			NewEntryDelegate handler = h;
+			NewEntryDelegate handler = newEntryHandlers;
 			if (handler != null)
 				handler(Event.EventType.Notice);
 		}
