@@ -27,15 +27,15 @@ namespace NetSim.Core
         /// </summary>
         public static uint GetThreadStartAddress(int pid, int tid)
         {
-            string q = String.Format("SELECT * FROM Win32_Thread WHERE ProcessHandle = {0} AND Handle = {1}", pid, tid);
-            using (ManagementObjectSearcher s = new ManagementObjectSearcher(q))
-            using (ManagementObjectCollection c = s.Get())
+            string query = String.Format("SELECT * FROM Win32_Thread WHERE ProcessHandle = {0} AND Handle = {1}", pid, tid);
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+            using (ManagementObjectCollection threads = searcher.Get())
             {
-                if (c.Count != 1)
+                if (threads.Count != 1)
                     return 0;
 
-                foreach (ManagementObject o in c)
-                    return (uint)o.Properties["StartAddress"].Value;
+                foreach (ManagementObject thread in threads)
+                    return (uint)thread.Properties["StartAddress"].Value;
 
                 return 0; // won't reach this
             }
