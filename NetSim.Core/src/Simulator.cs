@@ -379,9 +379,9 @@ namespace NetSim.Core
 		{
 			object instance;
 
-			foreach (Assembly extAssmebly in extensions) 
+			foreach (Assembly extAssembly in extensions) 
 			{
-				instance = GetInstanceByNameFromAssembly(className, objectType, extAssmebly); 
+				instance = GetInstanceByNameFromAssembly(className, objectType, extAssembly); 
 				if (instance != null)
 					return instance;
 			}		
@@ -718,12 +718,12 @@ namespace NetSim.Core
 				ChannelServices.RegisterChannel(remoteSocketsTcpChannel);
 			}
 
-			BinaryServerFormatterSinkProvider serverProv2 = new BinaryServerFormatterSinkProvider();
-			serverProv2.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
-			IDictionary dictionary2 = new ListDictionary();
-			dictionary2.Add("name", "SimulatorShmChannel");
-			dictionary2.Add("section", "NetSimServer");
-			remoteSocketsShmChannel = new ShmChannel(dictionary2, new BinaryClientFormatterSinkProvider(), serverProv2);
+			BinaryServerFormatterSinkProvider shmServerProv = new BinaryServerFormatterSinkProvider();
+			shmServerProv.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+			IDictionary shmDictionary = new ListDictionary();
+			shmDictionary.Add("name", "SimulatorShmChannel");
+			shmDictionary.Add("section", "NetSimServer");
+			remoteSocketsShmChannel = new ShmChannel(shmDictionary, new BinaryClientFormatterSinkProvider(), shmServerProv);
 			ChannelServices.RegisterChannel(remoteSocketsShmChannel);
 		}
 
