@@ -72,7 +72,7 @@ namespace NetSim.Core
 			if (node == null)
 			{
 				Simulator.GetInstance().Events.Error(String.Format("Virtual node '{0}' doesn't exist. Cannot create socket.", virtualNodeName));
-				return -1;
+				return NetSimSocket.INVALID_SOCKET;
 			}
 
 

@@ -141,7 +141,7 @@ namespace NetSim.Core
 
 			timer = new SimulationTimer();
 
-			packetFactories = new Hashtable[4];
+			packetFactories = new Hashtable[(int)Packet.PacketGroup._max];
 			for (int i = 0; i < 3; i++)
 				packetFactories[i] = new Hashtable();
 		}
