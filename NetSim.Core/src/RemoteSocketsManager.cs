@@ -24,7 +24,7 @@ namespace NetSim.Core
         public SocketCallbackObject Callback;
 
         public AsyncSelectEvent AsyncSelectEvents = new AsyncSelectEvent();
-        public IntPtr AsyncSelecetHWnd;
+        public IntPtr AsyncSelectHWnd;
         public uint AsyncSelectMessage;
     }
 
@@ -192,17 +192,17 @@ namespace NetSim.Core
 
         internal class ReceiveCallState
         {
-            public ReceiveCallState(int socketHash, byte[] buffer, int context)
+            public ReceiveCallState(int socketID, byte[] buffer, int context)
             {
-                SocketHash = socketHash;
+                SocketID = socketID;
                 Buffer = buffer;
                 Context = context;
             }
 
             /// <summary>
-            /// Holds the socket ID used as the table key, despite the name.
+            /// Holds the socket ID used as the table key.
             /// </summary>
-            public int SocketHash;
+            public int SocketID;
             public byte[] Buffer;
             public int Context;
         }
@@ -217,7 +217,7 @@ namespace NetSim.Core
 			
             int bytes = 0;
 
-            SocketEntry entry = (SocketEntry)openSockets[state.SocketHash];
+            SocketEntry entry = (SocketEntry)openSockets[state.SocketID];
 
             try
             {
@@ -250,14 +250,14 @@ namespace NetSim.Core
 
         internal class SendCallState
         {
-            public SendCallState(int socketHash, int count, int context)
+            public SendCallState(int socketID, int count, int context)
             {
-                SocketHash = socketHash;
+                SocketID = socketID;
                 Count = count;
                 Context = context;
             }
 
-            public int SocketHash;
+            public int SocketID;
             public int Count;
             public int Context;
         }
@@ -267,7 +267,7 @@ namespace NetSim.Core
             SendCallState state = (SendCallState)result.AsyncState;
 
             int bytes = 0;
-            SocketEntry entry = (SocketEntry)openSockets[state.SocketHash];
+            SocketEntry entry = (SocketEntry)openSockets[state.SocketID];
 			try
 			{
 				bytes = entry.Socket.EndSend(result);
@@ -355,7 +355,7 @@ namespace NetSim.Core
             if (entry == null) 
 				return; 
 
-            entry.AsyncSelecetHWnd = hWnd;
+            entry.AsyncSelectHWnd = hWnd;
             entry.AsyncSelectMessage = wMsg;
             entry.AsyncSelectEvents = events;
 
@@ -374,7 +374,7 @@ namespace NetSim.Core
 			events &= entry.AsyncSelectEvents;
 
             if (events != 0 && entry.Callback != null)
-				entry.Callback.AsyncSelectCallback(entry.AsyncSelecetHWnd,
+				entry.Callback.AsyncSelectCallback(entry.AsyncSelectHWnd,
 												   entry.AsyncSelectMessage,
 												   events);
         }
