@@ -17,7 +17,7 @@ namespace NetSim.Core
 		Close                 = 32,
 		Qos                   = 64,
 		GroupQos              = 128,
-        RoutingIfaceGange     = 256,
+        RoutingInterfaceChange = 256,
         AddressListChange     = 512,
 	}
     
