@@ -49,7 +49,7 @@ namespace NetSim.Core
 			MaxAdapters = int.MaxValue;
 		}
 
-		public void RegisterAdapter(IAdapter a)
+		public void RegisterAdapter(IAdapter adapter)
 		{
 			// Checking the count and adding under one lock keeps concurrent registrations within
 			// MaxAdapters.
@@ -57,15 +57,15 @@ namespace NetSim.Core
 			{
 				if (adapters.Count >= MaxAdapters)
 					throw new InvalidOperationException("Maximum number of adapters exceeded.");
-				adapters.Add(a);
+				adapters.Add(adapter);
 			}
 		}
 
-		public void DeregisterAdapter(IAdapter a)
+		public void DeregisterAdapter(IAdapter adapter)
 		{
 			lock(adapters.SyncRoot)
 			{
-				adapters.Remove(a);
+				adapters.Remove(adapter);
 			}
 		}
 
@@ -103,10 +103,10 @@ namespace NetSim.Core
 			public Packet Packet;
 			public IAdapter Adapter;
 
-			public SendPacketState(IAdapter a, Packet p)
+			public SendPacketState(IAdapter adapter, Packet packet)
 			{
-				this.Adapter = a;
-				this.Packet = p;
+				this.Adapter = adapter;
+				this.Packet = packet;
 			}
 		}
 	}

@@ -96,20 +96,20 @@ namespace NetSim.Core
 		/// Adds net adapter in node. There cannot be two adapters with the
 		/// same name.
 		/// </summary>
-		/// <param name="a"></param>
-        public void AddAdapter(IAdapter a)
+		/// <param name="adapter"></param>
+        public void AddAdapter(IAdapter adapter)
 		{
 			// The null check must come before Contains, because Hashtable.Contains throws on a
 			// null key.
-			if (a.Name == null)
+			if (adapter.Name == null)
 				throw new InitializationException(String.Format("Cannot add adapter without name in node {0}", Name));
-			if (adapters.Contains(a.Name))
-				throw new InitializationException(String.Format("Duplicate adapter name {0} in node {1}", a.Name, Name));
+			if (adapters.Contains(adapter.Name))
+				throw new InitializationException(String.Format("Duplicate adapter name {0} in node {1}", adapter.Name, Name));
 
-			adapters.Add(a.Name, a);
+			adapters.Add(adapter.Name, adapter);
 			// The node is attached only after the name checks pass, so a rejected adapter never
 			// gets a node.
-			a.SetNode(this);
+			adapter.SetNode(this);
 		}
 
 		/// <summary>
@@ -173,33 +173,33 @@ namespace NetSim.Core
 		/// Adds module in the beginning of modules list. The same module cannot
 		/// be added two times.
 		/// </summary>
-		/// <param name="m"></param>
-        public void AddModule(IModule m)
+		/// <param name="module"></param>
+        public void AddModule(IModule module)
 		{
 			// The module is appended at the end of the list, and the index ArrayList.Add returns
 			// becomes its ID.
-			int id = modules.Add(m);
-			if (m.Name != null)
+			int id = modules.Add(module);
+			if (module.Name != null)
 			{
 				try
 				{
 					// Hashtable.Add throws ArgumentException on a duplicate key, which is rethrown
 					// as an InitializationException. Modules with a null name are reachable by
 					// index only.
-					modulesByName.Add(m.Name, m);
+					modulesByName.Add(module.Name, module);
 				}
 				catch (ArgumentException e)
 				{
 					modules.RemoveAt(id);
-					throw new InitializationException(String.Format("Two modules have the same name '{0}'", m.Name), e);
+					throw new InitializationException(String.Format("Two modules have the same name '{0}'", module.Name), e);
 				}
 			}
-			m.ID = id;
+			module.ID = id;
 
 			// A module raises these events with its own ID, and the node uses that ID to continue
 			// the chain from the module's position.
-			m.SendNewPacketEvent += new Module.NewPacketDelegate(NewPacketToSend);
-			m.ReceiveNewPacketEvent += new Module.NewPacketDelegate(NewPacketToReceive);
+			module.SendNewPacketEvent += new Module.NewPacketDelegate(NewPacketToSend);
+			module.ReceiveNewPacketEvent += new Module.NewPacketDelegate(NewPacketToReceive);
 		}
 
 

@@ -36,9 +36,9 @@ namespace NetSim.Core
 			public Packet.PacketGroup Group;
 			public int Identification;
 
-			public SupportedPacket(Packet.PacketGroup g, int id)
+			public SupportedPacket(Packet.PacketGroup group, int id)
 			{
-				this.Group = g;
+				this.Group = group;
 				this.Identification = id;
 			}
 			public override string ToString()
