@@ -27,31 +27,31 @@ namespace NetSim.Core
 		/// </summary>
 		public virtual void Configure (string filePath)
 		{
-			XmlValidatingReader val = null;
+			XmlValidatingReader validatingReader = null;
 
-			System.IO.Stream str = null;
+			System.IO.Stream stream = null;
 			try
 			{
 				// path relative to the main XML configuration file
 				string fullPath;
 				fullPath = System.IO.Path.GetDirectoryName (Simulator.GetInstance ().MainConfigFile);
 				fullPath = System.IO.Path.Combine (fullPath, filePath);
-				str = new System.IO.FileStream (fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+				stream = new System.IO.FileStream (fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
-				XmlTextReader rdr = new XmlTextReader (str);
+				XmlTextReader textReader = new XmlTextReader (stream);
 				// With no resolver on either reader, external DTDs and entities named in the file
 				// are not fetched.
-				rdr.XmlResolver = null;
-				val = new XmlValidatingReader (rdr);
-				val.XmlResolver = null;
+				textReader.XmlResolver = null;
+				validatingReader = new XmlValidatingReader (textReader);
+				validatingReader.XmlResolver = null;
 
-				XmlDocument conf = new XmlDocument ();
-				conf.Load (val);
+				XmlDocument document = new XmlDocument ();
+				document.Load (validatingReader);
 
 				// Set only after the document has loaded, so a failed load leaves the previous
 				// value.
 				configurationFile = filePath;
-				XmlConfigure (conf);
+				XmlConfigure (document);
 			}
 			catch (System.IO.FileNotFoundException e)
 			{
@@ -74,8 +74,8 @@ namespace NetSim.Core
 			finally
 			{
 				// Only the stream is closed; the readers are left to the garbage collector.
-				if (str != null)
-					str.Close();
+				if (stream != null)
+					stream.Close();
 			}
 		}
 
