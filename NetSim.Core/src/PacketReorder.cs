@@ -150,9 +150,9 @@ namespace NetSim.Core
         // Only packets that start at or before the reached point and reach beyond it extend the
         // run. The scan follows list order, so it does not wrap around.
         uint currentSeqNum = (uint)queuedPackets.GetKey(i);
-        byte[] currentByte = (byte[])queuedPackets.GetByIndex(i);
+        byte[] packetData = (byte[])queuedPackets.GetByIndex(i);
 
-        uint lastAndNewSeqNum = SeqNumIncrement(currentSeqNum, (uint)(currentByte.Length));
+        uint lastAndNewSeqNum = SeqNumIncrement(currentSeqNum, (uint)(packetData.Length));
 
         // Increase the largest seqNum as long as there is no missing sequence.
         if (SeqNumCompare(currentSeqNum, lastSeqNum) <= 0 &&
@@ -176,11 +176,11 @@ namespace NetSim.Core
       for (int i = 0; i < queuedPackets.Count; ++i)
       {
         uint currentSeqNum = (uint)queuedPackets.GetKey(i);
-        byte[] currentByte = (byte[])queuedPackets.GetByIndex(i);
+        byte[] packetData = (byte[])queuedPackets.GetByIndex(i);
 
         // If startSeqNum is inside the range of the packet then we found the packet
         if (SeqNumCompare(currentSeqNum, startSeqNum) <= 0 && 
-          SeqNumCompare(startSeqNum, SeqNumIncrement(currentSeqNum, (uint)currentByte.Length)) < 0)
+          SeqNumCompare(startSeqNum, SeqNumIncrement(currentSeqNum, (uint)packetData.Length)) < 0)
         {
           index = i;
           break;
@@ -235,12 +235,12 @@ namespace NetSim.Core
       {
         // Packet and the data list
         uint packetSeqNum = (uint)queuedPackets.GetKey(index);
-        byte[] currentByte = (byte[])queuedPackets.GetByIndex(index);
+        byte[] packetData = (byte[])queuedPackets.GetByIndex(index);
 
         // If the packet should be extracted
         if (SeqNumCompare(packetSeqNum, currentSeqNum) <= 0) 
         {
-          uint lastSeqNum = SeqNumIncrement(packetSeqNum, (uint)currentByte.Length);
+          uint lastSeqNum = SeqNumIncrement(packetSeqNum, (uint)packetData.Length);
 
           if (SeqNumCompare(currentSeqNum, lastSeqNum) < 0) 
           {
@@ -248,8 +248,8 @@ namespace NetSim.Core
             int firstIndex = (int)(currentSeqNum - packetSeqNum);
 
             // Copy calculated
-            int length = currentByte.Length - firstIndex;
-            System.Buffer.BlockCopy(currentByte, firstIndex, data_out, totalLength, length);
+            int length = packetData.Length - firstIndex;
+            System.Buffer.BlockCopy(packetData, firstIndex, data_out, totalLength, length);
 
             // Increase the total length
             totalLength += length;
@@ -291,17 +291,17 @@ namespace NetSim.Core
       {		
         // Sequence number and packet byte data
         uint packetSeqNum = (uint)queuedPackets.GetKey(index);
-        byte[] currentByte = (byte[])queuedPackets.GetByIndex(index);
+        byte[] packetData = (byte[])queuedPackets.GetByIndex(index);
 
         // If the packet starts at or before the current sequence number, check it
         if (SeqNumCompare(packetSeqNum, currentSeqNum) <= 0)
         {
-          uint lastSeqNum = SeqNumIncrement(packetSeqNum, (uint)currentByte.Length);
+          uint lastSeqNum = SeqNumIncrement(packetSeqNum, (uint)packetData.Length);
 
           // Count the total length
           if (SeqNumCompare(currentSeqNum, lastSeqNum) < 0) 
           {
-            int length = currentByte.Length - (int)(currentSeqNum - packetSeqNum);
+            int length = packetData.Length - (int)(currentSeqNum - packetSeqNum);
             totalLength += length;
 
             currentSeqNum = SeqNumIncrement(currentSeqNum, (uint)length);
