@@ -648,14 +648,14 @@ namespace NetSim.Core
 		{
 			if (remoteEP == null) throw new ArgumentNullException("remoteEP");
 			if (closed) throw new ObjectDisposedException(typeof(NetSimSocket).FullName);
-			System.Net.IPEndPoint r = remoteEP as System.Net.IPEndPoint;
-			if (r == null) throw new SocketException(WSAENETDOWN);
+			System.Net.IPEndPoint remoteIPEndPoint = remoteEP as System.Net.IPEndPoint;
+			if (remoteIPEndPoint == null) throw new SocketException(WSAENETDOWN);
 
 			if (ProtocolType == ProtocolType.Tcp)
 			{
 				if (!Blocking) throw new SocketException(WSAENETDOWN);					//We are not supporting non-blocking client connections now
 				waitForConnect.Reset();
-				owningModule.Connect(this, r);
+				owningModule.Connect(this, remoteIPEndPoint);
 				if (!waitForConnect.WaitOne(ConnectTimeout, false)) throw new SocketException(WSAENETDOWN);   //If no response till ConnectTimeout than throw SocketException
 			}
 			remoteEndPoint = remoteEP;
