@@ -798,8 +798,7 @@ namespace NetSim.Core
 		public int Receive(byte [] buffer, int offset, int size, SocketFlags socketFlags)
 		{
 			if (RemoteEndPoint == null) throw new SocketException(WSAENETDOWN);
-			System.Net.IPEndPoint rEP = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
-			System.Net.EndPoint tempR = rEP;
+			System.Net.EndPoint tempR = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
 			return ReceiveFrom(buffer, offset, size, socketFlags, ref tempR);
 		}
 
