@@ -254,9 +254,9 @@ namespace NetSim.Core
 		{
 			incomingData = Queue.Synchronized(new Queue());
 			incomingOutOfBandData = Queue.Synchronized(new Queue());
-			IModule m = (IModule)node.GetItem(NodeItemKind.Module, StdSocketModuleName);
-			if (m == null) throw new SocketException(WSAENETDOWN);
-			ISocketModule module = m as ISocketModule;
+			IModule moduleItem = (IModule)node.GetItem(NodeItemKind.Module, StdSocketModuleName);
+			if (moduleItem == null) throw new SocketException(WSAENETDOWN);
+			ISocketModule module = moduleItem as ISocketModule;
 			if (module == null) throw new SocketException(WSAENETDOWN);
 			owningModule = module;
 			id = GetNextID();
