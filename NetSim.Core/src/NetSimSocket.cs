@@ -254,9 +254,9 @@ namespace NetSim.Core
 		{
 			incomingData = Queue.Synchronized(new Queue());
 			incomingOutOfBandData = Queue.Synchronized(new Queue());
-			IModule m = (IModule)node.GetItem(NodeItemKind.Module, StdSocketModuleName);
-			if (m == null) throw new SocketException(WSAENETDOWN);
-			ISocketModule module = m as ISocketModule;
+			IModule moduleItem = (IModule)node.GetItem(NodeItemKind.Module, StdSocketModuleName);
+			if (moduleItem == null) throw new SocketException(WSAENETDOWN);
+			ISocketModule module = moduleItem as ISocketModule;
 			if (module == null) throw new SocketException(WSAENETDOWN);
 			owningModule = module;
 			id = GetNextID();
@@ -648,14 +648,14 @@ namespace NetSim.Core
 		{
 			if (remoteEP == null) throw new ArgumentNullException("remoteEP");
 			if (closed) throw new ObjectDisposedException(typeof(NetSimSocket).FullName);
-			System.Net.IPEndPoint r = remoteEP as System.Net.IPEndPoint;
-			if (r == null) throw new SocketException(WSAENETDOWN);
+			System.Net.IPEndPoint remoteIPEndPoint = remoteEP as System.Net.IPEndPoint;
+			if (remoteIPEndPoint == null) throw new SocketException(WSAENETDOWN);
 
 			if (ProtocolType == ProtocolType.Tcp)
 			{
 				if (!Blocking) throw new SocketException(WSAENETDOWN);					//We are not supporting non-blocking client connections now
 				waitForConnect.Reset();
-				owningModule.Connect(this, r);
+				owningModule.Connect(this, remoteIPEndPoint);
 				if (!waitForConnect.WaitOne(ConnectTimeout, false)) throw new SocketException(WSAENETDOWN);   //If no response till ConnectTimeout than throw SocketException
 			}
 			remoteEndPoint = remoteEP;
@@ -798,8 +798,7 @@ namespace NetSim.Core
 		public int Receive(byte [] buffer, int offset, int size, SocketFlags socketFlags)
 		{
 			if (RemoteEndPoint == null) throw new SocketException(WSAENETDOWN);
-			System.Net.IPEndPoint rEP = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
-			System.Net.EndPoint tempR = rEP;
+			System.Net.EndPoint tempR = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
 			return ReceiveFrom(buffer, offset, size, socketFlags, ref tempR);
 		}
 
