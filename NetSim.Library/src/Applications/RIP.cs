@@ -232,7 +232,7 @@ namespace NetSim.Library.Applications
 		private void UpdateThread()
 		{
 			ArrayList updateMessages = new ArrayList();	// route updates to send to neighbor routers 
-			ByteArrayList requestMessageBytes = new ByteArrayList(RouteEntriesPerUpdateMessage*20 + 4);	// request messages - empty routes table requesting initial routing info
+			ByteArrayList updateMessageBytes = new ByteArrayList(RouteEntriesPerUpdateMessage*20 + 4);	// the update message being filled; full ones go to updateMessages
 
 			ArrayList entriesToDelete = new ArrayList();
 
@@ -266,36 +266,36 @@ namespace NetSim.Library.Applications
 						if (PassiveMode)
 							continue;
 					
-						if (requestMessageBytes.Count == 0)
+						if (updateMessageBytes.Count == 0)
 						{
 							// add header
-							requestMessageBytes.AddByte(2);
-							requestMessageBytes.AddByte(2);
-							requestMessageBytes.AddUInt16(0);
+							updateMessageBytes.AddByte(2);
+							updateMessageBytes.AddByte(2);
+							updateMessageBytes.AddUInt16(0);
 						}
 					
-						requestMessageBytes.AddUInt16(2);	// address family IPv4
+						updateMessageBytes.AddUInt16(2);	// address family IPv4
 						if (te != null)
-							requestMessageBytes.AddUInt16(te.RouteTag);
+							updateMessageBytes.AddUInt16(te.RouteTag);
 						else
-							requestMessageBytes.AddUInt16(0);
-						requestMessageBytes.AddBytes(entry.Network.GetAddressBytes());
-						requestMessageBytes.AddBytes(entry.Mask.GetAddressBytes());
+							updateMessageBytes.AddUInt16(0);
+						updateMessageBytes.AddBytes(entry.Network.GetAddressBytes());
+						updateMessageBytes.AddBytes(entry.Mask.GetAddressBytes());
 						if (entry.Gateway != null)
-							requestMessageBytes.AddBytes(entry.Gateway.GetAddressBytes());
+							updateMessageBytes.AddBytes(entry.Gateway.GetAddressBytes());
 						else
-							requestMessageBytes.AddUInt32(0);
+							updateMessageBytes.AddUInt32(0);
 						if (te != null)
-							requestMessageBytes.AddUInt32(te.Distance);
+							updateMessageBytes.AddUInt32(te.Distance);
 						else
-							requestMessageBytes.AddUInt32(1);
+							updateMessageBytes.AddUInt32(1);
 
-						if (requestMessageBytes.Count == requestMessageBytes.Capacity)	
+						if (updateMessageBytes.Count == updateMessageBytes.Capacity)	
 						{	// create a new message for next entries
-							byte[] messageBytes = new byte[requestMessageBytes.Count];
-							requestMessageBytes.CopyTo(messageBytes, 0);
+							byte[] messageBytes = new byte[updateMessageBytes.Count];
+							updateMessageBytes.CopyTo(messageBytes, 0);
 							updateMessages.Add(messageBytes);
-							requestMessageBytes.Clear();
+							updateMessageBytes.Clear();
 						}
 					}
 					foreach(RoutingTable.Entry e in entriesToDelete)
@@ -312,13 +312,13 @@ namespace NetSim.Library.Applications
 					foreach (byte[] m in updateMessages)
 						socket.SendTo(m, ep);
 
-					if (requestMessageBytes.Count > 0)
-						socket.SendTo(requestMessageBytes.Bytes, 0, requestMessageBytes.Count, SocketFlags.None, ep);
+					if (updateMessageBytes.Count > 0)
+						socket.SendTo(updateMessageBytes.Bytes, 0, updateMessageBytes.Count, SocketFlags.None, ep);
 				}
 		
 				// clean
 				updateMessages.Clear();
-				requestMessageBytes.Clear();
+				updateMessageBytes.Clear();
 
 
 				updateThreadWait.WaitOne(RoutingInfoSendInterval, false); // this is correct for requests as well, since we don't want to flood routers
