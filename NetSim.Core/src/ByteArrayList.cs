@@ -110,18 +110,18 @@ namespace NetSim.Core
 		/// <param name="startAt">Start in container</param>
 		/// <param name="bytesCount">How many bytes</param>
 		/// <returns>calculated checksum</returns>
-		public UInt16 OneComplementChecksum2(int startAt, int bytesCount)
+		public UInt16 OneComplementChecksum(int startAt, int bytesCount)
 		{
-			return OneComplementChecksum2(startAt, bytesCount, 0);
+			return OneComplementChecksum(startAt, bytesCount, 0);
 		}
 
-		public UInt16 OneComplementChecksum2(int startAt, int bytesCount, UInt32 addToChecksum)
+		public UInt16 OneComplementChecksum(int startAt, int bytesCount, UInt32 addToChecksum)
 		{
-			return OneComplementChecksum2(data, startAt, bytesCount, addToChecksum);
+			return OneComplementChecksum(data, startAt, bytesCount, addToChecksum);
 		}
 
 
-		public static UInt16 OneComplementChecksum2(byte[] data, int startAt, int bytesCount, UInt32 addToChecksum)
+		public static UInt16 OneComplementChecksum(byte[] data, int startAt, int bytesCount, UInt32 addToChecksum)
 		{
 			// A non-zero seed lets a caller include a sum taken elsewhere, for example one from
 			// SumForOneComplementComputation.

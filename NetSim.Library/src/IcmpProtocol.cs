@@ -82,7 +82,7 @@ namespace NetSim.Library
 		protected override void AppendBytesFooter(ByteArrayList buf)
 		{
 			//compute 1-complement
-			ushort csum = buf.OneComplementChecksum2(IcmpPacket.headerStartOffset, buf.Count - IcmpPacket.headerStartOffset);
+			ushort csum = buf.OneComplementChecksum(IcmpPacket.headerStartOffset, buf.Count - IcmpPacket.headerStartOffset);
 			buf.SetUInt16(IcmpPacket.headerStartOffset + 2, csum);
 		}
 
@@ -146,7 +146,7 @@ namespace NetSim.Library
 		protected override void AppendBytesFooter(ByteArrayList buf)
 		{
 			//compute 1-complement
-			ushort csum = buf.OneComplementChecksum2(IcmpEchoPacket.headerStartOffset, buf.Count - IcmpEchoPacket.headerStartOffset);
+			ushort csum = buf.OneComplementChecksum(IcmpEchoPacket.headerStartOffset, buf.Count - IcmpEchoPacket.headerStartOffset);
 			buf.SetUInt16(IcmpEchoPacket.headerStartOffset + 2, csum);
 		}
 
@@ -233,7 +233,7 @@ namespace NetSim.Library
 		protected override void AppendBytesFooter(ByteArrayList buf)
 		{
 			//compute 1-complement
-			ushort csum = buf.OneComplementChecksum2(IcmpUnreacheablePacket.headerStartOffset, buf.Count - IcmpUnreacheablePacket.headerStartOffset);
+			ushort csum = buf.OneComplementChecksum(IcmpUnreacheablePacket.headerStartOffset, buf.Count - IcmpUnreacheablePacket.headerStartOffset);
 			buf.SetUInt16(IcmpUnreacheablePacket.headerStartOffset + 2, csum);
 		}
 
@@ -295,7 +295,7 @@ namespace NetSim.Library
 		protected override void AppendBytesFooter(ByteArrayList buf)
 		{
 			//compute 1-complement
-			ushort csum = buf.OneComplementChecksum2(IcmpTimeExceededPacket.headerStartOffset, buf.Count - IcmpTimeExceededPacket.headerStartOffset);
+			ushort csum = buf.OneComplementChecksum(IcmpTimeExceededPacket.headerStartOffset, buf.Count - IcmpTimeExceededPacket.headerStartOffset);
 			buf.SetUInt16(IcmpTimeExceededPacket.headerStartOffset + 2, csum);
 		}
 

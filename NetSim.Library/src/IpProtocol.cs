@@ -145,7 +145,7 @@ namespace NetSim.Library
 			}
 
 			//compute 1-complement
-			ushort csum = buf.OneComplementChecksum2(startOffset, headerLen*4);
+			ushort csum = buf.OneComplementChecksum(startOffset, headerLen*4);
 			buf.SetUInt16(startOffset + 10, csum);
 
 			if(this.HigherLayerPacket as TcpPacket != null || this.HigherLayerPacket as UdpPacket != null)

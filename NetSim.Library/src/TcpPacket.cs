@@ -121,7 +121,7 @@ namespace NetSim.Library
 
 		protected override void AppendBytesFooter(ByteArrayList buf)
 		{
-			ushort csum = buf.OneComplementChecksum2(headerStartOffset, buf.Count - headerStartOffset, pseudoHeaderSum);
+			ushort csum = buf.OneComplementChecksum(headerStartOffset, buf.Count - headerStartOffset, pseudoHeaderSum);
 			buf.SetUInt16(headerStartOffset + 16, csum);
 		}
 

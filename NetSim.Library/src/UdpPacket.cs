@@ -53,7 +53,7 @@ namespace NetSim.Library
 		protected override void AppendBytesFooter(ByteArrayList buf)
 		{
 			
-            ushort csum = buf.OneComplementChecksum2(UdpPacket.headerStartOffset, buf.Count - UdpPacket.headerStartOffset, pseudoHeaderSum);
+            ushort csum = buf.OneComplementChecksum(UdpPacket.headerStartOffset, buf.Count - UdpPacket.headerStartOffset, pseudoHeaderSum);
 			buf.SetUInt16(UdpPacket.headerStartOffset + 6, csum);
 		}
 

@@ -56,7 +56,7 @@ namespace NetSim.Library.Modules
 
 			public override int GetHashCode()
 			{
-				ushort checksum = ByteArrayList.OneComplementChecksum2(Bytes, 0, Bytes.Length, 0);
+				ushort checksum = ByteArrayList.OneComplementChecksum(Bytes, 0, Bytes.Length, 0);
 
 				return checksum << 16 | Checksum;
 			}
@@ -86,7 +86,7 @@ namespace NetSim.Library.Modules
 		/// </param>
 		public void Insert(byte[] data)
 		{
-			ushort checksum = ByteArrayList.OneComplementChecksum2(data, 0, data.Length, 0);
+			ushort checksum = ByteArrayList.OneComplementChecksum(data, 0, data.Length, 0);
 			entries[checksum] = new Entry(data, 0L, checksum);
 		}
 
@@ -102,7 +102,7 @@ namespace NetSim.Library.Modules
 		public bool CheckAndRemove(byte[] data)
 		{
 			bool equal = false;
-			ushort checksum = ByteArrayList.OneComplementChecksum2(data, 0, data.Length, 0);
+			ushort checksum = ByteArrayList.OneComplementChecksum(data, 0, data.Length, 0);
 
 			Entry e = (Entry)entries[checksum];
 			if (e != null)
