@@ -550,7 +550,7 @@ namespace NetSim.Library.Modules
 						tcpPkt.HigherLayerPacket = dataPacket;
 
 						pInfo.Packet = tcpPkt;
-						RemeberForRetransmission(pInfo);
+						RememberForRetransmission(pInfo);
 					}
 					else
 						pInfo = null;
@@ -574,7 +574,7 @@ namespace NetSim.Library.Modules
 				// State is set before sending, so a fast reply is matched against the new state.
 				lock (socket.CInfo)		// state changes take the lock that received packets take
 					socket.CInfo.CurrentState = ConnectionInfo.State.SynRecvd;
-				RemeberForRetransmission(tcpInfo);
+				RememberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
 			else if ((sdp.Options & SocketDataPacket.TransferOptions.EndOfData) != 0)
@@ -589,7 +589,7 @@ namespace NetSim.Library.Modules
 
 				lock (socket.CInfo)		// state changes take the lock that received packets take
 					socket.CInfo.CurrentState = ConnectionInfo.State.FinWait1;
-				RemeberForRetransmission(tcpInfo);
+				RememberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
 			else if ((sdp.Options & SocketDataPacket.TransferOptions.Connect) != 0)
@@ -603,7 +603,7 @@ namespace NetSim.Library.Modules
 
 				lock (socket.CInfo)		// state changes take the lock that received packets take
 					socket.CInfo.CurrentState = ConnectionInfo.State.SynSent;
-				RemeberForRetransmission(tcpInfo);
+				RememberForRetransmission(tcpInfo);
 				Node.NewPacketToSend(this.ID, tcpInfo);
 			}
 		}
@@ -612,7 +612,7 @@ namespace NetSim.Library.Modules
 		/// Remember the packet to be able to send it again if the other host doesn't confirm the reception.
 		/// </summary>
 		/// <param name="pInfo">Packet to remember.</param>
-		void RemeberForRetransmission(PacketInfo pInfo)
+		void RememberForRetransmission(PacketInfo pInfo)
 		{
 			// Clone the packet - including all higher-layer ones to be able to look for them when restoring from lost packets
 			PacketInfo info = (PacketInfo)pInfo.Clone();
