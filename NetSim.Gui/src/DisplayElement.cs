@@ -41,12 +41,12 @@ namespace NetSim.Gui
 			Label = label;
 			this.owner = owner;
 			
-			Color c;
+			Color parsedColor;
 			XmlAttribute colorAttr = guiNode.Attributes["color"];
-			if( colorAttr != null && ParseColor( colorAttr.InnerText, out c ) )
+			if( colorAttr != null && ParseColor( colorAttr.InnerText, out parsedColor ) )
 			{
-				Color = c;
-				if( deKind == BasicObjectKind.Link ) BackColor = c;
+				Color = parsedColor;
+				if( deKind == BasicObjectKind.Link ) BackColor = parsedColor;
 			}
 			else Color = PredefinedObject.GetObjInfo( deKind ).DefaultColor;
 
@@ -231,8 +231,8 @@ namespace NetSim.Gui
 				// Only the low 24 bits matter, because alpha is always forced to opaque. Both
 				// "ff0000" and "80ff0000" give opaque red. Non-hex or overflowing text returns
 				// false with Color.Empty.
-				uint c = uint.Parse( rgb, System.Globalization.NumberStyles.HexNumber );
-				color = Color.FromArgb( (int)c|unchecked((int)0xff000000) );
+				uint rgbValue = uint.Parse( rgb, System.Globalization.NumberStyles.HexNumber );
+				color = Color.FromArgb( (int)rgbValue|unchecked((int)0xff000000) );
 				return true;
 			}
 			catch {}
@@ -658,8 +658,8 @@ namespace NetSim.Gui
 			}
 			IList names = owner.GetItemNames( this.Kind );
 			{ for( int i = 1; names.Contains( name.InnerText ); i++ ) name.InnerText = name.InnerText + i.ToString(); }
-			XmlAttribute _class = xmlConfig.Attributes["class"];
-			if( _class == null )
+			XmlAttribute classAttr = xmlConfig.Attributes["class"];
+			if( classAttr == null )
 			{
 				XmlDocumentFragment df = config.OwnerDocument.CreateDocumentFragment();
 				df.InnerXml = "<X class=\"error: no class\"/>";

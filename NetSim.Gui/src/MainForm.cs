@@ -167,8 +167,8 @@ namespace NetSim.Gui {
         String msg = String.Format("Cannot find main configuration file '{0}'. Would you like to locate it yourself? If not, application will close.", ConfigFile);
         DialogResult res = MessageBox.Show(this, msg, "NetSim: Error", MessageBoxButtons.YesNo, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
         if (res == DialogResult.Yes) {
-          DialogResult res2 = this.openMainConfigFileDialog.ShowDialog();
-          if (res2 == DialogResult.OK && File.Exists(this.openMainConfigFileDialog.FileName)) {
+          DialogResult openResult = this.openMainConfigFileDialog.ShowDialog();
+          if (openResult == DialogResult.OK && File.Exists(this.openMainConfigFileDialog.FileName)) {
             configFile = this.openMainConfigFileDialog.FileName;
             // as with -c, relative paths in the located file resolve from its folder
             Environment.CurrentDirectory = Path.GetDirectoryName(configFile);
@@ -1058,9 +1058,9 @@ namespace NetSim.Gui {
           gPath.FillMode = FillMode.Winding;
           NodeConfig nc = (NodeConfig)de.Config;
           foreach (AdapterConfig ac in nc.GetItems(NodeItemKind.Adapter)) {
-            DisplayElement ldeUdp = ac.GetLinkElement();
-            if (ldeUdp == null) continue;
-            Point destCenter = ldeUdp.Center;
+            DisplayElement linkElement = ac.GetLinkElement();
+            if (linkElement == null) continue;
+            Point destCenter = linkElement.Center;
             // Each link line is covered by the bounding box of its two end centers, padded 5 px on
             // every side. For example, centers (10,20) and (110,60) give the rectangle (5,15) with
             // size 110×50.
@@ -1131,13 +1131,13 @@ namespace NetSim.Gui {
         NodeConfig nc = (NodeConfig)de.Config;
         Point center = de.Center;
         foreach (AdapterConfig ac in nc.GetItems(NodeItemKind.Adapter)) {
-          DisplayElement ldeUdp = ac.GetLinkElement();
-          if (ldeUdp == null) continue;
-          Point destCenter = ldeUdp.Center;
+          DisplayElement linkElement = ac.GetLinkElement();
+          if (linkElement == null) continue;
+          Point destCenter = linkElement.Center;
           // The line width follows the zoom. The default 3 at 150% zoom gives 4.5.
           connectionDrawPen.Width = DefaultConnectionWidth * projectData.Zoom / 100;
           // Each link line takes the color of the link element it connects to.
-          connectionDrawPen.Color = ldeUdp.Color;
+          connectionDrawPen.Color = linkElement.Color;
           g.DrawLine(connectionDrawPen, center, destCenter);
         }
         g.Dispose();

@@ -498,10 +498,10 @@ namespace NetSim.Gui
 
 		void modulesListBox_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			NodeItemConfig ac = modulesListBox.SelectedItem as NodeItemConfig;
-			if (ac != null)
+			NodeItemConfig mc = modulesListBox.SelectedItem as NodeItemConfig;
+			if (mc != null)
 			{
-				configureModuleButton.Enabled = ac.HasConfigFile();
+				configureModuleButton.Enabled = mc.HasConfigFile();
 				removeModuleButton.Enabled = true;
 				adaptersListBox.SelectedIndex = -1;
 				applicationsListBox.SelectedIndex = -1;

@@ -311,12 +311,12 @@ namespace NetSim.Gui
 		private void SendToSimulator(string str)
 		{
             // Each command is sent with a newline and echoed into the command window.
-            string str1 = str + System.Environment.NewLine;
+            string line = str + System.Environment.NewLine;
             
 			try
 			{
-				simulatorProcess.StandardInput.Write(str1);
-				MainForm.Instance.WriteToCommandTextBox(str1);
+				simulatorProcess.StandardInput.Write(line);
+				MainForm.Instance.WriteToCommandTextBox(line);
 			}
 			catch(ArgumentOutOfRangeException) {}
 			catch(NullReferenceException) {}
