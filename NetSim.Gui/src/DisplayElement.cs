@@ -584,7 +584,7 @@ namespace NetSim.Gui
 				configAttr.InnerText = Path.Combine( newConfigDir, configAttr.InnerText ).Replace( '\\', '/' );
 			}
 
-			NodeItemConfig ni = CreateNodeItem( obj.NodeItemKind, newNode );
+			CreateNodeItem( obj.NodeItemKind, newNode );
 		}
 
 		/// <summary>

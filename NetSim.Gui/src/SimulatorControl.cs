@@ -149,7 +149,6 @@ namespace NetSim.Gui
 				// The first try waits half the delay (2.5 s) and later tries wait 5 s, so five
 				// tries sleep at most 22.5 s.
 				Thread.Sleep(tryToConnectDelay / ((i == 0) ? 2 : 1));
-				Exception lastException = null;
 
 				try
 				{
@@ -183,7 +182,6 @@ namespace NetSim.Gui
 				catch (Exception ex)
 				{
 					Console.WriteLine("Try no. {0} to connect to the simulator failed: {1} ({2} tries remain)", i + 1, ex.Message, tryToConnectCount - i - 1);
-					lastException = ex;
 					// Cleared so the next try calls GetObject and RegisterCallback again.
 					remoteControl = null;
 				}
