@@ -1368,7 +1368,7 @@ namespace NetSim.Gui {
         zoom = Int32.Parse(text);
       } catch {}
       if (zoom >= 0) {
-        if (zoom < hiddenBottomTabHeight) zoom = hiddenBottomTabHeight;
+        if (zoom < 25) zoom = 25;
         if (zoom > 300) zoom = 300;
         // The panel scales by the ratio of new to old zoom. For example, going from 100 to 150
         // scales children by 1.5. This must happen before projectData.Zoom is overwritten.
