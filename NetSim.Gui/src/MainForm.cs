@@ -1768,28 +1768,28 @@ namespace NetSim.Gui {
     }
 
     private void helpLicenseMenuItem_Click(object sender, System.EventArgs e) {
-      bool error = true;
+      bool found = true;
       try {
         Assembly assembly = Assembly.GetAssembly(typeof(NetSim.Core.Simulator));
         Object[] company = assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
         Object[] product = assembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false);
-        if (company.Length == 0 || product.Length == 0) error = false;
+        if (company.Length == 0 || product.Length == 0) found = false;
         else {
           RegistryKey key = Registry.LocalMachine.OpenSubKey(String.Format(@"SOFTWARE\{0}\{1}", ((AssemblyCompanyAttribute)company[0]).Company, ((AssemblyProductAttribute)product[0]).Product));
-          if (key == null) error = false;
+          if (key == null) found = false;
           else {
             // InstallDir is concatenated directly with the file name, so the registry value must
             // end with a path separator.
             String file = key.GetValue("InstallDir").ToString() + "License.txt";
-            if (!File.Exists(file)) error = false;
+            if (!File.Exists(file)) found = false;
             else Process.Start(Instance.generalData.ExternalEditor, String.Format("\"{0}\"", file));
           }
         }
       }
       catch (Exception) {
-        error = false;
+        found = false;
       }
-      if (!error) MessageBox.Show(this, "Unable to locate license file or external editor.", "Error");
+      if (!found) MessageBox.Show(this, "Unable to locate license file or external editor.", "Error");
     }
 
     private void enableDisableMenuItem_Click(object sender, System.EventArgs e) {
