@@ -1484,19 +1484,19 @@ namespace NetSim.Gui {
       DisplayElement de = DisplayElement.LastSelected;
       if (de == null) return;
 
-      RenameItem r = new RenameItem();
-      r.SetItem(de);
-      r.ShowDialog(this);
-      r.Dispose();
+      RenameItem rename = new RenameItem();
+      rename.SetItem(de);
+      rename.ShowDialog(this);
+      rename.Dispose();
     }
 
     private void captionMenuItem_DrawItem(object sender, DrawItemEventArgs e) {
       DisplayElement de = DisplayElement.LastSelected;
-      Font f =new Font("Arial", 8F, FontStyle.Bold, GraphicsUnit.Point);
-      SizeF sf = e.Graphics.MeasureString(de.Name, f);
+      Font font =new Font("Arial", 8F, FontStyle.Bold, GraphicsUnit.Point);
+      SizeF sf = e.Graphics.MeasureString(de.Name, font);
       e.Graphics.FillRectangle(Brushes.DarkBlue, e.Bounds);
-      if (de != null) e.Graphics.DrawString(de.Name, f, Brushes.White, e.Bounds.X + 5, e.Bounds.Y);
-      f.Dispose();
+      if (de != null) e.Graphics.DrawString(de.Name, font, Brushes.White, e.Bounds.X + 5, e.Bounds.Y);
+      font.Dispose();
     }
 
     private void captionMenuItem_MeasureItem(object sender, MeasureItemEventArgs e) {
