@@ -467,11 +467,11 @@ namespace NetSim.Gui
 		/// <summary>
 		/// Kind of basic objects (nodes, links) described by the template.
 		/// </summary>
-		public virtual NetSim.Core.BasicObjectKind BasicObjKind {get {return (NetSim.Core.BasicObjectKind)int.MaxValue;}}
+		public virtual NetSim.Core.BasicObjectKind BasicObjKind {get {return NetSim.Core.BasicObjectKind.None;}}
 		/// <summary>
 		/// Kind of node items (adapters, modules, applications) described by the template.
 		/// </summary>
-		public virtual NetSim.Core.NodeItemKind NodeItemKind {get {return (NetSim.Core.NodeItemKind)int.MaxValue;}}
+		public virtual NetSim.Core.NodeItemKind NodeItemKind {get {return NetSim.Core.NodeItemKind.None;}}
 		/// <summary>
 		/// Relative path (starting from the RootDirectory) to the base directory of the templates.
 		/// </summary>

@@ -24,8 +24,8 @@ namespace NetSim.Gui
 			// The arrays are indexed by the enum value cast to int, so Node and Link must have the
 			// values 0 and 1. Any other kind throws IndexOutOfRangeException in AddBasicItem and
 			// GetBasicItem.
-			XmlNodeNames = new string[2];
-			XmlNodeParentNames = new string[2];
+			XmlNodeNames = new string[(int)NetSim.Core.BasicObjectKind._max];
+			XmlNodeParentNames = new string[(int)NetSim.Core.BasicObjectKind._max];
 
 			XmlNodeNames[(int)NetSim.Core.BasicObjectKind.Node] = "Node";
 			XmlNodeParentNames[(int)NetSim.Core.BasicObjectKind.Node] = "Nodes";
