@@ -149,7 +149,6 @@ namespace NetSim.Gui
 				// The first try waits half the delay (2.5 s) and later tries wait 5 s, so five
 				// tries sleep at most 22.5 s.
 				Thread.Sleep(tryToConnectDelay / ((i == 0) ? 2 : 1));
-				Exception lastException = null;
 
 				try
 				{
@@ -183,7 +182,6 @@ namespace NetSim.Gui
 				catch (Exception ex)
 				{
 					Console.WriteLine("Try no. {0} to connect to the simulator failed: {1} ({2} tries remain)", i + 1, ex.Message, tryToConnectCount - i - 1);
-					lastException = ex;
 					// Cleared so the next try calls GetObject and RegisterCallback again.
 					remoteControl = null;
 				}
@@ -311,12 +309,12 @@ namespace NetSim.Gui
 		private void SendToSimulator(string str)
 		{
             // Each command is sent with a newline and echoed into the command window.
-            string str1 = str + System.Environment.NewLine;
+            string line = str + System.Environment.NewLine;
             
 			try
 			{
-				simulatorProcess.StandardInput.Write(str1);
-				MainForm.Instance.WriteToCommandTextBox(str1);
+				simulatorProcess.StandardInput.Write(line);
+				MainForm.Instance.WriteToCommandTextBox(line);
 			}
 			catch(ArgumentOutOfRangeException) {}
 			catch(NullReferenceException) {}
