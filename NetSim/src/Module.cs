@@ -41,12 +41,10 @@ internal class Module {
     public static void DllForceTerm() { __crt_dll_terminate(); }
 
     public static int CountNesting(int add) {
-        int v0 = global::NetSim.Core.NestingCounter.Count(add);
-        return v0;
+        return global::NetSim.Core.NestingCounter.Count(add);
     }
     public static uint GetThreadStartAddress(int pid, int tid) {
-        uint v0 = global::NetSim.Core.NestingCounter.GetThreadStartAddress(pid, tid);
-        return v0;
+        return global::NetSim.Core.NestingCounter.GetThreadStartAddress(pid, tid);
     }
     /// <summary>
     /// Reads an IPv4 sockaddr_in (16 bytes: family at 0, port at 2, address at 4) into an

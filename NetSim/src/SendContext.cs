@@ -32,8 +32,7 @@ namespace NetSim
         /// </summary>
         public override unsafe int GetHashCode()
         {
-            _WSABUF* _tmp = this.lpBuffers;
-            return (int)_tmp;
+            return (int)this.lpBuffers;
         }
         #endregion Public Methods
     }
@@ -67,8 +66,7 @@ namespace NetSim
         /// </summary>
         public override unsafe int GetHashCode()
         {
-            _WSABUF* _tmp = this.lpBuffers;
-            return (int)_tmp;
+            return (int)this.lpBuffers;
         }
         #endregion Public Methods
     }
