@@ -140,28 +140,28 @@ internal class Module {
     /// to Winsock codes by type.
     /// </summary>
     public static unsafe int WspBind(uint s, sockaddr* name, int namelen, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.IPAddress v0;
-        global::NetSim.Core.RemoteSocketsManager v1 = null;
-        global::System.Net.IPEndPoint v2 = null;
+        global::System.Net.IPAddress address;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
+        global::System.Net.IPEndPoint endPoint = null;
 
-        v0 = null;
+        address = null;
 
         if (*(short*)name != 2) {
             *lpErrno = 10049;
             return -1;
         }
-        v2 = null;
+        endPoint = null;
         try {
-            v0 = null;
+            address = null;
             // An all-zero address means INADDR_ANY and is mapped to a new any-address, since
             // Mono's read-only IPAddress.Any cannot be serialized across remoting.
             if (*(int*)((nint)name + 4) == 0) {
-                v0 = new global::System.Net.IPAddress(0L);
+                address = new global::System.Net.IPAddress(0L);
             }
             else {
-                v0 = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));
+                address = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));
             }
-            v2 = new global::System.Net.IPEndPoint(v0, (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
+            endPoint = new global::System.Net.IPEndPoint(address, (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
         }
         catch (global::System.ArgumentOutOfRangeException) {
             *lpErrno = 10049;
@@ -171,8 +171,8 @@ internal class Module {
         try {
             // Every manager-backed call resolves the manager from the same two fields of the
             // redirection block: a string at offset 4 and a 16-bit value at offset 36.
-            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v1.Bind((int)s, v2);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Bind((int)s, endPoint);
         }
         catch (global::System.ObjectDisposedException) {
             *lpErrno = 10038;
@@ -208,10 +208,10 @@ internal class Module {
     /// throws, the callback object is kept.
     /// </summary>
     public static unsafe int WspCloseSocket(uint s, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::NetSim.Core.RemoteSocketsManager v0 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
         try {
-            v0 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v0.CloseSocket((int)s);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.CloseSocket((int)s);
             global::NetSim.RemoteSockets.DeleteCallbackObject((int)s);
         }
         catch (global::System.ApplicationException) {
@@ -227,18 +227,18 @@ internal class Module {
     /// </summary>
     public static unsafe int WspConnect(uint s, sockaddr* name, int namelen, _WSABUF* lpCallerData, _WSABUF* lpCalleeData, _QualityOfService* lpSQOS, _QualityOfService* lpGQOS, int* lpErrno, _REDIRECTION* lpRedirection) {
         global::System.Net.Sockets.SocketException v0;
-        global::NetSim.Core.RemoteSocketsManager v1 = null;
-        global::System.Net.EndPoint v2 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
+        global::System.Net.EndPoint endPoint = null;
 
-        v1 = null;
+        manager = null;
         v0 = null;
-        v2 = global::Module.ToIPEndPoint(name, namelen);
+        endPoint = global::Module.ToIPEndPoint(name, namelen);
         try {
-            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v1.Connect((int)s, v2);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Connect((int)s, endPoint);
         }
-        catch (global::System.Net.Sockets.SocketException v3) {
-            v0 = v3;
+        catch (global::System.Net.Sockets.SocketException e) {
+            v0 = e;
             *lpErrno = v0.ErrorCode;
             return -1;
         }
@@ -276,12 +276,12 @@ internal class Module {
     /// manager is contacted.
     /// </summary>
     public static unsafe int WspGetSockName(uint s, sockaddr* name, int* namelen, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.EndPoint v0;
-        global::NetSim.Core.RemoteSocketsManager v1 = null;
-        global::System.Net.IPEndPoint v2 = null;
+        global::System.Net.EndPoint endPoint;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
+        global::System.Net.IPEndPoint ipEndPoint = null;
 
-        v0 = null;
-        v2 = null;
+        endPoint = null;
+        ipEndPoint = null;
 
         if ((uint)(*namelen) < 16u) {
             *lpErrno = 10014;
@@ -289,17 +289,17 @@ internal class Module {
         }
 
         try {
-            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v0 = v1.GetLocalEndPoint((int)s);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            endPoint = manager.GetLocalEndPoint((int)s);
             // Any other address family cannot be written as a sockaddr_in and is reported as
             // network down.
-            if (v0.AddressFamily != global::System.Net.Sockets.AddressFamily.InterNetwork) {
+            if (endPoint.AddressFamily != global::System.Net.Sockets.AddressFamily.InterNetwork) {
                 *lpErrno = 10050;
                 return -1;
             }
-            v2 = (global::System.Net.IPEndPoint)v0;
+            ipEndPoint = (global::System.Net.IPEndPoint)endPoint;
             // The return value is ignored, because the size was already checked against 16 above.
-            global::Module.FromIPEndPoint(v2, name, namelen);
+            global::Module.FromIPEndPoint(ipEndPoint, name, namelen);
         }
         catch (global::System.ApplicationException) {
             *lpErrno = 10050;
@@ -320,10 +320,10 @@ internal class Module {
         return unchecked((uint)-1);
     }
     public static unsafe int WspListen(uint s, int backlog, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::NetSim.Core.RemoteSocketsManager v0 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
         try {
-            v0 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v0.Listen((int)s, backlog);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Listen((int)s, backlog);
         }
         catch (global::System.InvalidOperationException) {
             *lpErrno = 10050;
@@ -603,22 +603,22 @@ internal class Module {
         return 0;
     }
     public static unsafe int WspShutdown(uint s, int how, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.Sockets.SocketShutdown v0;
+        global::System.Net.Sockets.SocketShutdown shutdown;
         int v1;
-        global::NetSim.Core.RemoteSocketsManager v2 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
 
         v1 = how;
         // The "how" values 0, 1 and 2 are SD_RECEIVE, SD_SEND and SD_BOTH. Any other value is
         // rejected before the manager is reached.
         switch (v1) {
         case 0:
-            v0 = global::System.Net.Sockets.SocketShutdown.Receive;
+            shutdown = global::System.Net.Sockets.SocketShutdown.Receive;
             break;
         case 1:
-            v0 = global::System.Net.Sockets.SocketShutdown.Send;
+            shutdown = global::System.Net.Sockets.SocketShutdown.Send;
             break;
         case 2:
-            v0 = global::System.Net.Sockets.SocketShutdown.Both;
+            shutdown = global::System.Net.Sockets.SocketShutdown.Both;
             break;
         default:
             *lpErrno = 10022;
@@ -626,8 +626,8 @@ internal class Module {
         }
 
         try {
-            v2 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v2.Shutdown((int)s, v0);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Shutdown((int)s, shutdown);
         }
         catch (global::System.Net.Sockets.SocketException) {
             *lpErrno = 10050;
