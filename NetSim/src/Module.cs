@@ -226,20 +226,17 @@ internal class Module {
     /// SocketException's own error code is passed straight to the caller, unlike the other calls.
     /// </summary>
     public static unsafe int WspConnect(uint s, sockaddr* name, int namelen, _WSABUF* lpCallerData, _WSABUF* lpCalleeData, _QualityOfService* lpSQOS, _QualityOfService* lpGQOS, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.Sockets.SocketException v0;
         global::NetSim.Core.RemoteSocketsManager manager = null;
         global::System.Net.EndPoint endPoint = null;
 
         manager = null;
-        v0 = null;
         endPoint = global::Module.ToIPEndPoint(name, namelen);
         try {
             manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
             manager.Connect((int)s, endPoint);
         }
         catch (global::System.Net.Sockets.SocketException e) {
-            v0 = e;
-            *lpErrno = v0.ErrorCode;
+            *lpErrno = e.ErrorCode;
             return -1;
         }
         catch (global::System.ApplicationException) {
@@ -604,13 +601,11 @@ internal class Module {
     }
     public static unsafe int WspShutdown(uint s, int how, int* lpErrno, _REDIRECTION* lpRedirection) {
         global::System.Net.Sockets.SocketShutdown shutdown;
-        int v1;
         global::NetSim.Core.RemoteSocketsManager manager = null;
 
-        v1 = how;
         // The "how" values 0, 1 and 2 are SD_RECEIVE, SD_SEND and SD_BOTH. Any other value is
         // rejected before the manager is reached.
-        switch (v1) {
+        switch (how) {
         case 0:
             shutdown = global::System.Net.Sockets.SocketShutdown.Receive;
             break;
