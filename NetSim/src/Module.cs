@@ -352,7 +352,7 @@ internal class Module {
         v6 = null;
 
         int v9, v10, v11, v12, v13, v14, v15;
-        global::NetSim.Core.RemoteSocketsManager v16 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
         // An fd_set starts with a 32-bit count, followed by up to 64 socket handles of 4 bytes
         // each, starting at offset 4. A null set is treated as an empty set.
         if (readfds != null)
@@ -404,8 +404,8 @@ internal class Module {
             ref global::System.Collections.ArrayList v24 = ref v8;
             ref global::System.Collections.ArrayList v25 = ref v7;
             ref global::System.Collections.ArrayList v26 = ref v6;
-            v16 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v22 = v16.Select(ref v24, ref v25, ref v26, v21);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            v22 = manager.Select(ref v24, ref v25, ref v26, v21);
         }
         catch (global::System.InvalidOperationException) {
             *lpErrno = 10050;
@@ -488,7 +488,7 @@ internal class Module {
     public static unsafe int WspSetSockOpt(uint s, int level, int optname, sbyte* optval, int optlen, int* lpErrno, _REDIRECTION* lpRedirection) {
         global::System.Net.Sockets.SocketOptionName v0;
         global::System.Net.Sockets.SocketOptionLevel v3;
-        global::NetSim.Core.RemoteSocketsManager v9 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
 
         switch (level) {
         // Levels 0 and 4 both map to the IP level.
@@ -579,11 +579,11 @@ internal class Module {
         try {
             IntPtr v7;
             int* v8 = (int*)optval;
-            v9 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
             // The option bytes are passed by pointer and length, not copied. They must stay valid
             // for the duration of the call.
             v7 = new IntPtr((void*)v8);
-            v9.SetSockOpt((int)s, v3, v0, v7, optlen);
+            manager.SetSockOpt((int)s, v3, v0, v7, optlen);
         }
         catch (global::System.Net.Sockets.SocketException) {
             *lpErrno = 10050;
