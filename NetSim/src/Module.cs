@@ -53,22 +53,16 @@ internal class Module {
     /// </summary>
     public static unsafe global::System.Net.IPEndPoint ToIPEndPoint(sockaddr* name, int namelen) {
         sockaddr_in* v0;
-        global::System.Net.IPEndPoint v1;
-        global::System.Net.IPEndPoint v2 = null;
         if (namelen > 0 && (uint)namelen < 16u) {
-            v1 = null;
-            return v1;
+            return null;
         }
         if (*(ushort*)name != 2) {
-            v1 = null;
-            return v1;
+            return null;
         }
         v0 = (sockaddr_in*)name;
         // The 4 address bytes are passed unchanged, because IPEndPoint's long constructor expects
         // network byte order. The port is swapped from network to host order and read unsigned.
-        v2 = new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
-        v1 = v2;
-        return v1;
+        return new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
     }
     /// <summary>
     /// Writes an IPv4 endpoint into a caller buffer as a 16-byte sockaddr_in and sets *namelen to
@@ -78,10 +72,8 @@ internal class Module {
     public static unsafe int FromIPEndPoint(global::System.Net.IPEndPoint ep, sockaddr* name, int* namelen) {
         sockaddr_in* v0;
         byte[] v1 = null;
-        int v2;
         if ((uint)(*namelen) < 16u) {
-            v2 = -1;
-            return v2;
+            return -1;
         }
         *namelen = 16;
         v0 = (sockaddr_in*)name;
@@ -92,8 +84,7 @@ internal class Module {
         *(byte*)((nint)v0 + 6) = v1[2];
         *(byte*)((nint)v0 + 7) = v1[3];
         *(ushort*)((nint)v0 + 2) = (ushort)global::System.Net.IPAddress.HostToNetworkOrder((short)ep.Port);
-        v2 = 0;
-        return v2;
+        return 0;
     }
 
     /// <summary>
@@ -102,7 +93,7 @@ internal class Module {
     /// </summary>
     public static unsafe int WspAddressToString(sockaddr* lpsaAddress, uint dwAddressLength, _WSAPROTOCOL_INFOW* lpProtocolInfo, ushort* lpszAddressString, uint* lpdwAddressStringLength, int* lpErrno, _REDIRECTION* lpRedirection) {
         string v0;
-        int v1, v2;
+        int v1;
         global::System.CharEnumerator v3 = null;
         global::System.Net.EndPoint v4 = null;
 
@@ -112,15 +103,13 @@ internal class Module {
         v4 = global::Module.ToIPEndPoint(lpsaAddress, (int)dwAddressLength);
         if (v4 == null) {
             *lpErrno = 10022;
-            v2 = -1;
-            return v2;
+            return -1;
         }
 
         v0 = v4.ToString();
         if ((uint)((v0.Length + 1) * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
             *lpErrno = 10014;
-            v2 = -1;
-            return v2;
+            return -1;
         }
 
         v3 = v0.GetEnumerator();
@@ -132,8 +121,7 @@ internal class Module {
         *(char*)((nint)lpszAddressString + v1 * 2) = '\0';
 
         *(int*)lpdwAddressStringLength = (v0.Length + 1) * 2;
-        v2 = 0;
-        return v2;
+        return 0;
     }
     /// <summary>
     /// Binds an IPv4 address. Any other family gets WSAEADDRNOTAVAIL. Manager exceptions are mapped
