@@ -52,17 +52,17 @@ internal class Module {
     /// negative namelen skips the length check.
     /// </summary>
     public static unsafe global::System.Net.IPEndPoint ToIPEndPoint(sockaddr* name, int namelen) {
-        sockaddr_in* v0;
+        sockaddr_in* sockaddrIn;
         if (namelen > 0 && (uint)namelen < 16u) {
             return null;
         }
         if (*(ushort*)name != 2) {
             return null;
         }
-        v0 = (sockaddr_in*)name;
+        sockaddrIn = (sockaddr_in*)name;
         // The 4 address bytes are passed unchanged, because IPEndPoint's long constructor expects
         // network byte order. The port is swapped from network to host order and read unsigned.
-        return new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
+        return new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)sockaddrIn + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)sockaddrIn + 2))));
     }
     /// <summary>
     /// Writes an IPv4 endpoint into a caller buffer as a 16-byte sockaddr_in and sets *namelen to
@@ -70,20 +70,20 @@ internal class Module {
     /// have at least 4 bytes.
     /// </summary>
     public static unsafe int FromIPEndPoint(global::System.Net.IPEndPoint ep, sockaddr* name, int* namelen) {
-        sockaddr_in* v0;
-        byte[] v1 = null;
+        sockaddr_in* sockaddrIn;
+        byte[] addressBytes = null;
         if ((uint)(*namelen) < 16u) {
             return -1;
         }
         *namelen = 16;
-        v0 = (sockaddr_in*)name;
-        *(short*)v0 = 2;
-        v1 = ep.Address.GetAddressBytes();
-        *(byte*)((nint)v0 + 4) = v1[0];
-        *(byte*)((nint)v0 + 5) = v1[1];
-        *(byte*)((nint)v0 + 6) = v1[2];
-        *(byte*)((nint)v0 + 7) = v1[3];
-        *(ushort*)((nint)v0 + 2) = (ushort)global::System.Net.IPAddress.HostToNetworkOrder((short)ep.Port);
+        sockaddrIn = (sockaddr_in*)name;
+        *(short*)sockaddrIn = 2;
+        addressBytes = ep.Address.GetAddressBytes();
+        *(byte*)((nint)sockaddrIn + 4) = addressBytes[0];
+        *(byte*)((nint)sockaddrIn + 5) = addressBytes[1];
+        *(byte*)((nint)sockaddrIn + 6) = addressBytes[2];
+        *(byte*)((nint)sockaddrIn + 7) = addressBytes[3];
+        *(ushort*)((nint)sockaddrIn + 2) = (ushort)global::System.Net.IPAddress.HostToNetworkOrder((short)ep.Port);
         return 0;
     }
 
@@ -92,35 +92,35 @@ internal class Module {
     /// out is in bytes, not characters, and the length out counts the null.
     /// </summary>
     public static unsafe int WspAddressToString(sockaddr* lpsaAddress, uint dwAddressLength, _WSAPROTOCOL_INFOW* lpProtocolInfo, ushort* lpszAddressString, uint* lpdwAddressStringLength, int* lpErrno, _REDIRECTION* lpRedirection) {
-        string v0;
-        int v1;
-        global::System.CharEnumerator v3 = null;
-        global::System.Net.EndPoint v4 = null;
+        string endPointText;
+        int charIndex;
+        global::System.CharEnumerator enumerator = null;
+        global::System.Net.EndPoint endPoint = null;
 
-        v0 = null;
-        v3 = null;
+        endPointText = null;
+        enumerator = null;
 
-        v4 = global::Module.ToIPEndPoint(lpsaAddress, (int)dwAddressLength);
-        if (v4 == null) {
+        endPoint = global::Module.ToIPEndPoint(lpsaAddress, (int)dwAddressLength);
+        if (endPoint == null) {
             *lpErrno = 10022;
             return -1;
         }
 
-        v0 = v4.ToString();
-        if ((uint)((v0.Length + 1) * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
+        endPointText = endPoint.ToString();
+        if ((uint)((endPointText.Length + 1) * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
             *lpErrno = 10014;
             return -1;
         }
 
-        v3 = v0.GetEnumerator();
-        v1 = 0;
-        while (v3.MoveNext()) {
-            *(char*)((nint)lpszAddressString + v1 * 2) = v3.Current;
-            v1++;
+        enumerator = endPointText.GetEnumerator();
+        charIndex = 0;
+        while (enumerator.MoveNext()) {
+            *(char*)((nint)lpszAddressString + charIndex * 2) = enumerator.Current;
+            charIndex++;
         }
-        *(char*)((nint)lpszAddressString + v1 * 2) = '\0';
+        *(char*)((nint)lpszAddressString + charIndex * 2) = '\0';
 
-        *(int*)lpdwAddressStringLength = (v0.Length + 1) * 2;
+        *(int*)lpdwAddressStringLength = (endPointText.Length + 1) * 2;
         return 0;
     }
     /// <summary>
