@@ -339,25 +339,22 @@ internal class Module {
         v7 = null;
         v6 = null;
 
-        int v9, v10, v11, v12, v13, v14, v15;
+        int v9, v10, v11, v13, v14, v15;
         global::NetSim.Core.RemoteSocketsManager manager = null;
         // An fd_set starts with a 32-bit count, followed by up to 64 socket handles of 4 bytes
         // each, starting at offset 4. A null set is treated as an empty set.
         if (readfds != null)
-            v14 = *(int*)readfds;
+            v15 = *(int*)readfds;
+        else
+            v15 = 0;
+        if (writefds != null)
+            v14 = *(int*)writefds;
         else
             v14 = 0;
-        v15 = v14;
-        if (writefds != null)
-            v13 = *(int*)writefds;
+        if (exceptfds != null)
+            v13 = *(int*)exceptfds;
         else
             v13 = 0;
-        v14 = v13;
-        if (exceptfds != null)
-            v12 = *(int*)exceptfds;
-        else
-            v12 = 0;
-        v13 = v12;
 
         v8 = new global::System.Collections.ArrayList(v15);
         v7 = new global::System.Collections.ArrayList(v14);
@@ -375,25 +372,21 @@ internal class Module {
             int v19 = *(int*)((nint)exceptfds + 4 + v9 * 4);
             v6.Add(v19);
         }
-        int v20, v21, v22;
+        int v21, v22;
         // The timeval is flattened to microseconds. For example, 2 s plus 500000 us gives 2500000.
         // A null timeout becomes -1, which the manager receives as "no timeout". A tv_sec value
         // above about 2147 wraps the int.
         if (timeout != null)
-            v20 = *(int*)timeout * 1000000 + *(int*)((nint)timeout + 4);
+            v21 = *(int*)timeout * 1000000 + *(int*)((nint)timeout + 4);
         else
-            v20 = -1;
-        v21 = v20;
+            v21 = -1;
 
         v22 = 0;
         try {
             // Select takes the lists by ref, so after the call v8, v7 and v6 hold the manager's
             // result lists, not the input lists.
-            ref global::System.Collections.ArrayList v24 = ref v8;
-            ref global::System.Collections.ArrayList v25 = ref v7;
-            ref global::System.Collections.ArrayList v26 = ref v6;
             manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v22 = manager.Select(ref v24, ref v25, ref v26, v21);
+            v22 = manager.Select(ref v8, ref v7, ref v6, v21);
         }
         catch (global::System.InvalidOperationException) {
             *lpErrno = 10050;
