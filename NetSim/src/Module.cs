@@ -331,66 +331,66 @@ internal class Module {
     /// whatever the manager's Select returns.
     /// </summary>
     public static unsafe int WspSelect(int nfds, fd_set* readfds, fd_set* writefds, fd_set* exceptfds, timeval* timeout, int* lpErrno, _REDIRECTION* lpRedirection) {
-        uint v0, v1, v2;
-        int v3, v4, v5;
-        global::System.Collections.ArrayList v6, v7;
-        global::System.Collections.ArrayList v8 = null;
+        uint readSlot, writeSlot, exceptSlot;
+        int exceptResultIndex, writeResultIndex, readResultIndex;
+        global::System.Collections.ArrayList exceptList, writeList;
+        global::System.Collections.ArrayList readList = null;
 
-        v7 = null;
-        v6 = null;
+        writeList = null;
+        exceptList = null;
 
-        int v9, v10, v11, v13, v14, v15;
+        int exceptIndex, writeIndex, readIndex, exceptCount, writeCount, readCount;
         global::NetSim.Core.RemoteSocketsManager manager = null;
         // An fd_set starts with a 32-bit count, followed by up to 64 socket handles of 4 bytes
         // each, starting at offset 4. A null set is treated as an empty set.
         if (readfds != null)
-            v15 = *(int*)readfds;
+            readCount = *(int*)readfds;
         else
-            v15 = 0;
+            readCount = 0;
         if (writefds != null)
-            v14 = *(int*)writefds;
+            writeCount = *(int*)writefds;
         else
-            v14 = 0;
+            writeCount = 0;
         if (exceptfds != null)
-            v13 = *(int*)exceptfds;
+            exceptCount = *(int*)exceptfds;
         else
-            v13 = 0;
+            exceptCount = 0;
 
-        v8 = new global::System.Collections.ArrayList(v15);
-        v7 = new global::System.Collections.ArrayList(v14);
-        v6 = new global::System.Collections.ArrayList(v13);
+        readList = new global::System.Collections.ArrayList(readCount);
+        writeList = new global::System.Collections.ArrayList(writeCount);
+        exceptList = new global::System.Collections.ArrayList(exceptCount);
 
-        for (v11 = 0; v11 < v15; v11++) {
-            int v17 = *(int*)((nint)readfds + 4 + v11 * 4);
-            v8.Add(v17);
+        for (readIndex = 0; readIndex < readCount; readIndex++) {
+            int handle = *(int*)((nint)readfds + 4 + readIndex * 4);
+            readList.Add(handle);
         }
-        for (v10 = 0; v10 < v14; v10++) {
-            int v18 = *(int*)((nint)writefds + 4 + v10 * 4);
-            v7.Add(v18);
+        for (writeIndex = 0; writeIndex < writeCount; writeIndex++) {
+            int handle = *(int*)((nint)writefds + 4 + writeIndex * 4);
+            writeList.Add(handle);
         }
-        for (v9 = 0; v9 < v13; v9++) {
-            int v19 = *(int*)((nint)exceptfds + 4 + v9 * 4);
-            v6.Add(v19);
+        for (exceptIndex = 0; exceptIndex < exceptCount; exceptIndex++) {
+            int handle = *(int*)((nint)exceptfds + 4 + exceptIndex * 4);
+            exceptList.Add(handle);
         }
-        int v21, v22;
+        int timeoutMicroseconds, result;
         // The timeval is flattened to microseconds. For example, 2 s plus 500000 us gives 2500000.
         // A null timeout becomes -1, which the manager receives as "no timeout". A tv_sec value
         // above about 2147 wraps the int.
         if (timeout != null)
-            v21 = *(int*)timeout * 1000000 + *(int*)((nint)timeout + 4);
+            timeoutMicroseconds = *(int*)timeout * 1000000 + *(int*)((nint)timeout + 4);
         else
-            v21 = -1;
+            timeoutMicroseconds = -1;
 
-        v22 = 0;
+        result = 0;
         try {
-            // Select takes the lists by ref, so after the call v8, v7 and v6 hold the manager's
-            // result lists, not the input lists.
+            // Select takes the lists by ref, so after the call readList, writeList and exceptList
+            // hold the manager's result lists, not the input lists.
             manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v22 = manager.Select(ref v8, ref v7, ref v6, v21);
+            result = manager.Select(ref readList, ref writeList, ref exceptList, timeoutMicroseconds);
         }
         catch (global::System.InvalidOperationException) {
             *lpErrno = 10050;
-            v22 = -1;
+            result = -1;
         }
         catch (global::System.ApplicationException) {
             *lpErrno = 10050;
@@ -402,19 +402,19 @@ internal class Module {
         // holding 5 and 7.
         if (readfds != null) {
             *(int*)readfds = 0;
-            for (v5 = 0; v5 < v8.Count; v5++) {
+            for (readResultIndex = 0; readResultIndex < readList.Count; readResultIndex++) {
                 for (
-                    v0 = 0;
-                    v0 < (uint)(*(int*)readfds) && *(int*)((nint)readfds + 4 + (int)(v0 * 4u)) != (int)v8[v5];
-                    v0++
+                    readSlot = 0;
+                    readSlot < (uint)(*(int*)readfds) && *(int*)((nint)readfds + 4 + (int)(readSlot * 4u)) != (int)readList[readResultIndex];
+                    readSlot++
                 ) {
 
                 }
 
-                // The inner scan stops at the first match. v0 equals the count only when the
+                // The inner scan stops at the first match. readSlot equals the count only when the
                 // handle is new, so duplicates are never appended.
-                if ((int)v0 == *(int*)readfds && (uint)(*(int*)readfds) < 64u) {
-                    *(int*)((nint)readfds + 4 + (int)(v0 * 4u)) = (int)v8[v5];
+                if ((int)readSlot == *(int*)readfds && (uint)(*(int*)readfds) < 64u) {
+                    *(int*)((nint)readfds + 4 + (int)(readSlot * 4u)) = (int)readList[readResultIndex];
                     *(int*)readfds = *(int*)readfds + 1;
                 }
             }
@@ -422,17 +422,17 @@ internal class Module {
 
         if (writefds != null) {
             *(int*)writefds = 0;
-            for (v4 = 0; v4 < v7.Count; v4++) {
+            for (writeResultIndex = 0; writeResultIndex < writeList.Count; writeResultIndex++) {
                 for (
-                    v1 = 0;
-                    v1 < (uint)(*(int*)writefds) && *(int*)((nint)writefds + 4 + (int)(v1 * 4u)) != (int)v7[v4];
-                    v1++
+                    writeSlot = 0;
+                    writeSlot < (uint)(*(int*)writefds) && *(int*)((nint)writefds + 4 + (int)(writeSlot * 4u)) != (int)writeList[writeResultIndex];
+                    writeSlot++
                 ) {
 
                 }
 
-                if ((int)v1 == *(int*)writefds && (uint)(*(int*)writefds) < 64u) {
-                    *(int*)((nint)writefds + 4 + (int)(v1 * 4u)) = (int)v7[v4];
+                if ((int)writeSlot == *(int*)writefds && (uint)(*(int*)writefds) < 64u) {
+                    *(int*)((nint)writefds + 4 + (int)(writeSlot * 4u)) = (int)writeList[writeResultIndex];
                     *(int*)writefds = *(int*)writefds + 1;
                 }
             }
@@ -440,22 +440,22 @@ internal class Module {
 
         if (exceptfds != null) {
             *(int*)exceptfds = 0;
-            for (v3 = 0; v3 < v6.Count; v3++) {
+            for (exceptResultIndex = 0; exceptResultIndex < exceptList.Count; exceptResultIndex++) {
                 for (
-                    v2 = 0;
-                    v2 < (uint)(*(int*)exceptfds) && *(int*)((nint)exceptfds + 4 + (int)(v2 * 4u)) != (int)v6[v3];
-                    v2++
+                    exceptSlot = 0;
+                    exceptSlot < (uint)(*(int*)exceptfds) && *(int*)((nint)exceptfds + 4 + (int)(exceptSlot * 4u)) != (int)exceptList[exceptResultIndex];
+                    exceptSlot++
                 ) {
 
                 }
 
-                if ((int)v2 == *(int*)exceptfds && (uint)(*(int*)exceptfds) < 64u) {
-                    *(int*)((nint)exceptfds + 4 + (int)(v2 * 4u)) = (int)v6[v3];
+                if ((int)exceptSlot == *(int*)exceptfds && (uint)(*(int*)exceptfds) < 64u) {
+                    *(int*)((nint)exceptfds + 4 + (int)(exceptSlot * 4u)) = (int)exceptList[exceptResultIndex];
                     *(int*)exceptfds = *(int*)exceptfds + 1;
                 }
             }
         }
-        return v22;
+        return result;
     }
     public static unsafe int WspSendDisconnect(uint s, _WSABUF* lpOutboundDisconnectData, int* lpErrno, _REDIRECTION* lpRedirection) {
         *lpErrno = 10050;
