@@ -559,11 +559,10 @@ internal class Module {
 
         try {
             IntPtr v7;
-            int* v8 = (int*)optval;
             manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
             // The option bytes are passed by pointer and length, not copied. They must stay valid
             // for the duration of the call.
-            v7 = new IntPtr((void*)v8);
+            v7 = new IntPtr(optval);
             manager.SetSockOpt((int)s, v3, v0, v7, optlen);
         }
         catch (global::System.Net.Sockets.SocketException) {
