@@ -467,28 +467,28 @@ internal class Module {
     /// unknown options give WSAENOPROTOOPT. Any manager failure is reported as network down.
     /// </summary>
     public static unsafe int WspSetSockOpt(uint s, int level, int optname, sbyte* optval, int optlen, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.Sockets.SocketOptionName v0;
-        global::System.Net.Sockets.SocketOptionLevel v3;
+        global::System.Net.Sockets.SocketOptionName optionName;
+        global::System.Net.Sockets.SocketOptionLevel optionLevel;
         global::NetSim.Core.RemoteSocketsManager manager = null;
 
         switch (level) {
         // Levels 0 and 4 both map to the IP level.
         case 0:
         case 4:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.IP;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.IP;
             break;
         case 6:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.Tcp;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.Tcp;
             break;
         case 17:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.Udp;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.Udp;
             break;
         case 41:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.IPv6;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.IPv6;
             break;
         // 65535 is SOL_SOCKET.
         case 65535:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.Socket;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.Socket;
             break;
         default:
             *lpErrno = 10022;
@@ -499,58 +499,58 @@ internal class Module {
         // Negative codes are the bitwise complements of Winsock options. For example, -129 is
         // ~128, the negated SO_LINGER, and -5 is ~4, the negated SO_REUSEADDR.
         case -129:
-            v0 = global::System.Net.Sockets.SocketOptionName.DontLinger;
+            optionName = global::System.Net.Sockets.SocketOptionName.DontLinger;
             break;
         case -5:
-            v0 = global::System.Net.Sockets.SocketOptionName.ExclusiveAddressUse;
+            optionName = global::System.Net.Sockets.SocketOptionName.ExclusiveAddressUse;
             break;
         case 1:
-            v0 = global::System.Net.Sockets.SocketOptionName.Debug;
+            optionName = global::System.Net.Sockets.SocketOptionName.Debug;
             break;
         case 2:
-            v0 = global::System.Net.Sockets.SocketOptionName.AcceptConnection;
+            optionName = global::System.Net.Sockets.SocketOptionName.AcceptConnection;
             break;
         case 4:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReuseAddress;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReuseAddress;
             break;
         case 8:
-            v0 = global::System.Net.Sockets.SocketOptionName.KeepAlive;
+            optionName = global::System.Net.Sockets.SocketOptionName.KeepAlive;
             break;
         case 16:
-            v0 = global::System.Net.Sockets.SocketOptionName.DontRoute;
+            optionName = global::System.Net.Sockets.SocketOptionName.DontRoute;
             break;
         case 32:
-            v0 = global::System.Net.Sockets.SocketOptionName.Broadcast;
+            optionName = global::System.Net.Sockets.SocketOptionName.Broadcast;
             break;
         case 64:
-            v0 = global::System.Net.Sockets.SocketOptionName.UseLoopback;
+            optionName = global::System.Net.Sockets.SocketOptionName.UseLoopback;
             break;
         case 128:
-            v0 = global::System.Net.Sockets.SocketOptionName.Linger;
+            optionName = global::System.Net.Sockets.SocketOptionName.Linger;
             break;
         case 256:
-            v0 = global::System.Net.Sockets.SocketOptionName.OutOfBandInline;
+            optionName = global::System.Net.Sockets.SocketOptionName.OutOfBandInline;
             break;
         case 4097:
-            v0 = global::System.Net.Sockets.SocketOptionName.SendBuffer;
+            optionName = global::System.Net.Sockets.SocketOptionName.SendBuffer;
             break;
         case 4098:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveBuffer;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReceiveBuffer;
             break;
         case 4099:
-            v0 = global::System.Net.Sockets.SocketOptionName.SendLowWater;
+            optionName = global::System.Net.Sockets.SocketOptionName.SendLowWater;
             break;
         case 4100:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveLowWater;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReceiveLowWater;
             break;
         case 4101:
-            v0 = global::System.Net.Sockets.SocketOptionName.SendTimeout;
+            optionName = global::System.Net.Sockets.SocketOptionName.SendTimeout;
             break;
         case 4102:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveTimeout;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReceiveTimeout;
             break;
         case 4103:
-            v0 = global::System.Net.Sockets.SocketOptionName.Error;
+            optionName = global::System.Net.Sockets.SocketOptionName.Error;
             break;
         default:
             *lpErrno = 10042;
@@ -558,12 +558,12 @@ internal class Module {
         }
 
         try {
-            IntPtr v7;
+            IntPtr optionValue;
             manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
             // The option bytes are passed by pointer and length, not copied. They must stay valid
             // for the duration of the call.
-            v7 = new IntPtr(optval);
-            manager.SetSockOpt((int)s, v3, v0, v7, optlen);
+            optionValue = new IntPtr(optval);
+            manager.SetSockOpt((int)s, optionLevel, optionName, optionValue, optlen);
         }
         catch (global::System.Net.Sockets.SocketException) {
             *lpErrno = 10050;
