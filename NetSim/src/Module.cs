@@ -41,12 +41,10 @@ internal class Module {
     public static void DllForceTerm() { __crt_dll_terminate(); }
 
     public static int CountNesting(int add) {
-        int v0 = global::NetSim.Core.NestingCounter.Count(add);
-        return v0;
+        return global::NetSim.Core.NestingCounter.Count(add);
     }
     public static uint GetThreadStartAddress(int pid, int tid) {
-        uint v0 = global::NetSim.Core.NestingCounter.GetThreadStartAddress(pid, tid);
-        return v0;
+        return global::NetSim.Core.NestingCounter.GetThreadStartAddress(pid, tid);
     }
     /// <summary>
     /// Reads an IPv4 sockaddr_in (16 bytes: family at 0, port at 2, address at 4) into an
@@ -54,23 +52,17 @@ internal class Module {
     /// negative namelen skips the length check.
     /// </summary>
     public static unsafe global::System.Net.IPEndPoint ToIPEndPoint(sockaddr* name, int namelen) {
-        sockaddr_in* v0;
-        global::System.Net.IPEndPoint v1;
-        global::System.Net.IPEndPoint v2 = null;
+        sockaddr_in* sockaddrIn;
         if (namelen > 0 && (uint)namelen < 16u) {
-            v1 = null;
-            return v1;
+            return null;
         }
         if (*(ushort*)name != 2) {
-            v1 = null;
-            return v1;
+            return null;
         }
-        v0 = (sockaddr_in*)name;
+        sockaddrIn = (sockaddr_in*)name;
         // The 4 address bytes are passed unchanged, because IPEndPoint's long constructor expects
         // network byte order. The port is swapped from network to host order and read unsigned.
-        v2 = new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)v0 + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)v0 + 2))));
-        v1 = v2;
-        return v1;
+        return new global::System.Net.IPEndPoint((long)(uint)(*(int*)((nint)sockaddrIn + 4)), (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)sockaddrIn + 2))));
     }
     /// <summary>
     /// Writes an IPv4 endpoint into a caller buffer as a 16-byte sockaddr_in and sets *namelen to
@@ -78,24 +70,21 @@ internal class Module {
     /// have at least 4 bytes.
     /// </summary>
     public static unsafe int FromIPEndPoint(global::System.Net.IPEndPoint ep, sockaddr* name, int* namelen) {
-        sockaddr_in* v0;
-        byte[] v1 = null;
-        int v2;
+        sockaddr_in* sockaddrIn;
+        byte[] addressBytes = null;
         if ((uint)(*namelen) < 16u) {
-            v2 = -1;
-            return v2;
+            return -1;
         }
         *namelen = 16;
-        v0 = (sockaddr_in*)name;
-        *(short*)v0 = 2;
-        v1 = ep.Address.GetAddressBytes();
-        *(byte*)((nint)v0 + 4) = v1[0];
-        *(byte*)((nint)v0 + 5) = v1[1];
-        *(byte*)((nint)v0 + 6) = v1[2];
-        *(byte*)((nint)v0 + 7) = v1[3];
-        *(ushort*)((nint)v0 + 2) = (ushort)global::System.Net.IPAddress.HostToNetworkOrder((short)ep.Port);
-        v2 = 0;
-        return v2;
+        sockaddrIn = (sockaddr_in*)name;
+        *(short*)sockaddrIn = 2;
+        addressBytes = ep.Address.GetAddressBytes();
+        *(byte*)((nint)sockaddrIn + 4) = addressBytes[0];
+        *(byte*)((nint)sockaddrIn + 5) = addressBytes[1];
+        *(byte*)((nint)sockaddrIn + 6) = addressBytes[2];
+        *(byte*)((nint)sockaddrIn + 7) = addressBytes[3];
+        *(ushort*)((nint)sockaddrIn + 2) = (ushort)global::System.Net.IPAddress.HostToNetworkOrder((short)ep.Port);
+        return 0;
     }
 
     /// <summary>
@@ -103,67 +92,64 @@ internal class Module {
     /// out is in bytes, not characters, and the length out counts the null.
     /// </summary>
     public static unsafe int WspAddressToString(sockaddr* lpsaAddress, uint dwAddressLength, _WSAPROTOCOL_INFOW* lpProtocolInfo, ushort* lpszAddressString, uint* lpdwAddressStringLength, int* lpErrno, _REDIRECTION* lpRedirection) {
-        string v0;
-        int v1, v2;
-        global::System.CharEnumerator v3 = null;
-        global::System.Net.EndPoint v4 = null;
+        string endPointText;
+        int charIndex;
+        global::System.CharEnumerator enumerator = null;
+        global::System.Net.EndPoint endPoint = null;
 
-        v0 = null;
-        v3 = null;
+        endPointText = null;
+        enumerator = null;
 
-        v4 = global::Module.ToIPEndPoint(lpsaAddress, (int)dwAddressLength);
-        if (v4 == null) {
+        endPoint = global::Module.ToIPEndPoint(lpsaAddress, (int)dwAddressLength);
+        if (endPoint == null) {
             *lpErrno = 10022;
-            v2 = -1;
-            return v2;
+            return -1;
         }
 
-        v0 = v4.ToString();
-        if ((uint)((v0.Length + 1) * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
+        endPointText = endPoint.ToString();
+        if ((uint)((endPointText.Length + 1) * 2) > (uint)(*(int*)lpdwAddressStringLength)) {
             *lpErrno = 10014;
-            v2 = -1;
-            return v2;
+            return -1;
         }
 
-        v3 = v0.GetEnumerator();
-        v1 = 0;
-        while (v3.MoveNext()) {
-            *(char*)((nint)lpszAddressString + v1 * 2) = v3.Current;
-            v1++;
+        enumerator = endPointText.GetEnumerator();
+        charIndex = 0;
+        while (enumerator.MoveNext()) {
+            *(char*)((nint)lpszAddressString + charIndex * 2) = enumerator.Current;
+            charIndex++;
         }
-        *(char*)((nint)lpszAddressString + v1 * 2) = '\0';
+        *(char*)((nint)lpszAddressString + charIndex * 2) = '\0';
 
-        *(int*)lpdwAddressStringLength = (v0.Length + 1) * 2;
-        v2 = 0;
-        return v2;
+        *(int*)lpdwAddressStringLength = (endPointText.Length + 1) * 2;
+        return 0;
     }
     /// <summary>
     /// Binds an IPv4 address. Any other family gets WSAEADDRNOTAVAIL. Manager exceptions are mapped
     /// to Winsock codes by type.
     /// </summary>
     public static unsafe int WspBind(uint s, sockaddr* name, int namelen, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.IPAddress v0;
-        global::NetSim.Core.RemoteSocketsManager v1 = null;
-        global::System.Net.IPEndPoint v2 = null;
+        global::System.Net.IPAddress address;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
+        global::System.Net.IPEndPoint endPoint = null;
 
-        v0 = null;
+        address = null;
 
         if (*(short*)name != 2) {
             *lpErrno = 10049;
             return -1;
         }
-        v2 = null;
+        endPoint = null;
         try {
-            v0 = null;
+            address = null;
             // An all-zero address means INADDR_ANY and is mapped to a new any-address, since
             // Mono's read-only IPAddress.Any cannot be serialized across remoting.
             if (*(int*)((nint)name + 4) == 0) {
-                v0 = new global::System.Net.IPAddress(0L);
+                address = new global::System.Net.IPAddress(0L);
             }
             else {
-                v0 = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));
+                address = new global::System.Net.IPAddress((long)(uint)(*(int*)((nint)name + 4)));
             }
-            v2 = new global::System.Net.IPEndPoint(v0, (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
+            endPoint = new global::System.Net.IPEndPoint(address, (int)(ushort)global::System.Net.IPAddress.NetworkToHostOrder((short)(*(ushort*)((nint)name + 2))));
         }
         catch (global::System.ArgumentOutOfRangeException) {
             *lpErrno = 10049;
@@ -173,8 +159,8 @@ internal class Module {
         try {
             // Every manager-backed call resolves the manager from the same two fields of the
             // redirection block: a string at offset 4 and a 16-bit value at offset 36.
-            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v1.Bind((int)s, v2);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Bind((int)s, endPoint);
         }
         catch (global::System.ObjectDisposedException) {
             *lpErrno = 10038;
@@ -210,10 +196,10 @@ internal class Module {
     /// throws, the callback object is kept.
     /// </summary>
     public static unsafe int WspCloseSocket(uint s, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::NetSim.Core.RemoteSocketsManager v0 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
         try {
-            v0 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v0.CloseSocket((int)s);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.CloseSocket((int)s);
             global::NetSim.RemoteSockets.DeleteCallbackObject((int)s);
         }
         catch (global::System.ApplicationException) {
@@ -228,20 +214,17 @@ internal class Module {
     /// SocketException's own error code is passed straight to the caller, unlike the other calls.
     /// </summary>
     public static unsafe int WspConnect(uint s, sockaddr* name, int namelen, _WSABUF* lpCallerData, _WSABUF* lpCalleeData, _QualityOfService* lpSQOS, _QualityOfService* lpGQOS, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.Sockets.SocketException v0;
-        global::NetSim.Core.RemoteSocketsManager v1 = null;
-        global::System.Net.EndPoint v2 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
+        global::System.Net.EndPoint endPoint = null;
 
-        v1 = null;
-        v0 = null;
-        v2 = global::Module.ToIPEndPoint(name, namelen);
+        manager = null;
+        endPoint = global::Module.ToIPEndPoint(name, namelen);
         try {
-            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v1.Connect((int)s, v2);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Connect((int)s, endPoint);
         }
-        catch (global::System.Net.Sockets.SocketException v3) {
-            v0 = v3;
-            *lpErrno = v0.ErrorCode;
+        catch (global::System.Net.Sockets.SocketException e) {
+            *lpErrno = e.ErrorCode;
             return -1;
         }
         catch (global::System.ApplicationException) {
@@ -278,12 +261,12 @@ internal class Module {
     /// manager is contacted.
     /// </summary>
     public static unsafe int WspGetSockName(uint s, sockaddr* name, int* namelen, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.EndPoint v0;
-        global::NetSim.Core.RemoteSocketsManager v1 = null;
-        global::System.Net.IPEndPoint v2 = null;
+        global::System.Net.EndPoint endPoint;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
+        global::System.Net.IPEndPoint ipEndPoint = null;
 
-        v0 = null;
-        v2 = null;
+        endPoint = null;
+        ipEndPoint = null;
 
         if ((uint)(*namelen) < 16u) {
             *lpErrno = 10014;
@@ -291,17 +274,17 @@ internal class Module {
         }
 
         try {
-            v1 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v0 = v1.GetLocalEndPoint((int)s);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            endPoint = manager.GetLocalEndPoint((int)s);
             // Any other address family cannot be written as a sockaddr_in and is reported as
             // network down.
-            if (v0.AddressFamily != global::System.Net.Sockets.AddressFamily.InterNetwork) {
+            if (endPoint.AddressFamily != global::System.Net.Sockets.AddressFamily.InterNetwork) {
                 *lpErrno = 10050;
                 return -1;
             }
-            v2 = (global::System.Net.IPEndPoint)v0;
+            ipEndPoint = (global::System.Net.IPEndPoint)endPoint;
             // The return value is ignored, because the size was already checked against 16 above.
-            global::Module.FromIPEndPoint(v2, name, namelen);
+            global::Module.FromIPEndPoint(ipEndPoint, name, namelen);
         }
         catch (global::System.ApplicationException) {
             *lpErrno = 10050;
@@ -322,10 +305,10 @@ internal class Module {
         return unchecked((uint)-1);
     }
     public static unsafe int WspListen(uint s, int backlog, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::NetSim.Core.RemoteSocketsManager v0 = null;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
         try {
-            v0 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v0.Listen((int)s, backlog);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Listen((int)s, backlog);
         }
         catch (global::System.InvalidOperationException) {
             *lpErrno = 10050;
@@ -348,73 +331,66 @@ internal class Module {
     /// whatever the manager's Select returns.
     /// </summary>
     public static unsafe int WspSelect(int nfds, fd_set* readfds, fd_set* writefds, fd_set* exceptfds, timeval* timeout, int* lpErrno, _REDIRECTION* lpRedirection) {
-        uint v0, v1, v2;
-        int v3, v4, v5;
-        global::System.Collections.ArrayList v6, v7;
-        global::System.Collections.ArrayList v8 = null;
+        uint readSlot, writeSlot, exceptSlot;
+        int exceptResultIndex, writeResultIndex, readResultIndex;
+        global::System.Collections.ArrayList exceptList, writeList;
+        global::System.Collections.ArrayList readList = null;
 
-        v7 = null;
-        v6 = null;
+        writeList = null;
+        exceptList = null;
 
-        int v9, v10, v11, v12, v13, v14, v15;
-        global::NetSim.Core.RemoteSocketsManager v16 = null;
+        int exceptIndex, writeIndex, readIndex, exceptCount, writeCount, readCount;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
         // An fd_set starts with a 32-bit count, followed by up to 64 socket handles of 4 bytes
         // each, starting at offset 4. A null set is treated as an empty set.
         if (readfds != null)
-            v14 = *(int*)readfds;
+            readCount = *(int*)readfds;
         else
-            v14 = 0;
-        v15 = v14;
+            readCount = 0;
         if (writefds != null)
-            v13 = *(int*)writefds;
+            writeCount = *(int*)writefds;
         else
-            v13 = 0;
-        v14 = v13;
+            writeCount = 0;
         if (exceptfds != null)
-            v12 = *(int*)exceptfds;
+            exceptCount = *(int*)exceptfds;
         else
-            v12 = 0;
-        v13 = v12;
+            exceptCount = 0;
 
-        v8 = new global::System.Collections.ArrayList(v15);
-        v7 = new global::System.Collections.ArrayList(v14);
-        v6 = new global::System.Collections.ArrayList(v13);
+        readList = new global::System.Collections.ArrayList(readCount);
+        writeList = new global::System.Collections.ArrayList(writeCount);
+        exceptList = new global::System.Collections.ArrayList(exceptCount);
 
-        for (v11 = 0; v11 < v15; v11++) {
-            int v17 = *(int*)((nint)readfds + 4 + v11 * 4);
-            v8.Add(v17);
+        for (readIndex = 0; readIndex < readCount; readIndex++) {
+            int handle = *(int*)((nint)readfds + 4 + readIndex * 4);
+            readList.Add(handle);
         }
-        for (v10 = 0; v10 < v14; v10++) {
-            int v18 = *(int*)((nint)writefds + 4 + v10 * 4);
-            v7.Add(v18);
+        for (writeIndex = 0; writeIndex < writeCount; writeIndex++) {
+            int handle = *(int*)((nint)writefds + 4 + writeIndex * 4);
+            writeList.Add(handle);
         }
-        for (v9 = 0; v9 < v13; v9++) {
-            int v19 = *(int*)((nint)exceptfds + 4 + v9 * 4);
-            v6.Add(v19);
+        for (exceptIndex = 0; exceptIndex < exceptCount; exceptIndex++) {
+            int handle = *(int*)((nint)exceptfds + 4 + exceptIndex * 4);
+            exceptList.Add(handle);
         }
-        int v20, v21, v22;
+        int timeoutMicroseconds, result;
         // The timeval is flattened to microseconds. For example, 2 s plus 500000 us gives 2500000.
         // A null timeout becomes -1, which the manager receives as "no timeout". A tv_sec value
         // above about 2147 wraps the int.
         if (timeout != null)
-            v20 = *(int*)timeout * 1000000 + *(int*)((nint)timeout + 4);
+            timeoutMicroseconds = *(int*)timeout * 1000000 + *(int*)((nint)timeout + 4);
         else
-            v20 = -1;
-        v21 = v20;
+            timeoutMicroseconds = -1;
 
-        v22 = 0;
+        result = 0;
         try {
-            // Select takes the lists by ref, so after the call v8, v7 and v6 hold the manager's
-            // result lists, not the input lists.
-            ref global::System.Collections.ArrayList v24 = ref v8;
-            ref global::System.Collections.ArrayList v25 = ref v7;
-            ref global::System.Collections.ArrayList v26 = ref v6;
-            v16 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v22 = v16.Select(ref v24, ref v25, ref v26, v21);
+            // Select takes the lists by ref, so after the call readList, writeList and exceptList
+            // hold the manager's result lists, not the input lists.
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            result = manager.Select(ref readList, ref writeList, ref exceptList, timeoutMicroseconds);
         }
         catch (global::System.InvalidOperationException) {
             *lpErrno = 10050;
-            v22 = -1;
+            result = -1;
         }
         catch (global::System.ApplicationException) {
             *lpErrno = 10050;
@@ -426,19 +402,19 @@ internal class Module {
         // holding 5 and 7.
         if (readfds != null) {
             *(int*)readfds = 0;
-            for (v5 = 0; v5 < v8.Count; v5++) {
+            for (readResultIndex = 0; readResultIndex < readList.Count; readResultIndex++) {
                 for (
-                    v0 = 0;
-                    v0 < (uint)(*(int*)readfds) && *(int*)((nint)readfds + 4 + (int)(v0 * 4u)) != (int)v8[v5];
-                    v0++
+                    readSlot = 0;
+                    readSlot < (uint)(*(int*)readfds) && *(int*)((nint)readfds + 4 + (int)(readSlot * 4u)) != (int)readList[readResultIndex];
+                    readSlot++
                 ) {
 
                 }
 
-                // The inner scan stops at the first match. v0 equals the count only when the
+                // The inner scan stops at the first match. readSlot equals the count only when the
                 // handle is new, so duplicates are never appended.
-                if ((int)v0 == *(int*)readfds && (uint)(*(int*)readfds) < 64u) {
-                    *(int*)((nint)readfds + 4 + (int)(v0 * 4u)) = (int)v8[v5];
+                if ((int)readSlot == *(int*)readfds && (uint)(*(int*)readfds) < 64u) {
+                    *(int*)((nint)readfds + 4 + (int)(readSlot * 4u)) = (int)readList[readResultIndex];
                     *(int*)readfds = *(int*)readfds + 1;
                 }
             }
@@ -446,17 +422,17 @@ internal class Module {
 
         if (writefds != null) {
             *(int*)writefds = 0;
-            for (v4 = 0; v4 < v7.Count; v4++) {
+            for (writeResultIndex = 0; writeResultIndex < writeList.Count; writeResultIndex++) {
                 for (
-                    v1 = 0;
-                    v1 < (uint)(*(int*)writefds) && *(int*)((nint)writefds + 4 + (int)(v1 * 4u)) != (int)v7[v4];
-                    v1++
+                    writeSlot = 0;
+                    writeSlot < (uint)(*(int*)writefds) && *(int*)((nint)writefds + 4 + (int)(writeSlot * 4u)) != (int)writeList[writeResultIndex];
+                    writeSlot++
                 ) {
 
                 }
 
-                if ((int)v1 == *(int*)writefds && (uint)(*(int*)writefds) < 64u) {
-                    *(int*)((nint)writefds + 4 + (int)(v1 * 4u)) = (int)v7[v4];
+                if ((int)writeSlot == *(int*)writefds && (uint)(*(int*)writefds) < 64u) {
+                    *(int*)((nint)writefds + 4 + (int)(writeSlot * 4u)) = (int)writeList[writeResultIndex];
                     *(int*)writefds = *(int*)writefds + 1;
                 }
             }
@@ -464,22 +440,22 @@ internal class Module {
 
         if (exceptfds != null) {
             *(int*)exceptfds = 0;
-            for (v3 = 0; v3 < v6.Count; v3++) {
+            for (exceptResultIndex = 0; exceptResultIndex < exceptList.Count; exceptResultIndex++) {
                 for (
-                    v2 = 0;
-                    v2 < (uint)(*(int*)exceptfds) && *(int*)((nint)exceptfds + 4 + (int)(v2 * 4u)) != (int)v6[v3];
-                    v2++
+                    exceptSlot = 0;
+                    exceptSlot < (uint)(*(int*)exceptfds) && *(int*)((nint)exceptfds + 4 + (int)(exceptSlot * 4u)) != (int)exceptList[exceptResultIndex];
+                    exceptSlot++
                 ) {
 
                 }
 
-                if ((int)v2 == *(int*)exceptfds && (uint)(*(int*)exceptfds) < 64u) {
-                    *(int*)((nint)exceptfds + 4 + (int)(v2 * 4u)) = (int)v6[v3];
+                if ((int)exceptSlot == *(int*)exceptfds && (uint)(*(int*)exceptfds) < 64u) {
+                    *(int*)((nint)exceptfds + 4 + (int)(exceptSlot * 4u)) = (int)exceptList[exceptResultIndex];
                     *(int*)exceptfds = *(int*)exceptfds + 1;
                 }
             }
         }
-        return v22;
+        return result;
     }
     public static unsafe int WspSendDisconnect(uint s, _WSABUF* lpOutboundDisconnectData, int* lpErrno, _REDIRECTION* lpRedirection) {
         *lpErrno = 10050;
@@ -491,28 +467,28 @@ internal class Module {
     /// unknown options give WSAENOPROTOOPT. Any manager failure is reported as network down.
     /// </summary>
     public static unsafe int WspSetSockOpt(uint s, int level, int optname, sbyte* optval, int optlen, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.Sockets.SocketOptionName v0;
-        global::System.Net.Sockets.SocketOptionLevel v3;
-        global::NetSim.Core.RemoteSocketsManager v9 = null;
+        global::System.Net.Sockets.SocketOptionName optionName;
+        global::System.Net.Sockets.SocketOptionLevel optionLevel;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
 
         switch (level) {
         // Levels 0 and 4 both map to the IP level.
         case 0:
         case 4:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.IP;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.IP;
             break;
         case 6:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.Tcp;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.Tcp;
             break;
         case 17:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.Udp;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.Udp;
             break;
         case 41:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.IPv6;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.IPv6;
             break;
         // 65535 is SOL_SOCKET.
         case 65535:
-            v3 = global::System.Net.Sockets.SocketOptionLevel.Socket;
+            optionLevel = global::System.Net.Sockets.SocketOptionLevel.Socket;
             break;
         default:
             *lpErrno = 10022;
@@ -523,58 +499,58 @@ internal class Module {
         // Negative codes are the bitwise complements of Winsock options. For example, -129 is
         // ~128, the negated SO_LINGER, and -5 is ~4, the negated SO_REUSEADDR.
         case -129:
-            v0 = global::System.Net.Sockets.SocketOptionName.DontLinger;
+            optionName = global::System.Net.Sockets.SocketOptionName.DontLinger;
             break;
         case -5:
-            v0 = global::System.Net.Sockets.SocketOptionName.ExclusiveAddressUse;
+            optionName = global::System.Net.Sockets.SocketOptionName.ExclusiveAddressUse;
             break;
         case 1:
-            v0 = global::System.Net.Sockets.SocketOptionName.Debug;
+            optionName = global::System.Net.Sockets.SocketOptionName.Debug;
             break;
         case 2:
-            v0 = global::System.Net.Sockets.SocketOptionName.AcceptConnection;
+            optionName = global::System.Net.Sockets.SocketOptionName.AcceptConnection;
             break;
         case 4:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReuseAddress;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReuseAddress;
             break;
         case 8:
-            v0 = global::System.Net.Sockets.SocketOptionName.KeepAlive;
+            optionName = global::System.Net.Sockets.SocketOptionName.KeepAlive;
             break;
         case 16:
-            v0 = global::System.Net.Sockets.SocketOptionName.DontRoute;
+            optionName = global::System.Net.Sockets.SocketOptionName.DontRoute;
             break;
         case 32:
-            v0 = global::System.Net.Sockets.SocketOptionName.Broadcast;
+            optionName = global::System.Net.Sockets.SocketOptionName.Broadcast;
             break;
         case 64:
-            v0 = global::System.Net.Sockets.SocketOptionName.UseLoopback;
+            optionName = global::System.Net.Sockets.SocketOptionName.UseLoopback;
             break;
         case 128:
-            v0 = global::System.Net.Sockets.SocketOptionName.Linger;
+            optionName = global::System.Net.Sockets.SocketOptionName.Linger;
             break;
         case 256:
-            v0 = global::System.Net.Sockets.SocketOptionName.OutOfBandInline;
+            optionName = global::System.Net.Sockets.SocketOptionName.OutOfBandInline;
             break;
         case 4097:
-            v0 = global::System.Net.Sockets.SocketOptionName.SendBuffer;
+            optionName = global::System.Net.Sockets.SocketOptionName.SendBuffer;
             break;
         case 4098:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveBuffer;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReceiveBuffer;
             break;
         case 4099:
-            v0 = global::System.Net.Sockets.SocketOptionName.SendLowWater;
+            optionName = global::System.Net.Sockets.SocketOptionName.SendLowWater;
             break;
         case 4100:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveLowWater;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReceiveLowWater;
             break;
         case 4101:
-            v0 = global::System.Net.Sockets.SocketOptionName.SendTimeout;
+            optionName = global::System.Net.Sockets.SocketOptionName.SendTimeout;
             break;
         case 4102:
-            v0 = global::System.Net.Sockets.SocketOptionName.ReceiveTimeout;
+            optionName = global::System.Net.Sockets.SocketOptionName.ReceiveTimeout;
             break;
         case 4103:
-            v0 = global::System.Net.Sockets.SocketOptionName.Error;
+            optionName = global::System.Net.Sockets.SocketOptionName.Error;
             break;
         default:
             *lpErrno = 10042;
@@ -582,13 +558,12 @@ internal class Module {
         }
 
         try {
-            IntPtr v7;
-            int* v8 = (int*)optval;
-            v9 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            IntPtr optionValue;
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
             // The option bytes are passed by pointer and length, not copied. They must stay valid
             // for the duration of the call.
-            v7 = new IntPtr((void*)v8);
-            v9.SetSockOpt((int)s, v3, v0, v7, optlen);
+            optionValue = new IntPtr(optval);
+            manager.SetSockOpt((int)s, optionLevel, optionName, optionValue, optlen);
         }
         catch (global::System.Net.Sockets.SocketException) {
             *lpErrno = 10050;
@@ -605,22 +580,20 @@ internal class Module {
         return 0;
     }
     public static unsafe int WspShutdown(uint s, int how, int* lpErrno, _REDIRECTION* lpRedirection) {
-        global::System.Net.Sockets.SocketShutdown v0;
-        int v1;
-        global::NetSim.Core.RemoteSocketsManager v2 = null;
+        global::System.Net.Sockets.SocketShutdown shutdown;
+        global::NetSim.Core.RemoteSocketsManager manager = null;
 
-        v1 = how;
         // The "how" values 0, 1 and 2 are SD_RECEIVE, SD_SEND and SD_BOTH. Any other value is
         // rejected before the manager is reached.
-        switch (v1) {
+        switch (how) {
         case 0:
-            v0 = global::System.Net.Sockets.SocketShutdown.Receive;
+            shutdown = global::System.Net.Sockets.SocketShutdown.Receive;
             break;
         case 1:
-            v0 = global::System.Net.Sockets.SocketShutdown.Send;
+            shutdown = global::System.Net.Sockets.SocketShutdown.Send;
             break;
         case 2:
-            v0 = global::System.Net.Sockets.SocketShutdown.Both;
+            shutdown = global::System.Net.Sockets.SocketShutdown.Both;
             break;
         default:
             *lpErrno = 10022;
@@ -628,8 +601,8 @@ internal class Module {
         }
 
         try {
-            v2 = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
-            v2.Shutdown((int)s, v0);
+            manager = global::NetSim.RemoteSockets.GetManager(new string((sbyte*)((nint)lpRedirection + 4)), *(ushort*)((nint)lpRedirection + 36));
+            manager.Shutdown((int)s, shutdown);
         }
         catch (global::System.Net.Sockets.SocketException) {
             *lpErrno = 10050;
